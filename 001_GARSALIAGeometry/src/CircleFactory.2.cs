@@ -1,0 +1,94 @@
+using GARSALIA.Core;
+using GARSALIA.Core.Util;
+
+namespace GARSALIA.Geometry
+{
+    using System;
+
+    public static class CircleFactory
+    {
+
+        public static bool MakeCircle(Plane plane, NVector3 point, double probeRadius, out Circle resultingCircle, out string resultStr)
+        {
+            NVector3 projectedPoint = plane.ProjectPointToPlane(point);
+            double distToModelPoint = projectedPoint.Distance(ref point);
+            resultStr = "";
+            resultingCircle = null;
+            if (distToModelPoint <= 0 || distToModelPoint >= probeRadius)
+                return false;
+            resultingCircle = new Circle();
+            resultingCircle.Frame.SetOriginAndZAxis(projectedPoint, plane.GetAxis());
+            double a = probeRadius * probeRadius - distToModelPoint * distToModelPoint;
+            resultingCircle.Radius = a.SafeSqrt();
+            return true;
+        }
+
+        public static bool MakeCircle(Plane plane, Cylinder cylinder, out Circle resultingCircle, out string resultStr)
+        {
+            resultingCircle = null;
+            Line line = cylinder.ToLine();
+            if (!PointFactory.TryToMakePoint(line, plane, out NVector3 pt,out resultStr,out _))
+                return false;
+            resultingCircle = new Circle
+            {
+                Frame = plane.Frame.MakeCopy()
+            };
+            resultingCircle.Frame.SetTranslation(ref pt);
+            resultingCircle.Radius = cylinder.Radius;
+            return true;
+        }
+
+        public static bool MakeCircle(Plane plane, Cone cone, out Circle resultingCircle, out string resultStr)
+        {
+            resultingCircle = null;
+            Line line = new Line(cone.GetRay());
+            if (!PointFactory.TryToMakePoint(line, plane, out NVector3 pt, out resultStr, out _))
+                return false;
+
+            NVector3 center = cone.GetOrigin();
+            double distToCenter = pt.Distance(ref center);
+            double radiusAtThatPlane = cone.GetRadiusAtDistanceFromVertex(distToCenter);
+            resultingCircle = new Circle
+            {
+                Frame = plane.Frame.MakeCopy()
+            };
+            resultingCircle.Frame.SetTranslation(ref pt);
+            resultingCircle.Radius = radiusAtThatPlane;
+            return true;
+        }
+
+        public static bool MakeCircle(Cone cone, Cylinder cylinder, out Circle resultingCircle, out string resultStr)
+        {
+            resultingCircle = null;
+            resultStr = null;
+            if (!PlaneFactory.MakePlane(cone, cylinder, out BoundedPlane plane, out string resultingStr))
+                return false;
+            if (!EllipseFactory.MakeEllipse(cylinder, plane, out Ellipse ellipse, out resultStr))
+                return false;
+
+            resultingCircle = new Circle
+            {
+                Transform = ellipse.Transform.MakeCopy(),
+                Radius = (ellipse.MajorAxis * ellipse.MajorAxis).Abs().SafeSqrt()
+            };
+            return true;
+        }
+
+        public static bool MakeCircle(Cone cone1, Cone cone2, out Circle resultingCircle, out string resultStr)
+        {
+            resultingCircle = null;
+            if (!PlaneFactory.MakePlane(cone1, cone2, out BoundedPlane plane, out resultStr))
+                return false;
+            if (!EllipseFactory.MakeEllipse(cone1, plane.GetPlane(), out Ellipse ellipse, out resultStr))
+                return false;
+
+            resultingCircle = new Circle
+            {
+                Transform = ellipse.Transform,
+                Radius = Math.Sqrt(Math.Abs(ellipse.MajorAxis * ellipse.MinorAxis))
+            };
+            return true;
+        }
+
+    }
+}

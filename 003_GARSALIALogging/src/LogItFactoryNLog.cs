@@ -1,0 +1,90 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using NLog;
+using NLog.Common;
+using NLog.Config;
+using NLog.Targets;
+
+namespace GARSALIA.Logging
+{
+	public class LogItFactoryNLog : LogItFactoryBase, ILogItFactory
+	{
+
+		#region Constructor
+
+		public LogItFactoryNLog()
+        {
+
+		}
+		#endregion
+
+		#region Implement ILogItFactory
+
+		public ILogIt GetLogger(string name)
+		{
+			return GetGlobalLogOverride(name) ?? new LogItNLog(NLog.LogManager.GetLogger(name));
+		}
+
+		public void InitLogger()
+		{
+			if (IsRunningFromUnitTest)
+			{
+				ConfigureForUnitTest();
+			}
+
+			InternalLogger.LogLevel = LogLevel.Error;
+			InternalLogger.LogToTrace = false;
+			InternalLogger.LogToConsoleError = true;
+			InternalLogger.LogToConsole = false;
+
+			var log = GetLogger("Log Init");
+			log.Info("---------------------   LogIt Initialized! (NLog)   ------------------------------------------------------------------------------------------------------------------------------------------------------------------------------------------");
+
+			if (IsRunningFromUnitTest == false)
+			{
+				var version = Assembly.GetEntryAssembly()?.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version;
+				var appName = Assembly.GetEntryAssembly()?.GetCustomAttribute<AssemblyTitleAttribute>()?.Title;
+				if (string.IsNullOrWhiteSpace(appName) == false && string.IsNullOrWhiteSpace(version) == false)
+				{
+					log.Info("                                  " + appName + " v" + version);
+				}
+			}
+		}
+
+		public void ConfigureForUnitTest()
+		{
+			var nLogConfig = new LoggingConfiguration();
+
+			// Targets where to log to: debug output, debugger and console
+			var outDebg = new NLog.Targets.OutputDebugStringTarget();
+			nLogConfig.AddTarget("outDebg", outDebg);
+
+			var debugger	= new NLog.Targets.DebuggerTarget();
+			nLogConfig.AddTarget("debug", debugger);
+
+			var consoleTarget = new NLog.Targets.ConsoleTarget();
+			nLogConfig.AddTarget("console", consoleTarget);
+
+			consoleTarget.Layout	= "L:${level:uppercase=true}|${logger}-> ${message} ${exception:format=tostring} ${onexception}";
+			debugger.Layout			= consoleTarget.Layout;
+			outDebg.Layout			= consoleTarget.Layout;
+
+			// Rules for mapping loggers to targets            
+			var rule1 = new LoggingRule("*", LogLevel.Trace, consoleTarget);
+			rule1.Targets.Add(debugger);
+			rule1.Targets.Add(outDebg);
+			rule1.Final = true;
+			nLogConfig.LoggingRules.Add(rule1);
+
+
+			LogManager.Configuration = nLogConfig;
+		}
+
+		public static readonly bool IsRunningFromUnitTest = AppDomain.CurrentDomain.GetAssemblies().Any(a => a.FullName.StartsWith("Microsoft.VisualStudio.TestPlatform.TestFramework"));
+
+		#endregion
+	}
+
+
+}

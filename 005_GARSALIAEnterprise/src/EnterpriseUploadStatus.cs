@@ -1,0 +1,13 @@
+namespace GARSALIA.Enterprise
+{
+    public enum EnterpriseUploadStatus
+    {
+        Success,
+        ErrorAuth,
+        ErrorDataFormat,
+        ErrorServer,
+        Cancelled,
+        UnknownResponse
+
+    }
+}

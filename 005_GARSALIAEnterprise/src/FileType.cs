@@ -1,0 +1,8 @@
+namespace GARSALIA.Enterprise
+{
+    public enum FileType
+    {
+        CAD,
+        Report
+    }
+}

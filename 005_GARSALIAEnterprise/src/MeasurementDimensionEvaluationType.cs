@@ -1,0 +1,12 @@
+namespace GARSALIA.Enterprise
+{
+    public enum MeasurementDimensionEvaluationType
+    {
+        Unknown,
+        InTolerance,
+        OutOfTolerance,
+        WarningTolerance,
+        CalculationError,
+        Skipped
+    }
+}
