@@ -57,6 +57,7 @@ namespace GARSALIA.Optimization
             problem.GetPerturbationValues(dx);
 
             var expectIterations = CalculateTotalDecaySteps();
+            var startPerturbGain = PerturbGain;
 
             iterationCount = 0;
             evaluationCount = 0;
@@ -115,6 +116,7 @@ namespace GARSALIA.Optimization
 
             Evaluate(rhs, true);
             finalObjective = lastBaseObjective.SafeSqrt();
+            PerturbGain = startPerturbGain;
 
             if (EnableDebugTraces)
                 logger.Info($"Solver finished.  Iterations {IterationCount}, Evaluations {EvaluationCount}, Objective {FinalObjective}");

@@ -5,7 +5,7 @@ using Debug = System.Diagnostics.Debug;
 namespace GARSALIA.Logging
 {
     /// <summary>
-    /// Writes nothing; every call goes through the empty WriteOutput.
+    /// Writes each call to Debug.WriteLine.
     /// </summary>
     public class LogItDebugWriteLine : LogItGenericBase
         {
@@ -16,6 +16,7 @@ namespace GARSALIA.Logging
         }
         protected override void WriteOutput(string level, string message, Exception? e = null)
         {
+            System.Diagnostics.Debug.WriteLine(FormatOutput(level, message, e));
         }
 
     }

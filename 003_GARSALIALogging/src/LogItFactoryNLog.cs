@@ -34,7 +34,6 @@ namespace GARSALIA.Logging
 			}
 
 			InternalLogger.LogLevel = LogLevel.Error;
-			InternalLogger.LogToTrace = false;
 			InternalLogger.LogToConsoleError = true;
 			InternalLogger.LogToConsole = false;
 
@@ -56,10 +55,7 @@ namespace GARSALIA.Logging
 		{
 			var nLogConfig = new LoggingConfiguration();
 
-			// Targets where to log to: debug output, debugger and console
-			var outDebg = new NLog.Targets.OutputDebugStringTarget();
-			nLogConfig.AddTarget("outDebg", outDebg);
-
+			// Targets where to log to: debugger and console
 			var debugger	= new NLog.Targets.DebuggerTarget();
 			nLogConfig.AddTarget("debug", debugger);
 
@@ -68,12 +64,10 @@ namespace GARSALIA.Logging
 
 			consoleTarget.Layout	= "L:${level:uppercase=true}|${logger}-> ${message} ${exception:format=tostring} ${onexception}";
 			debugger.Layout			= consoleTarget.Layout;
-			outDebg.Layout			= consoleTarget.Layout;
 
 			// Rules for mapping loggers to targets            
 			var rule1 = new LoggingRule("*", LogLevel.Trace, consoleTarget);
 			rule1.Targets.Add(debugger);
-			rule1.Targets.Add(outDebg);
 			rule1.Final = true;
 			nLogConfig.LoggingRules.Add(rule1);
 
