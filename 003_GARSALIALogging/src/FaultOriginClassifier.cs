@@ -16,7 +16,7 @@ public enum FaultOrigin
 public static class FaultOriginClassifier
 {
     /// <summary>
-    /// Backslash-delimited, so only Windows-style paths are recognised as plugin locations.
+    /// Backslash-delimited; forward slashes in a location are read as backslashes.
     /// </summary>
     private const string PluginPathMarker = @"\Plugins\";
 
@@ -46,7 +46,7 @@ public static class FaultOriginClassifier
         // Folder decides plugin versus app, the name prefix decides ours versus vendor; e.g.
         // "GARSALIA.X" under \Plugins\ is OurPlugin.
         bool isPlugin = !string.IsNullOrEmpty(assemblyLocation)
-            && assemblyLocation.IndexOf(PluginPathMarker, StringComparison.OrdinalIgnoreCase) >= 0;
+            && assemblyLocation.Replace('/', '\\').IndexOf(PluginPathMarker, StringComparison.OrdinalIgnoreCase) >= 0;
         bool isOurs = IsOurAssembly(assemblyName);
 
         if (isPlugin)

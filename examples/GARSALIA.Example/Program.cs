@@ -1,0 +1,57 @@
+using System;
+using System.Threading;
+using GARSALIA.Logging;
+using GARSALIA.Optimization;
+using GARSALIA.Stubs;
+
+namespace GARSALIA.Example
+{
+	// Does the host program's part: hands in the math providers, then runs each library's jobs on a little input.
+	public static class Program
+	{
+		public static void Main()
+		{
+			GarsaliaOptimizationMathProviderFactoryInstance.Instance = new MathNetMathProviderFactory();
+
+			var log = LogItFactory.Instance.GetLogger("Example");
+			log.Info("Logging through NLog");
+
+			var circle = new CircleProblem();
+			var gaussNewton = new SystemSolver(circle);
+			Console.WriteLine($"SystemSolver: {gaussNewton.Solve()}, {circle}, objective {gaussNewton.FinalObjective:G3}");
+			circle = new CircleProblem();
+			var hookeJeeves = new SystemSolverHookeJeeves(circle);
+			Console.WriteLine($"SystemSolverHookeJeeves: {hookeJeeves.Solve()}, {circle}, objective {hookeJeeves.FinalObjective:G3}");
+		}
+	}
+
+	// Eight points on a circle of radius 5 about (1,2,3) in the plane z=3; unknowns: centre and radius.
+	public class CircleProblem : ISolveable
+	{
+		private readonly double[] v = { 0.5, -0.3, 1.5, 4 };
+
+		public void GetSystemSize(out int variablesX, out int numberOfEquations)
+		{
+			variablesX = 4;
+			numberOfEquations = 9;
+		}
+
+		public void GetPerturbationValues(double[] dx) => Array.Fill(dx, 1e-6);
+
+		public void GetXFromObject(double[] x) => v.CopyTo(x, 0);
+
+		public void SetObjectFromX(double[] x) => x.CopyTo(v, 0);
+
+		public void EvaluateSystem(double[] rhsResult, bool finalEvaluation = false, CancellationToken cancelToken = default)
+		{
+			for (var i = 0; i < 8; i++)
+			{
+				double a = i * Math.PI / 4, dx = 1 + 5 * Math.Cos(a) - v[0], dy = 2 + 5 * Math.Sin(a) - v[1], dz = 3 - v[2];
+				rhsResult[i] = Math.Sqrt(dx * dx + dy * dy + dz * dz) - v[3];
+			}
+			rhsResult[8] = v[2] - 3;
+		}
+
+		public override string ToString() => $"centre ({v[0]:F4}, {v[1]:F4}, {v[2]:F4}) radius {v[3]:F4}";
+	}
+}

@@ -1,0 +1,77 @@
+using System;
+using GARSALIA.Optimization;
+using GARSALIA.Stubs;
+using Xunit;
+
+namespace GARSALIA.Tests
+{
+	public class OptimizationTests
+	{
+		public OptimizationTests()
+		{
+			GarsaliaOptimizationMathProviderFactoryInstance.Instance = new MathNetMathProviderFactory();
+		}
+
+		private static void AssertCircle(CircleProblem p, double tol)
+		{
+			Assert.Equal(1, p.Values[0], tol);
+			Assert.Equal(2, p.Values[1], tol);
+			Assert.Equal(3, p.Values[2], tol);
+			Assert.Equal(5, p.Values[3], tol);
+		}
+
+		[Fact]
+		public void SystemSolverFitsCircle()
+		{
+			var p = new CircleProblem();
+			var solver = new SystemSolver(p);
+			Assert.True(solver.Solve());
+			AssertCircle(p, 1e-6);
+			Assert.True(solver.FinalObjective < 1e-6);
+		}
+
+		[Fact]
+		public void HookeJeevesFitsCircleTwice()
+		{
+			var p = new CircleProblem();
+			var solver = new SystemSolverHookeJeeves(p);
+			Assert.True(solver.Solve());
+			AssertCircle(p, 1e-4);
+			p.Values = new[] { 0.5, -0.3, 1.5, 4 };
+			Assert.True(solver.Solve());
+			AssertCircle(p, 1e-4);
+		}
+
+		[Fact]
+		public void SolverStopsAtMaxIterationsAndCatchesExceptions()
+		{
+			var solver = new SystemSolver(new CircleProblem()) { MaxIterations = 1 };
+			Assert.False(solver.Solve());
+			var boom = new InvalidOperationException("boom");
+			var failing = new SystemSolver(new CircleProblem { ThrowOnEvaluate = boom });
+			Assert.False(failing.Solve());
+			Assert.Same(boom, failing.CaughtException);
+		}
+
+		[Fact]
+		public void AngularErrorAsDistance()
+		{
+			Assert.Equal(Math.PI, WeightingTools.GetAngularErrorAsDistance(90, 2), 12);
+		}
+
+		[Fact]
+		public void MathProviderSvdMedianAndCubic()
+		{
+			var f = new MathNetMathProviderFactory();
+			Assert.Equal(2.5, f.ComputeMedian(new double[] { 4, 1, 3, 2 }));
+			f.RootCubicPolynomial(1, -6, 11, -6, out var roots);
+			Array.Sort(roots);
+			Assert.Equal(new[] { 1.0, 2, 3 }, roots, (a, b) => Math.Abs(a - b) < 1e-9);
+			var svd = f.GetSingularValueDecompositionInstance();
+			svd.SetAMatrixAndDecompose(new double[,] { { 1, 1 }, { 1, -1 }, { 0, 0 } });
+			var x = svd.BackSubstitute(1e-9, new double[] { 3, 1, 0 });
+			Assert.Equal(2, x[0], 9);
+			Assert.Equal(1, x[1], 9);
+		}
+	}
+}
