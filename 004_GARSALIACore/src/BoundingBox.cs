@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.Linq;
 namespace GARSALIA.Core;
 
 public class BoundingBox {
@@ -58,6 +60,12 @@ public class BoundingBox {
                MinPt.y <= testPt.y && testPt.y <= MaxPt.y &&
                MinPt.z <= testPt.z && testPt.z <= MaxPt.z;
     }
+
+    /// <summary>
+    /// True when no point can be inside: a minimum above its maximum on some axis (as after
+    /// SetMinHighAndMaxLow), or an unset corner.
+    /// </summary>
+    public bool IsEmpty() => !(MinPt.x <= MaxPt.x && MinPt.y <= MaxPt.y && MinPt.z <= MaxPt.z);
 
     public bool IsPointInXYBox(NVector3 testPt) {
         return MinPt.x <= testPt.x && testPt.x <= MaxPt.x &&

@@ -1,3 +1,6 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
 using GARSALIA.Logging;
 namespace GARSALIA.Core;
 public class ChangeListener : IDisposable {

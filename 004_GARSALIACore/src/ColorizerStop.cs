@@ -150,11 +150,11 @@ namespace GARSALIA.Core
                 && one.R == two.R;
         }
 
-        public override int GetHashCode() => Val.GetHashCode()
-            ^ ValType.GetHashCode()
+        // Val is left out, as Equals compares it within a tolerance; colours by ARGB, as Equals.
+        public override int GetHashCode() => ValType.GetHashCode()
             ^ StopType.GetHashCode()
-            ^ AboveColor.GetHashCode()
-            ^ BelowColor.GetHashCode()
+            ^ AboveColor.ToArgb()
+            ^ BelowColor.ToArgb()
             ^ IgnoreStop.GetHashCode();
 
         private ColorizerStopType stopType;

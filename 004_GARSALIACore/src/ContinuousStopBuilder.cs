@@ -19,7 +19,7 @@ namespace GARSALIA.Core
             var end = below.GetHue();
             var difference = System.Math.Abs(end - start);
 
-            var hue = difference / 2f;
+            var hue = System.Math.Min(start, end) + difference / 2f;
             var color = StopColorSettingsFactory.ColorFromHSV(hue, 1.0, 1.0);
             return PercentStopColor.SolidColor(color, 50);
         }

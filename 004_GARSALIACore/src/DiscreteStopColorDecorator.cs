@@ -5,7 +5,7 @@
  * construction.
  */
 using System.Drawing;
-using GARSALIA.Core.Annotations;
+using JetBrains.Annotations;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 

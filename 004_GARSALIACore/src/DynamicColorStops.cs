@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using GARSALIA.Core.Annotations;
+using JetBrains.Annotations;
 
 namespace GARSALIA.Core
 {
@@ -65,7 +65,7 @@ namespace GARSALIA.Core
             {
                 PercentStops = new List<WorkingColorStop>();
                 
-                var bounds = PercentBoundingValues.Create(lowBound.Value, highBound.Value);
+                var bounds = PercentStopBounds.Create(lowBound.Value, highBound.Value);
                 var percentRegion = Math.Abs(bounds.Lower - bounds.Upper);
                 if (double.IsInfinity(percentRegion))
                     throw new InvalidOperationException("Need to have valid range to determine percent stop value!");

@@ -29,7 +29,7 @@ namespace GARSALIA.Core
 				out var highWarningStop);
 			UpperToleranceStopEvaluator.CanCreateStop(deviation, colorSettings.HighTolerance, out var tolHighStop);
 			LowerToleranceStopEvaluator.CanCreateStop(deviation, colorSettings.LowTolerance, out var tolLowStop);
-			var hasTolerances = colorSettings.ColorizationStyle is ColorizationStyle.TolerancedNoSmear or ColorizationStyle.TolerancedWithDataRange;
+			var hasTolerances = colorSettings.ColorizationStyle is ColorizationStyle.Toleranced or ColorizationStyle.TolerancedWithWarning;
 			var hasWarnings = colorSettings.ColorizationStyle == ColorizationStyle.TolerancedWithWarning;
 			var stops = new DynamicColorStops
 			{

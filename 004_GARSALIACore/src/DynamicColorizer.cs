@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GARSALIA.Core;
+using GARSALIA.Core.Tolerance;
 
 namespace GARSALIA.Core
 {

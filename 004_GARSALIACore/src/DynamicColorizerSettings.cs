@@ -7,6 +7,7 @@
  * instance, then may swap in other colour settings through IsDefault. Serialization writes and
  * reads the colour settings before the value settings.
  */
+using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using JetBrains.Annotations;
@@ -85,10 +86,10 @@ namespace GARSALIA.Core {
                 // this method of cloning is used because we want to preserve the existing colors so the profile selection priority 
                 // does not switch the custom mode
                 var result = _factoryDefault;
-                var newStopColorSettings = result.StopColorSettings; 
+                var newStopColorSettings = result.StopColorSettings.MakeCopy(); 
                 var copy = result.MakeCopy();
-                // The copy's colour settings are replaced by the shared default's own instance, so
-                // every caller of FactoryDefaults receives that same colour settings object.
+                // The copy's colour settings are a copy of the shared default's too, so editing
+                // them leaves the factory default alone.
                 copy.StopColorSettings = newStopColorSettings;
                 return copy;
             }
@@ -104,9 +105,10 @@ namespace GARSALIA.Core {
                 _stopValueSettings.Set(s.StopValueSettings);
 
 
-                // check for default color values and make them use the current style
+                // check for default color values and make them use the current style; a copy of
+                // the stock style, so that later colour edits leave the stock style alone
                 if(_stopColorSettings.IsDefault(out var settings))
-                    _stopColorSettings = settings.Item2;
+                    _stopColorSettings = settings.Item2.MakeCopy();
                 
                 // Both events are raised by hand, because the fields above were assigned directly
                 // and so skipped the setters.
@@ -147,8 +149,16 @@ namespace GARSALIA.Core {
         }
         
 
+        /// <summary>
+        /// Hashes the stop colours by ARGB, as Equals compares them.
+        /// </summary>
         public override int GetHashCode() {
-            return base.GetHashCode();
+            var hash = new HashCode();
+            foreach (var stop in _stopColorSettings.GetStopsAscendingOrder()) {
+                hash.Add(stop.Above.ToArgb());
+                hash.Add(stop.Below.ToArgb());
+            }
+            return hash.ToHashCode();
         }
 
 

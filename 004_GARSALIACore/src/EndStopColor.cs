@@ -8,7 +8,7 @@
 using System.Drawing;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using GARSALIA.Core.Annotations;
+using JetBrains.Annotations;
 
 namespace GARSALIA.Core {
     [Blur("EndStop")]

@@ -39,7 +39,9 @@ namespace GARSALIA.Core
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            var hash = new HashCode();
+            _fixedStopsAscendingOrder.ForEach(hash.Add);
+            return hash.ToHashCode();
         }
     }
 }

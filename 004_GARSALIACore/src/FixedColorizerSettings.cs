@@ -8,7 +8,7 @@ using System.Reactive.Linq;
 namespace GARSALIA.Core
 {
     [Blur("FixedColorizerSettings")]
-    public class FixedColorizerSettings :IColorizer
+    public class FixedColorizerSettings :IColorizer, IBlurSerializable
 
     {
         private IDisposable _observeStopChanged;
@@ -132,7 +132,9 @@ namespace GARSALIA.Core
 
         public override int GetHashCode()
         {
-            return FixedStopsAscendingColorStops != null ? FixedStopsAscendingColorStops.GetHashCode() : 0;
+            var hash = new HashCode();
+            FixedStopsAscendingColorStops?.ForEach(hash.Add);
+            return hash.ToHashCode();
         }
 
         public event EventHandler StopsChanged;

@@ -10,7 +10,7 @@ namespace GARSALIA.Core
 		public static int GetNumComputationThreads() => Environment.ProcessorCount;
 
 		// work should be a function that take a start index, an end index, and returns a result for that work (i.e. index based array splitting... )
-		public static TResultType[] SubdivideListIntoChunks<TListType, TResultType>(IList<TListType> list, Func<int, int, TResultType> perChunkWork)
+		public static TResultType[] SubdivideListIntoChunks<TListType, TResultType>(this IList<TListType> list, Func<int, int, TResultType> perChunkWork)
 		{
 			int numCores = Environment.ProcessorCount;
 			var subsetLength = list.Count / numCores;

@@ -1,12 +1,11 @@
 namespace GARSALIA.Core
 {
 	/// <summary>
-	/// The serialized name differs from the interface name; keep it as is so saved data still
-	/// matches.
+	/// Gives the nominal length of a feature (for example a diameter), or null when it has none.
 	/// </summary>
 	[Blur("INominalLengthProvider", 0)]
-	public interface INominalValueProvider
+	public interface INominalLengthProvider
 	{
-		double? GetNominalValue();
+		double? GetNominalLengthValue();
 	}
 }

@@ -2,14 +2,6 @@ using System;
 
 namespace GARSALIA.Core
 {
-    public enum Quadrant
-    {
-        I = 1,
-        II = 2,
-        III = 3,
-        IV = 4
-    };
-
     public record struct PercentStopBounds : IEquatable<PercentStopBounds>
     {
         public double Upper { get; private init; }

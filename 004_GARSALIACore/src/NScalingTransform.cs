@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Numerics;
 
 namespace GARSALIA.Core {
-	[Blur("NScalingTransform", version:000)]
+	[Blur("NScalingTransform", 0)]
 	[Serializable]
 	public class NScalingTransform : NTransform
 	{

@@ -86,7 +86,8 @@ namespace GARSALIA.Core {
         }
 
         private bool Equals(PercentStopColor other) {
-            return base.Equals(other) && _percentOfRange.Equals(other._percentOfRange);
+            return _above.ToArgb() == other._above.ToArgb() && _below.ToArgb() == other._below.ToArgb() &&
+                   _percentOfRange.Equals(other._percentOfRange);
         }
 
         public override bool Equals(object obj) {
@@ -96,7 +97,7 @@ namespace GARSALIA.Core {
         }
 
         public override int GetHashCode() {
-            return HashCode.Combine(base.GetHashCode(), _percentOfRange);
+            return HashCode.Combine(_above.ToArgb(), _below.ToArgb(), _percentOfRange);
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

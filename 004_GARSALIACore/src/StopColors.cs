@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GARSALIA.Core.Annotations;
+using JetBrains.Annotations;
 
 namespace GARSALIA.Core
 {

@@ -6,8 +6,8 @@ namespace GARSALIA.Core
     {
       switch (behavior)
       {
-        case StopLimitValueBehavior.Sigma3:
-        case StopLimitValueBehavior.MinMaxValue:
+        case StopLimitValueBehavior.ThreeSigma:
+        case StopLimitValueBehavior.Limit:
           return true;
       }
       return false;

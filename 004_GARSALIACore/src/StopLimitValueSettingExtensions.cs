@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using GARSALIA.Core.Tolerance;
 
 namespace GARSALIA.Core
 {
@@ -35,14 +36,14 @@ namespace GARSALIA.Core
             }
         }
 
-        public static double GetPlus3Sigma(List<double> values)
+        public static double GetPlus3Sigma(this List<double> values)
         {
             double factor = 3;
             double sig = values.StandardDeviationMeanZero(out double mean);
             return mean + factor * sig;
         }
 
-        public static double GetMinus3Sigma(List<double> values)
+        public static double GetMinus3Sigma(this List<double> values)
         {
             double factor = -3;
             double sig = values.StandardDeviationMeanZero(out double mean);
@@ -50,7 +51,7 @@ namespace GARSALIA.Core
         }
 
 
-        public static double GetPercentOfHighTolerance(IToleranceDeviation tolDeviation, double percentOfTolerance)
+        public static double GetPercentOfHighTolerance(this IToleranceDeviation tolDeviation, double percentOfTolerance)
         {
             if (percentOfTolerance.IsZeroWithinTolerance()) return tolDeviation.Upper;
             double p = Math.Abs(percentOfTolerance/100);
@@ -59,7 +60,7 @@ namespace GARSALIA.Core
             return tolDeviation.Upper + ppTol;
         }
 
-        public static double GetPercentOfLowTolerance(IToleranceDeviation tolDeviation, double percentOfLowTolerance)
+        public static double GetPercentOfLowTolerance(this IToleranceDeviation tolDeviation, double percentOfLowTolerance)
         {
             if (percentOfLowTolerance.IsZeroWithinTolerance()) return tolDeviation.Lower;
             double p = Math.Abs(percentOfLowTolerance / 100);

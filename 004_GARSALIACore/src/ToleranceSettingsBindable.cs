@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using GARSALIA.Core.Blur;
 using GARSALIA.Core.Graphing;
 using GARSALIA.Core.Interfaces;
@@ -33,7 +36,7 @@ public class ColorizationSettingsBindable : IBlurSerializable {
 /// the instance in ColorizerManager will be cleared as well.
 /// </summary>
 [Obsolete("SA-10264")]
-[Blur("Colorizer", CurrentVer = 0)]
+[Blur("Colorizer", 0)]
 public class Colorizer : ISettingsProfile, IBlurSerializable {
     // these are for the settings-frame
     private static readonly List<double> _emptyValuesForSettingsObjects = new List<double>();
@@ -227,6 +230,6 @@ public class ColorizerStyle : IBlurSerializable {
     }
 
     public override int GetHashCode() {
-        return StyleType.GetHashCode() ^ Stops.GetHashCode();
+        return StyleType.GetHashCode() ^ Stops.Count;
     }
 }

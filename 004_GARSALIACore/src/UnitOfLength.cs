@@ -46,7 +46,7 @@ namespace GARSALIA.Core
             return InchesToUnit[(int)to] / InchesToUnit[(int)from];
         }
         public static double GetConversionFactor(UnitsProfile from, UnitsProfile to) => (from == null || to == null) 
-            ? 0 : GetConversionFactor(from.LengthUnits, to.LengthUnits);
+            ? 1 : GetConversionFactor(from.LengthUnits, to.LengthUnits);
         
         public static IEnumerable<string> GetAdditionalRepresentationsForUnit(UnitType unitType)
         {

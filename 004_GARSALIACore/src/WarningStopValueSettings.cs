@@ -9,6 +9,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using GARSALIA.OLD;
+using GARSALIA.Core.Tolerance.Entities;
 
 namespace GARSALIA.Core
 {

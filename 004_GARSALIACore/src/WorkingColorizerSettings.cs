@@ -9,7 +9,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using GARSALIA.Core.Annotations;
+using JetBrains.Annotations;
 using GARSALIA.Core.Interfaces;
 
 namespace GARSALIA.Core {

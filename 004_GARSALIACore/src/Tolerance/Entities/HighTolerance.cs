@@ -1,4 +1,5 @@
 using GARSALIA.Core.Tolerance.Constants;
+using GARSALIA.Core.Tolerance.Equality;
 
 namespace GARSALIA.Core.Tolerance.Entities
 {
@@ -50,7 +51,7 @@ namespace GARSALIA.Core.Tolerance.Entities
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return ToleranceValuesEqualityComparer.Instance.GetHashCode(this);
 		}
 
 		public override string ToString()

@@ -1,4 +1,5 @@
 using GARSALIA.Core.Tolerance.Constants;
+using GARSALIA.Core.Tolerance.Equality;
 
 namespace GARSALIA.Core.Tolerance.Entities
 {
@@ -78,7 +79,7 @@ namespace GARSALIA.Core.Tolerance.Entities
 			return ToleranceExtensions.ToleranceValuesAreEqual(this, other);
 		}
 
-		public override int GetHashCode() => base.GetHashCode();
+		public override int GetHashCode() => ToleranceValuesEqualityComparer.Instance.GetHashCode(this);
 
 		public override string ToString()
 		{

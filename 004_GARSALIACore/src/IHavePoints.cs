@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace GARSALIA.Core
+{
+    public interface IHavePoints
+    {
+        List<NVector3> GetPoints();
+    }
+}
