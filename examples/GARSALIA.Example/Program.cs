@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Threading;
+using GARSALIA.Core;
+using GARSALIA.Core.Tolerance.Entities;
 using GARSALIA.Logging;
 using GARSALIA.Optimization;
 using GARSALIA.Stubs;
@@ -12,6 +17,7 @@ namespace GARSALIA.Example
 		public static void Main()
 		{
 			GarsaliaOptimizationMathProviderFactoryInstance.Instance = new MathNetMathProviderFactory();
+			GarsaliaCoreMathProviderFactoryInstance.Instance = new MathNetMathProviderFactory();
 
 			var log = LogItFactory.Instance.GetLogger("Example");
 			log.Info("Logging through NLog");
@@ -22,6 +28,17 @@ namespace GARSALIA.Example
 			circle = new CircleProblem();
 			var hookeJeeves = new SystemSolverHookeJeeves(circle);
 			Console.WriteLine($"SystemSolverHookeJeeves: {hookeJeeves.Solve()}, {circle}, objective {hookeJeeves.FinalObjective:G3}");
+
+			var colorizer = new DynamicColorizer(StopColorSettingsFactory.GetStyleFromStyleType(ColorizerStyleType.TolerancedGoNoGo), StopValueSettings.CreateDefault());
+			colorizer.SetTolerance(ToleranceDeviation.CreateSymmetric(0.1));
+			var colours = colorizer.GetStops().GetColors(new List<double> { -0.3, 0, 0.3 });
+			Console.WriteLine("Colours of -0.3, 0, 0.3 with tolerance 0.1: " + string.Join(", ", colours.Select(c => $"({c.R},{c.G},{c.B})")));
+
+			var settings = WorkingColorizerSettings.CreateDefault();
+			var stream = new MemoryStream();
+			BlurSerializer.Serialize(stream, settings);
+			stream.Position = 0;
+			Console.WriteLine($"Blur round trip of {stream.Length} bytes reads back equal: {settings.Equals(BlurSerializer.Deserialize(stream))}");
 		}
 	}
 
