@@ -52,7 +52,7 @@ public class BoundingBox {
 
         if (low.IsValid() && !low.IsEqualWithinTolerance(high))
             boundingBox = new BoundingBox(low, high);
-        return true;
+        return boundingBox != null;
     }
 
     public bool IsPointInBox(in NVector3 testPt) {

@@ -185,7 +185,11 @@ Sets target server for Metrology Reporting data uploads. Options include 'dev', 
             string tempVal = null;
             if (!GetValue(name, ref tempVal))
                 return false;
-            return tempVal != null && int.TryParse(tempVal, out val);
+            // val keeps the caller's default when the value is not a number
+            if (tempVal == null || !int.TryParse(tempVal, out var parsed))
+                return false;
+            val = parsed;
+            return true;
         }
     }
 }

@@ -25,10 +25,11 @@ namespace GARSALIA.Core
         }
 
         /// <summary>
-        /// Dispose writes nothing and calls neither Log nor the additional message delegate.
+        /// Logs the caller's name, followed by the additional message when there is one.
         /// </summary>
         public void Dispose()
         {
+            Log(_additionalMessage == null ? _callerName : _callerName + " " + _additionalMessage());
         }
     }
 

@@ -260,7 +260,7 @@ namespace GARSALIA.Core
 			var sb = new StringBuilder(rawName);
 			sb.Replace("\"", "\"\"");
 			string working = sb.ToString();
-			if (working.IndexOf(',') >= 0)
+			if (working.IndexOf(',') >= 0 || working.IndexOf('"') >= 0)
 				working = "\"" + working + "\"";
 			return working;
 		}
@@ -268,7 +268,7 @@ namespace GARSALIA.Core
 		public static void GetFromCSV(ref string working)
 		{
 			if (working.Length >= 2 && working[0] == '"' && working[working.Length - 1] == '"')
-				working = working.Substring(1, working.Length - 2);
+				working = working.Substring(1, working.Length - 2).Replace("\"\"", "\"");
 		}
 	}
 

@@ -60,7 +60,7 @@ namespace GARSALIA.Core
         {
             lock(rand)
             {
-                return rand.Next (0, 9) < 5;
+                return rand.Next (0, 2) == 0;
             }
         }
 

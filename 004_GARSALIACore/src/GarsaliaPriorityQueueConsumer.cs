@@ -114,9 +114,9 @@ namespace GARSALIA.Core
             {
                 // The try only covers scheduling the task; failures inside the loop are stored in
                 // ThreadException instead of reaching this catch.
-                Task.Factory.StartNew(async () =>
+                Task.Factory.StartNew(() =>
                 {
-                    await ProcessQueueThread(priority, _cancellationTokenSource.Token);
+                    ProcessQueueThread(priority, _cancellationTokenSource.Token);
                 }, _cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             }
             catch (Exception e)
@@ -127,7 +127,7 @@ namespace GARSALIA.Core
 
         }
 
-        private async Task ProcessQueueThread(ThreadPriority priority, CancellationToken cancelToken)
+        private void ProcessQueueThread(ThreadPriority priority, CancellationToken cancelToken)
         {
             _taskThreadId = Thread.CurrentThread.ManagedThreadId;
             Thread.CurrentThread.Name = _queue.Name;
@@ -176,7 +176,9 @@ namespace GARSALIA.Core
                             NewCulture = null;
                         }
 
-                        await _processor.ProcessData(q, cancelToken);
+                        // waited for here, so the loop stays on this thread (its id, name, priority
+                        // and culture) instead of going on on a pool thread after an await
+                        _processor.ProcessData(q, cancelToken).GetAwaiter().GetResult();
                     }
                 }
             }

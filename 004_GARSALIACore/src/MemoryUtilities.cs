@@ -69,12 +69,13 @@ namespace GARSALIA.Core
 					if (QueryMemoryResourceNotification(_lowMemoryHandle, out lowMemoryResourcesAvailable) && lowMemoryResourcesAvailable)
 					{
 						var timeNow = DateTime.Now;
-						// Within 20 seconds of the last event the method returns, which ends the
-						// monitor thread rather than skipping one signal. LastFiredLowMemoryEvent
-						// starts at load time, so the same happens for a signal in the first 20
-						// seconds.
+						// Within 20 seconds of the last event (or of load) the signal is skipped. It
+						// stays set while memory is low, so the thread looks again a second later.
 						if ((timeNow - LastFiredLowMemoryEvent).TotalSeconds < 20) // If it's been recently, don't spam them
-							return;
+						{
+							Thread.Sleep(1000);
+							continue;
+						}
 						LastFiredLowMemoryEvent = timeNow;
 						OnLowSystemMemory?.Invoke(null, EventArgs.Empty);						
 					}

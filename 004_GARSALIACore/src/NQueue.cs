@@ -21,7 +21,7 @@ namespace GARSALIA.Core
         protected readonly Queue<ManualResetEventSlim> _waiters;
         private PacketHandler _delegateHandler;
         private Thread _executionThread;
-        private bool _paused;
+        protected bool _paused;
         private readonly IDisposable _cultureChangedToken;
         private static readonly ILogIt _logger = LogItFactory.Instance.GetLogger(nameof(NQueue<T>));
         private CultureInfo _cultureToSwitchTo;

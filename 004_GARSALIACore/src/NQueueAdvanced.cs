@@ -77,10 +77,11 @@ namespace GARSALIA.Core
                     _packetList.Clear();
                 }
 
-                (_queue, _packetList) = (_packetList, _queue);
+                // As in the base class, nothing is swapped while paused, so a paused queue keeps
+                // its items until Resume.
+                if (!_paused)
+                    (_queue, _packetList) = (_packetList, _queue);
 
-                // Unlike the base class, the swap here happens even while paused, so a paused
-                // queue still hands its items to the handler.
                 _waiters.Enqueue(null);
             } 
         }

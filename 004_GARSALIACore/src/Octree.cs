@@ -461,6 +461,13 @@ namespace GARSALIA.Core
             for (var i = 0; i < newIndicesWeAreGoingToOverwrite.Count; ++i)
             {
                 var newBucketCode = newPointBucketCodes[i];
+                if (newBucketCode == 0)
+                {
+                    // an outer point moved: the old index leaves the outer set and the new one joins it
+                    _outerIndices.Remove(oldIndicesWeCareAbout[i]);
+                    _outerIndices.Add(newIndicesWeAreGoingToOverwrite[i]);
+                    continue;
+                }
 
                 var bucket = _buckets[newBucketCode];
 

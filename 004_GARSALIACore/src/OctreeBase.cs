@@ -523,6 +523,7 @@ namespace GARSALIA.Core
             _directions?.Clear();
             _intensities?.Clear();
             _errors?.Clear();
+            _qualities?.Clear();
             _boundaryIndices?.Clear();
             _nodes.Clear();
             _outerIndices.Clear();
@@ -762,7 +763,10 @@ namespace GARSALIA.Core
                         foreach (var outerIdx in outerIndices)
                         {
                             if (maskPts[outerIdx].IsEqualWithinTolerance(pt))
+                            {
                                 chunkResults.Add(a);
+                                break;
+                            }
                         }
                     }
                     else
@@ -1160,7 +1164,7 @@ namespace GARSALIA.Core
 
                 if (IsBucket(searchCode))
                 {
-                    foreach (var idx in GetIndicesInBucket(parentCode))
+                    foreach (var idx in GetIndicesInBucket(searchCode))
                     {
                         var minDist = searchInfo.WinningDistance;
                         var distToPt = ray.DistanceFromRayToPoint(_points[idx]);
@@ -1171,7 +1175,7 @@ namespace GARSALIA.Core
                         }
                     }
 
-                    return;
+                    continue;
                 }
 
                 var searchHalfSize = parentHalfSize / 2;

@@ -39,6 +39,13 @@ namespace GARSALIA.Example
 			BlurSerializer.Serialize(stream, settings);
 			stream.Position = 0;
 			Console.WriteLine($"Blur round trip of {stream.Length} bytes reads back equal: {settings.Equals(BlurSerializer.Deserialize(stream))}");
+
+			var frame = new NTransform(new NVector3(1, 2, 3)) * new NTransform(0, 0, 90);
+			var moved = frame * new NVector3(1, 0, 0);
+			Console.WriteLine($"Turn 90 deg about Z, then move by (1,2,3): (1,0,0) -> ({moved}), back -> ({(!frame * moved).Quantize(1e-9)})");
+			var octree = new Octree(CloudMetadata.None, 0.125);
+			octree.AddData(new List<NVector3> { new(0, 0, 0), new(1, 0, 0), new(5, 5, 5) });
+			Console.WriteLine("Octree: points within 1.5 of the origin: " + string.Join(",", octree.GetIndicesInRadius(new NVector3(), 1.5)) + "; nearest to the line x=5, y=5: " + octree.GetClosestIndexToRay(new Ray(new NVector3(5, 5, -10), new NVector3(0, 0, 1), null)));
 		}
 	}
 
