@@ -122,7 +122,7 @@ namespace GARSALIA.Geometry
 			}
 
 			var axis1 = Frame.GetXAxis();
-			var axis2 = archHelper.GetAxis();
+			var axis2 = archHelper.Frame.GetXAxis();
 			if (!axis1.IsEqualWithinToleranceDegrees(axis2, angleToleranceDeg, treatOppositeDirectionAsEqual))
 			{
 				return false;
@@ -143,7 +143,9 @@ namespace GARSALIA.Geometry
 		{
 			var pointSet = new PointAndNormal();
 			var ptInPlane = !Frame * measuredPt; //get measured point in arc flat plane
-			double angleMeasured = Math.Atan2(ptInPlane.y, ptInPlane.x);
+			double sign = SpanDeg < 0 ? -1 : 1; // a reversed arc (negative span) runs clockwise from the X axis
+			double spanDeg = sign * SpanDeg;
+			double angleMeasured = Math.Atan2(sign * ptInPlane.y, ptInPlane.x);
 			double angleMeasuredDeg = angleMeasured / (Math.PI / 180);
 			if (angleMeasuredDeg < 0)
 			{
@@ -153,7 +155,7 @@ namespace GARSALIA.Geometry
 			double angleToUseDeg;
 
 			// See if it's in our span, and if not pick the arc end that's closest
-			if (angleMeasuredDeg <= SpanDeg)
+			if (angleMeasuredDeg <= spanDeg)
 			{
 				angleToUseDeg = angleMeasuredDeg;
 			}
@@ -161,10 +163,10 @@ namespace GARSALIA.Geometry
 			{
 				// See if the measured angle is closer to 360 or to SpanDeg
 				double distTo360 = 360 - angleMeasuredDeg;
-				double distToSpanEnd = angleMeasuredDeg - SpanDeg;
-				angleToUseDeg = distTo360 < distToSpanEnd ? 0 : SpanDeg;
+				double distToSpanEnd = angleMeasuredDeg - spanDeg;
+				angleToUseDeg = distTo360 < distToSpanEnd ? 0 : spanDeg;
 			}
-			double angleToUseRad = angleToUseDeg * (Math.PI / 180);
+			double angleToUseRad = sign * angleToUseDeg * (Math.PI / 180);
 			var ptOnCircleInPlaneFrame = new NVector3(
 				Radius * Math.Cos(angleToUseRad),
 				Radius * Math.Sin(angleToUseRad),

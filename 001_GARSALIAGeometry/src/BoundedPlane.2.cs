@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using GARSALIA.Core;
-using GARSALIA.Core.Annotations;
+using JetBrains.Annotations;
 using GARSALIA.Core.ExtensionMethods;
 using GARSALIA.Core.Interfaces;
 
@@ -137,6 +137,10 @@ namespace GARSALIA.Geometry
 					BoundingXYSetsInPlaneFrame.Add(newPtList);
 				}
 			}
+			else
+			{
+				BoundingXYSetsInPlaneFrame = null;
+			}
 		}
 
 		/// <summary>
@@ -233,6 +237,14 @@ namespace GARSALIA.Geometry
 		}
 
 		/// <summary>
+		/// Scales the bounding points, which are held in the plane frame.
+		/// </summary>
+		public override void ScaleLength(double s)
+		{
+			BoundingXYSetsInPlaneFrame = BoundingXYSetsInPlaneFrame?.Select(set => set.Select(pt => pt * s).ToList()).ToList();
+		}
+
+		/// <summary>
 		/// Projects to the plane entity, signifying bounds exists constraining the projection.
 		/// </summary>
 		/// <param name="measuredPt">Measured coordinate.</param>
@@ -275,6 +287,12 @@ namespace GARSALIA.Geometry
 			if (!measuredPts.HasElements())
 			{
 				return null;
+			}
+
+			// Planes without bounding points project as unbounded planes, as in ProjectPointBounded.
+			if (BoundingXYSetsInPlaneFrame == null || !BoundingXYSetsInPlaneFrame.Any())
+			{
+				return ProjectPoints(measuredPts, null).ToList();
 			}
 
 			var results = ListExtensions.CreateListWithSize<PointAndNormal>(measuredPts.Count);
@@ -332,7 +350,7 @@ namespace GARSALIA.Geometry
 		public void AppendBoundingPoints(IEnumerable<NVector3> worldPoints, bool convexHull)
 		{
 			var conformedWorldPoints = ComputeBoundingPoints(worldPoints, convexHull);
-			if (conformedWorldPoints != null) BoundingXYSetsInPlaneFrame.Add(conformedWorldPoints);
+			if (conformedWorldPoints != null) (BoundingXYSetsInPlaneFrame ??= new List<List<NVector3>>()).Add(conformedWorldPoints);
 		}
 
 		/// <summary>
@@ -363,7 +381,7 @@ namespace GARSALIA.Geometry
 		/// <param name="measurementSpacing">Distance between points.</param>
 		/// <param name="noiseMagnitude">Random noise within this range.</param>
 		/// <param name="planarOffset">Offset on the plane.</param>
-		public (List<NVector3> points, List<NVector3> directions) SimulateMeasurements(
+		public (List<NVector3> pts, List<NVector3> dirs) SimulateMeasurements(
 			double measurementSpacing, double noiseMagnitude, double planarOffset, double radialOffset)
 		{
 
@@ -495,6 +513,106 @@ namespace GARSALIA.Geometry
 
 		}
 
+		private static bool MakeConvexRepresentation(List<NVector3> ptsOnPlane, List<int> edgeIndices)
+		{
+			if (ptsOnPlane.Count < 3)
+				return false;
+
+			//locate the lowest point- definitely on the convex hull!
+			int lowestIndex = 0;
+			double lowestY = 1.0e+6, highestX = -1.0e+6;
+			for (int i = 0; i < ptsOnPlane.Count; i++)
+			{
+				NVector3 p1 = ptsOnPlane[i];
+				if (i == 0 || p1.y < lowestY)
+				{
+					lowestY = p1.y;
+					highestX = p1.x;
+					lowestIndex = i;
+				}
+				if (i > 0 && p1.y == lowestY && p1.x > highestX)
+				{
+					highestX = p1.x;
+					lowestIndex = i;
+				}
+			}
+			edgeIndices.Add(lowestIndex);
+			NVector3 startPoint = ptsOnPlane[lowestIndex];
+
+			//perform a jarvis march
+			List<int> convexHullIndices = new List<int>();
+			List<int> leftOverIndices = new List<int>();
+			for (int i = 0; i < ptsOnPlane.Count; i++)
+			{
+				if (i != lowestIndex)
+					leftOverIndices.Add(i);
+			}
+			while (leftOverIndices.Count > 0)
+			{
+				var minAngle = 1.0e+6;
+				double maxPointDist = 0;
+				int maxAngleIndex = 0;
+				List<int> equalAngleIndices = new List<int>();
+				for (int j = 0; j < leftOverIndices.Count; j++)
+				{
+					//find the smallest angle between one of the leftover points and the positive x axis
+					NVector3 vFromStart = ptsOnPlane[leftOverIndices[j]] - startPoint;
+					double pToStartPointDist = vFromStart.Length();
+					double cos = pToStartPointDist == 0 ? vFromStart.x : vFromStart.x / pToStartPointDist;
+					if (Math.Abs(cos - minAngle) < 1.0e-8)
+					{
+						//get the farthest possiblity
+						if (pToStartPointDist > maxPointDist)
+						{
+							equalAngleIndices.Add(maxAngleIndex);
+							maxAngleIndex = j;
+							maxPointDist = pToStartPointDist;
+						}
+						else
+						{
+							equalAngleIndices.Add(j);
+						}
+					}
+					else if (cos < minAngle)
+					{
+						minAngle = cos;
+						maxAngleIndex = j;
+						maxPointDist = pToStartPointDist;
+					}
+				}
+
+				convexHullIndices.Add(leftOverIndices[maxAngleIndex]);
+				leftOverIndices.RemoveAt(maxAngleIndex);
+				for (int i = 0; i < equalAngleIndices.Count; i++)
+					if (maxAngleIndex < equalAngleIndices[i])
+						equalAngleIndices[i] = equalAngleIndices[i] - 1;
+				while (equalAngleIndices.Count > 0) { leftOverIndices.RemoveAt(equalAngleIndices[0]); for (int k = 1; k < equalAngleIndices.Count; k++) if (equalAngleIndices[0] < equalAngleIndices[k]) equalAngleIndices[k] = equalAngleIndices[k] - 1; equalAngleIndices.RemoveAt(0); }
+			}
+
+			edgeIndices.Add(convexHullIndices[0]);
+			for (int j = 1; j < convexHullIndices.Count; j++)
+			{
+				NVector3 p1 = ptsOnPlane[edgeIndices[edgeIndices.Count - 2]];
+				NVector3 p2 = ptsOnPlane[edgeIndices.Last()];
+				NVector3 p3 = ptsOnPlane[convexHullIndices[j]];
+				NVector3 v1 = p2 - p1;
+				NVector3 v2 = p3 - p1;
+				double crossProductZ = (v1.x * v2.y) - (v1.y * v2.x);
+				if (!(crossProductZ > 0))
+				{
+					edgeIndices.Add(convexHullIndices[j]);
+				}
+				else
+				{
+					edgeIndices.RemoveAt(edgeIndices.Count - 1);
+					j--;
+					if (edgeIndices.Count == 1)
+						return false; //no edge points were found
+				}
+			}
+			return true;
+		}
+
 		/// <inheritdoc />
 		protected override List<double?> GetLengthCharacteristics()
 		{
@@ -514,6 +632,21 @@ namespace GARSALIA.Geometry
 				return true;
 			}
 			return lineThroughGeom != null;
+		}
+
+		/// <summary>
+		/// The extension line projected onto the plane, when both its ends project within the bounds.
+		/// </summary>
+		public bool TryToFindLineIntersection(Line extensionLine, out Line lineThroughGeom)
+		{
+			lineThroughGeom = null;
+			extensionLine.GetEndPoints(out var startPt, out var endPt);
+			if (!CanProjectPointOntoPlane(startPt, out var projStart) || !CanProjectPointOntoPlane(endPt, out var projEnd))
+			{
+				return false;
+			}
+			lineThroughGeom = new Line(projStart, projEnd);
+			return true;
 		}
 
 		private bool CanProjectPointOntoPlane(NVector3 pt, out NVector3 projectedPt)

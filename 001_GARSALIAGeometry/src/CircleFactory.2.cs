@@ -1,5 +1,4 @@
 using GARSALIA.Core;
-using GARSALIA.Core.Util;
 
 namespace GARSALIA.Geometry
 {
@@ -7,6 +6,37 @@ namespace GARSALIA.Geometry
 
     public static class CircleFactory
     {
+        public static bool MakeCircle(NVector3 p1, NVector3 p2, NVector3 p3, out Circle resultingCircle, out string resultStr)
+        {
+            var d1 = (p2 - p1).Normalize();
+            var d2 = (p3 - p2).Normalize();
+            if (Math.Abs(d1.Dot(d2)) > 0.999999)
+            {
+                resultingCircle = null;
+                resultStr = "Points are colinear";
+                return false;
+            }
+
+            // the perpendicular bisectors of p1-p2 and p2-p3, in the plane of the points, meet at the centre
+            var r = p3.DistanceAlongAxisToPointGivenStartAndDirection(p1, d1);
+            var pd = d1 * r + p1 - p3;
+            var mp1 = (p1 + p2) / 2;
+
+            r = p1.DistanceAlongAxisToPointGivenStartAndDirection(p2, d2);
+            var pd2 = d2 * r + p2 - p1;
+            var mp2 = (p2 + p3) / 2;
+
+            var ray1 = new Ray(mp1, pd.Normalize(), null);
+            var ray2 = new Ray(mp2, pd2.Normalize(), null);
+            Ray.RayCompare(ray1, ray2, out NVector3 resultPoint, out bool resultIsFromMinDist);
+
+            resultingCircle = new Circle();
+            resultingCircle.Frame.SetOriginAndZAxis(resultPoint, pd.Cross(pd2).Normalize());
+            resultingCircle.Radius = resultPoint.Distance(p1);
+            resultStr = "";
+            return true;
+        }
+
 
         public static bool MakeCircle(Plane plane, NVector3 point, double probeRadius, out Circle resultingCircle, out string resultStr)
         {
@@ -14,7 +44,7 @@ namespace GARSALIA.Geometry
             double distToModelPoint = projectedPoint.Distance(ref point);
             resultStr = "";
             resultingCircle = null;
-            if (distToModelPoint <= 0 || distToModelPoint >= probeRadius)
+            if (distToModelPoint < 0 || distToModelPoint >= probeRadius)
                 return false;
             resultingCircle = new Circle();
             resultingCircle.Frame.SetOriginAndZAxis(projectedPoint, plane.GetAxis());

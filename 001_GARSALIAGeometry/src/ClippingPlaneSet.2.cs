@@ -65,13 +65,22 @@ public partial class ClippingPlaneSet :  IClippingSet, IBlurSerializable
         }
 
         public double EvaluatePoint(NVector3 pt) => a * pt.x + b * pt.y + c * pt.z + d;
-        public bool IsEqualWithinTolerance(SimplePlane other)
+        public bool IsEqualWithinTolerance(SimplePlane other, double tolerance = 1e-14)
         {
-            if (!a.IsEqualWithinTolerance(other.a)) return false;
-            if (!b.IsEqualWithinTolerance(other.b)) return false;
-            if (!c.IsEqualWithinTolerance(other.c)) return false;
-            if (!d.IsEqualWithinTolerance(other.d)) return false;
+            if (!a.IsEqualWithinTolerance(other.a, tolerance)) return false;
+            if (!b.IsEqualWithinTolerance(other.b, tolerance)) return false;
+            if (!c.IsEqualWithinTolerance(other.c, tolerance)) return false;
+            if (!d.IsEqualWithinTolerance(other.d, tolerance)) return false;
             return true;
+        }
+
+        public SimplePlane Transform(NTransform trans)
+        {
+            var abc = new NVector3(a, b, c);
+            var def = abc * -d;
+            var abcTrans = trans.MultiplyRot(abc).Normalize(); // a direction: rotation only
+            var defTrans = trans * def;
+            return new SimplePlane(abcTrans, -abcTrans.Dot(defTrans));
         }
 
     }
@@ -147,7 +156,7 @@ public partial class ClippingPlaneSet :  IClippingSet, IBlurSerializable
         if (!(clipPlanes?.Any() == true)) return true;
         for(int i=0;i<clipPlanes.Count;i++)
         {
-            if (!clipPlanes[i].IsEqualWithinTolerance(other.clipPlanes[i])) return false;
+            if (!clipPlanes[i].IsEqualWithinTolerance(other.clipPlanes[i], tolerance)) return false;
         }
         return true;
     }

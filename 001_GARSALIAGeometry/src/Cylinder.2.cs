@@ -162,6 +162,35 @@ namespace GARSALIA.Geometry
     }
     public NVector3 GetMidPoint()
     { return GetRay().GetMidPoint(); }
+    public void GetEndPoints( out NVector3 ptA, out NVector3 ptB )
+    {
+      ptA = GetOrigin();
+      ptB = ptA + GetDirection() * Length;
+    }
+    /// <summary>
+    /// Sets the start point, end point, direction and length.
+    /// </summary>
+    public void SetEndPoints( NVector3 ptA, NVector3 ptB )
+    {
+      Set( ptA, (ptB - ptA).Normalize() );
+      Length = ptA.Distance( ptB );
+    }
+    /// <summary>
+    /// Adjust the length and center point of the cylinder by offsetting the Origin and Extent by the specified
+    /// distances along the <see cref="GetDirection"/>.
+    /// </summary>
+    public void StretchLength( double distAlongNormalForOrigin, double distAlongNormalForEnd )
+    {
+      NVector3 originDelta = GetDirection() * distAlongNormalForOrigin;
+      double deltaLength = -distAlongNormalForOrigin + distAlongNormalForEnd;
+      Frame.SetTranslation( Frame.GetTranslation() + originDelta );
+      Length += deltaLength;
+    }
+    public NVector3 GetCenter()
+    {
+      GetEndPoints( out NVector3 start, out NVector3 end );
+      return (start + end) / 2.0;
+    }
     public Circle GetCircle( bool farEnd )
     {
       var f = Frame.MakeCopy();
@@ -273,7 +302,7 @@ namespace GARSALIA.Geometry
 
     public (List<NVector3> pts, List<NVector3> dirs) SimulateMeasurements( double measurementSpacing, double noiseMagnitude, double planarOffset, double radialOffset )
     {
-      if( this.InwardPositiveNormals && planarOffset >= this.Radius )
+      if( this.InwardPositiveNormals && radialOffset >= this.Radius )
         return (null, null);
 
       double circumference = Math.PI * 2 * Radius;
@@ -295,9 +324,9 @@ namespace GARSALIA.Geometry
           double randomOffset = noiseMagnitude > 0 ? Globals.Rand.GetDouble( -noiseMagnitude / 2, noiseMagnitude / 2 ) : 0;
           double radius = this.Radius + randomOffset;
           if( InwardPositiveNormals )
-            radius -= planarOffset;
+            radius -= radialOffset;
           else
-            radius += planarOffset;
+            radius += radialOffset;
           if( radius <= 0 )
             break; // Happens when adjusting tube radius to be tangent to surface.
           var cyl = new NVectorCylindric( radius, angle, height );
@@ -315,6 +344,11 @@ namespace GARSALIA.Geometry
       } );
 
       return (simPts, simDirs);
+    }
+
+    public bool TryGetLineThatIntersectsWithinGeom( Line extensionLine, out Line lineThroughGeom )
+    {
+      return ToLine().TryGetLineThatIntersectsWithinGeom( extensionLine, out lineThroughGeom );
     }
   }
 }

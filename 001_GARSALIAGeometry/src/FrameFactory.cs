@@ -20,8 +20,8 @@ namespace GARSALIA.Geometry
         /// <param name="secondaryComponent">Secondary axis role, must different from the primary axis role.  Required</param>
         /// <param name="resultingFrame">resulting frame</param>
         /// <param name="resultStr">additional string result to check in the case of error</param>
-        public static bool MakeFrame(NVector origin, NVector frameTranslation, NAngleVector frameRotation, bool translateFirst, NUnitVector primaryAxis, NVector.Component primaryComponent,
-            NUnitVector secondaryAxis, NVector.Component secondaryComponent, out NTransform resultingFrame, out string resultStr)
+        public static bool MakeFrame(NVector3 origin, NVector3 frameTranslation, NAngleVector frameRotation, bool translateFirst, NVector3 primaryAxis, NVector3.Component primaryComponent,
+            NVector3 secondaryAxis, NVector3.Component secondaryComponent, out NTransform resultingFrame, out string resultStr)
         {
             resultingFrame = null;
             if (primaryComponent == secondaryComponent)
@@ -30,20 +30,20 @@ namespace GARSALIA.Geometry
                 return false;
             }
 
-            var initThird = primaryAxis * secondaryAxis * primaryAxis;
-            var initSecond = primaryAxis * initThird;
+            var initThird = primaryAxis.Cross(secondaryAxis).Normalize().Cross(primaryAxis).Normalize();
+            var initSecond = primaryAxis.Cross(initThird).Normalize();
 
 
-            NUnitVector xAxis = null;
-            NUnitVector yAxis = null;
-            NUnitVector zAxis = null;
+            NVector3 xAxis = NVector3.Invalid;
+            NVector3 yAxis = NVector3.Invalid;
+            NVector3 zAxis = NVector3.Invalid;
 
 
-            if (primaryComponent == NVector.Component.X)
+            if (primaryComponent == NVector3.Component.x)
             {
                 xAxis = primaryAxis;
             }
-            else if (primaryComponent == NVector.Component.Y)
+            else if (primaryComponent == NVector3.Component.y)
             {
                 yAxis = primaryAxis;
             }
@@ -52,11 +52,11 @@ namespace GARSALIA.Geometry
                 zAxis = primaryAxis;
             }
 
-            if (secondaryComponent == NVector.Component.X)
+            if (secondaryComponent == NVector3.Component.x)
             {
                 xAxis = initThird;
             }
-            else if (secondaryComponent == NVector.Component.Y)
+            else if (secondaryComponent == NVector3.Component.y)
             {
                 yAxis = initThird;
             }
@@ -65,35 +65,35 @@ namespace GARSALIA.Geometry
                 zAxis = initThird;
             }
 
-            if (xAxis == null)
+            if (!xAxis.IsValid())
             {
-                if (initSecond.Dot(yAxis * zAxis) < 0)
+                if (initSecond.Dot(yAxis.Cross(zAxis)) < 0)
                 {
-                    initSecond.Reverse();
+                    initSecond = initSecond.Reverse();
                 }
 
                 xAxis = initSecond;
             }
-            else if (yAxis == null)
+            else if (!yAxis.IsValid())
             {
-                if (initSecond.Dot(zAxis * xAxis) < 0)
+                if (initSecond.Dot(zAxis.Cross(xAxis)) < 0)
                 {
-                    initSecond.Reverse();
+                    initSecond = initSecond.Reverse();
                 }
 
                 yAxis = initSecond;
             }
             else
             {
-                if (initSecond.Dot(xAxis * yAxis) < 0)
+                if (initSecond.Dot(xAxis.Cross(yAxis)) < 0)
                 {
-                    initSecond.Reverse();
+                    initSecond = initSecond.Reverse();
                 }
 
                 zAxis = initSecond;
             }
 
-            if (xAxis == null || yAxis == null || zAxis == null)
+            if (!xAxis.IsValid() || !yAxis.IsValid() || !zAxis.IsValid())
             {
                 resultStr = "Invalid axis definition";
                 return false;

@@ -1,8 +1,6 @@
 using GARSALIA.Core;
-using GARSALIA.Core.Annotations;
-using GARSALIA.Core.Exceptions;
+using JetBrains.Annotations;
 using GARSALIA.Core.Interfaces;
-using GARSALIA.Geometry.Util;
 using GARSALIA.Logging;
 
 namespace GARSALIA.Geometry
@@ -112,7 +110,7 @@ namespace GARSALIA.Geometry
 
         public virtual void SetWithRandomData()
         {
-            Frame.SetRandom(range: 100, signedOffset: 120);
+            Frame.SetRandom(100, 120);
         }
         #endregion UnitTest
 

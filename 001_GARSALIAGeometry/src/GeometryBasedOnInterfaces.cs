@@ -6,13 +6,13 @@ namespace GARSALIA.Geometry
 {
 	public interface IDirection
 	{
-		NUnitVector GetDirection();
+		NVector3 GetDirection();
 		void ReverseDirection();
 	}
 
 	public interface IPointReducible
 	{
-		NVector GetReduciblePoint();
+		NVector3 GetReduciblePoint();
 	}
 
 	public interface IPlanar
@@ -23,8 +23,8 @@ namespace GARSALIA.Geometry
 
 	public interface IProjectionTarget
 	{
-		PointAndNormal ProjectPoint(NVector measuredPt);
-		IList<PointAndNormal> ProjectPoints(IList<NVector> measuredPts, CancellationTokenSource cancelToken = null);
+		PointAndNormal ProjectPoint(NVector3 measuredPt, NVector3f measuredDirPartToInst);
+		IList<PointAndNormal> ProjectPoints(List<NVector3> measuredPts, List<NVector3f> measuredDirsPartToInst, CancellationToken cancelToken = default);
 	}
 
 	public interface IRay
@@ -40,5 +40,14 @@ namespace GARSALIA.Geometry
 	public interface ILength
 	{
 		double Length { get; set; }
+	}
+
+	public interface IIntersectionFinder
+	{
+	}
+
+	public interface IFindLineIntersection
+	{
+		bool TryGetLineThatIntersectsWithinGeom(Line extensionLine, out Line lineThroughGeom);
 	}
 }

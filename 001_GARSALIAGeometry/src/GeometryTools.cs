@@ -8,10 +8,10 @@ namespace GARSALIA.Geometry
 {
 	public interface IGeometryMathProvider
 	{
-		bool ProjectPointToEllipse(Ellipse ellipse, NVector ptIn, UnitsProfile unitsProfile, out NVector projPt, out NUnitVector projNormal);
-		bool ProjectPointToSlot(Slot slot, NVector ptIn, UnitsProfile unitsProfile, out NVector projPt, out NUnitVector projNormal);
-		bool ProjectPointToCone(Cone cone, NVector ptIn, UnitsProfile unitsProfile, out NVector projPt, out NUnitVector projNormal);
-		bool ProjectPointToTorus(Torus torus, NVector ptIn, UnitsProfile unitsProfile, out NVector projPt, out NUnitVector projNormal);
+		bool ProjectPointToEllipse(Ellipse ellipse, NVector3 ptIn, UnitsProfile unitsProfile, out NVector3 projPt, out NVector3 projNormal);
+		bool ProjectPointToSlot(Slot slot, NVector3 ptIn, UnitsProfile unitsProfile, out NVector3 projPt, out NVector3 projNormal);
+		bool ProjectPointToCone(Cone cone, NVector3 ptIn, UnitsProfile unitsProfile, out NVector3 projPt, out NVector3 projNormal);
+		bool ProjectPointToTorus(Torus torus, NVector3 ptIn, UnitsProfile unitsProfile, out NVector3 projPt, out NVector3 projNormal);
 	}
 
 	public static class PropertySetter

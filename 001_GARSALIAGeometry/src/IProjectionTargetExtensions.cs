@@ -6,18 +6,18 @@ namespace GARSALIA.Geometry
 {
 	public static class IProjectionTargetExtensions
 	{
-		public static PointAndNormal ProjectPointUsingMultiple(this IProjectionTarget batchTgt, NVector measuredPt)
+		public static PointAndNormal ProjectPointUsingMultiple(this IProjectionTarget batchTgt, NVector3 measuredPt)
 		{
 			var batch = batchTgt;
-			var ptList = new List<NVector>();
+			var ptList = new List<NVector3>();
 			ptList.Add(measuredPt);
-			var projectionResults = batch.ProjectPoints(ptList);
+			var projectionResults = batch.ProjectPoints(ptList, null);
 			return projectionResults?[0];
 		}
 
-		public static IList<PointAndNormal> ProjectPointsUsingSingle(this IProjectionTarget tgt, IEnumerable<NVector> measuredPts, System.Threading.CancellationTokenSource cancelToken = null)
+		public static IList<PointAndNormal> ProjectPointsUsingSingle(this IProjectionTarget tgt, IEnumerable<NVector3> measuredPts, System.Threading.CancellationToken cancelToken = default)
 		{
-			var projectResults = measuredPts.Select(pt => tgt.ProjectPoint(pt)).ToList();
+			var projectResults = measuredPts.Select(pt => tgt.ProjectPoint(pt, NVector3f.Invalid)).ToList();
 			return projectResults;
 		}
 	}

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace GARSALIA.Geometry
 {
-    [Blur(id: "Line", schemaVersion: 0)]
+    [Blur("Line", 0)]
     public partial class Line : GeometryBase, IDirection, IRay, ILength, GARSALIA.Core.INominalLengthProvider, GARSALIA.Core.Interfaces.ISimulateMeasurements, IIntersectionFinder, 
         IFindLineIntersection
     {
@@ -89,6 +89,50 @@ namespace GARSALIA.Geometry
 			if (ray.Length.HasValue)
 				Length = ray.Length.Value;
 		}
+
+        /// <summary>
+        /// Start at ptA, end at ptB; when the two coincide the line keeps its axis and gets length 0.
+        /// </summary>
+        public void SetFromEndpoints(NVector3 ptA, NVector3 ptB)
+        {
+            var direction = (ptB - ptA).Normalize();
+            Set(ptA, direction.IsValid() ? direction : GetAxis());
+            Length = ptA.Distance(ptB);
+        }
+
+        public void GetEndPoints(out NVector3 ptA, out NVector3 ptB)
+        {
+            ptA = Frame.GetTranslation();
+            ptB = ptA + Frame.GetZAxis() * Length;
+        }
+
+        public NVector3 GetMidPoint()
+        {
+            GetEndPoints(out var start, out var end);
+            return (start + end) / 2.0;
+        }
+
+        /// <summary>
+        /// Projects the given point onto the line, treated as extending infinitely at either end.
+        /// </summary>
+        public NVector3 ProjectPointToLine(NVector3 pt)
+        {
+            return GetOrigin() + GetAxis() * GetDistanceAlongLine(pt);
+        }
+
+        /// <summary>
+        /// The signed distance along the line from its start to the foot of the point; can be negative.
+        /// </summary>
+        public double GetDistanceAlongLine(NVector3 pt)
+        {
+            return pt.DistanceAlongAxisToPointGivenStartAndDirection(GetOrigin(), GetAxis());
+        }
+
+        private static PointAndNormal ProjectPointInternal(NVector3 origin, NVector3 axis, NVector3 measuredPt, NVector3f measuredDirPartToInst)
+        {
+            var distAlong = measuredPt.DistanceAlongAxisToPointGivenStartAndDirection(origin, axis);
+            return new PointAndNormal(origin + axis * distAlong, NVector3.Invalid);
+        }
 
         public override bool Merge(GeometryBase other,
                                    double linearEqualityTolerance,
@@ -198,6 +242,29 @@ namespace GARSALIA.Geometry
             }
         }
 
+        /// <summary>
+        /// Projects the measured point onto the line, snapping the result to an end point when it exceeds the extents
+        /// of the line.
+        /// </summary>
+        public PointAndNormal ProjectPointBoundedSnapToEnds(NVector3 measuredPt)
+        {
+            GetEndPoints(out var lineStart, out var lineEnd);
+            var av = lineEnd - lineStart;
+            double t = (measuredPt - lineStart).Dot(av) / av.Dot(av);
+            var point = t < 0 ? lineStart : t > 1 ? lineEnd : lineStart + av * t;
+            return new PointAndNormal(point, NVector3.Invalid);
+        }
+
+        /// <summary>
+        /// Sets the start and end of the line to the given distances from the origin along the current axis.
+        /// </summary>
+        public void AdjustEndsToMatchExtrema(double minPt, double maxPt)
+        {
+            var ptA = GetOrigin() + GetAxis() * minPt;
+            var ptB = GetOrigin() + GetAxis() * maxPt;
+            SetFromEndpoints(ptA, ptB);
+        }
+
         public override bool IsEqualWithinTolerance(GeometryBase geom,
                                                     double linearTolerance = 1e-14,
                                                     double angleToleranceDeg = 1e-14,
@@ -256,6 +323,13 @@ namespace GARSALIA.Geometry
                 return true;
             }
             return false;
+        }
+
+        private static bool AreLinesCoincidentOrColinear(NVector3 startA, NVector3 endA, NVector3 startB, NVector3 endB)
+        {
+            var dirA = (endA - startA).Normalize();
+            return startB.DistanceFromAxisToPointGivenStartAndDirection(startA, dirA).IsZeroWithinTolerance(1e-6) &&
+                endB.DistanceFromAxisToPointGivenStartAndDirection(startA, dirA).IsZeroWithinTolerance(1e-6);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace GARSALIA.Geometry
             equations.b[2] = -d;
             
  
-            if (!equations.SolveCramersRule(out NVector3 x))
+            if (!axis.IsValid() || !equations.SolveCramersRule(out NVector3 x))
             {
                 resultStr = "Error intersecting planes.  Are they parallel?";
                 resultingLine = null;
@@ -79,6 +79,78 @@ namespace GARSALIA.Geometry
             return true;
         }
 
+        public static bool MakeLineBetweenLines(Line line1, Line line2, out Line midLine, out string resultStr)
+        {
+            var line1Copy = new Line(line1);
+            var line2Copy = new Line(line2);
+
+            line1Copy.GetEndPoints(out NVector3 pt1End1, out NVector3 pt1End2);
+            line2Copy.GetEndPoints(out NVector3 pt2End1, out NVector3 pt2End2);
+
+            var dist11 = pt1End1.Distance(pt2End1);
+            var dist12 = pt1End1.Distance(pt2End2);
+            var dist21 = pt1End2.Distance(pt2End1);
+            var dist22 = pt1End2.Distance(pt2End2);
+
+            if (!(dist11 < dist12 && dist11 < dist21 && dist11 < dist22))
+            {
+                if (dist12 < dist11 && dist12 < dist21 && dist12 < dist22)
+                {
+                    line2Copy.Reverse();
+                }
+                else if (dist21 < dist11 && dist21 < dist12 && dist21 < dist22)
+                {
+                    line1Copy.Reverse();
+                }
+                else if (dist22 < dist11 && dist22 < dist12 && dist22 < dist21)
+                {
+                    line1Copy.Reverse();
+                    line2Copy.Reverse();
+                }
+            }
+
+            if (!PointFactory.TryToMakePoint(line1Copy, line2Copy, out NVector3 origin, out _))
+            {
+                origin = (line1Copy.GetOrigin() + line2Copy.GetOrigin()) / 2;
+            }
+
+            NVector3 norm = line1Copy.GetDirection();
+            NVector3 norm2 = line2Copy.GetDirection();
+
+            if (norm.Dot(norm2) <= -.99999999999999)
+            {
+                line2Copy.Reverse();
+                norm2 = line2Copy.GetDirection();
+                line2Copy.GetEndPoints(out pt2End1, out pt2End2);
+                resultStr = "Opposite line direction - reversed second line.";
+            }
+            else
+            {
+                resultStr = "";
+            }
+
+            var norm3 = ((norm + norm2) / 2).Normalize();
+            var length = (line1Copy.Length + line2Copy.Length) / 2;
+
+            midLine = new Line();
+            midLine.Set(origin, norm3);
+            midLine.Length = length;
+            midLine.AdjustEndsToMatchExtrema(new List<NVector3> { pt1End1, pt1End2, pt2End1, pt2End2 }, false);
+            return true;
+        }
+
+        /// <summary>
+        /// The perpendicular from the point to the line.
+        /// </summary>
+        public static bool MakeLine(NVector3 point, Line line, out Line resultingLine, out string resultStr)
+        {
+            NVector3 tempPt = line.ProjectPointToLine(point);
+            resultingLine = new Line();
+            resultingLine.SetFromEndpoints(point, tempPt);
+            resultStr = "";
+            return true;
+        }
+
         public static bool MakeLine(Line line, Plane plane, out Line projectedLine, out string resultStr)
         {
             line.GetEndPoints(out NVector3 pt1, out NVector3 pt2);
@@ -97,7 +169,7 @@ namespace GARSALIA.Geometry
 
             resultingLine = new Line(line);
             resultingLine.SetOrigin(point);
-            resultingLine.AdjustEndsToMatchExtrema(extremumPoints: new List<NVector3> { pt1, pt2 });
+            resultingLine.AdjustEndsToMatchExtrema(pts: new List<NVector3> { pt1, pt2 });
 
             resultStr = "";
             return true;
@@ -108,7 +180,14 @@ namespace GARSALIA.Geometry
         {
             NVector3 point2 = plane.ProjectPointToPlane(point);
             resultingLine = new Line();
-            if (isPointOrigin)
+            double dist = point.Distance(point2);
+            if (dist < 0.001)
+            {
+                // the point is on the plane: start there, along the plane normal
+                resultingLine.Set(point2, plane.GetDirection());
+                resultingLine.Length = dist;
+            }
+            else if (isPointOrigin)
                 resultingLine.SetFromEndpoints(point, point2);
             else
                 resultingLine.SetFromEndpoints(point2, point);

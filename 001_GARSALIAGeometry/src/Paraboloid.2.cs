@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace GARSALIA.Geometry
 {
-    [Blur(id:"Paraboloid", schemaVersion: 1)]
+    [Blur("Paraboloid", 1)]
 	public class Paraboloid : GeometryBase, IDirection, IRay, ILength, IInwardNormal, IPointReducible, GARSALIA.Core.INominalLengthProvider
     {
         public double FocalLength { get; set; }
@@ -54,6 +54,7 @@ namespace GARSALIA.Geometry
 			Frame = source.Frame.MakeCopy();
 			FocalLength = source.FocalLength;
 			Length = source.Length;
+			InwardPositiveNormals = source.InwardPositiveNormals;
 		}
 
 		public void Set(NVector3 focalPoint, NVector3 direction, double focalLength)
@@ -242,7 +243,7 @@ namespace GARSALIA.Geometry
                 var r = Math.Atan2(ptInParab.y, ptInParab.x);
                 var maxR = (4.0 * FocalLength * Length).SafeSqrt();
                 var ptInParabSolution = new NVectorCylindric(maxR, r / (Math.PI / 180.0), zMax).GetCartesian();
-                var normalInParabSolutionPartToMod = ptInParabSolution.Normalize();
+                var normalInParabSolutionPartToMod = new NVector3(ptInParabSolution.x / (2.0 * FocalLength), ptInParabSolution.y / (2.0 * FocalLength), -1.0).Normalize();
                 ret.normal = normalInParabSolutionPartToMod.MapDirectionToWorld(Frame).Normalize();
                 if (InwardPositiveNormals)
                     ret.normal = ret.normal.Reverse();

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace GARSALIA.Geometry
 {
-    [Blur(id: "Plane", schemaVersion: 0)]
+    [Blur("Plane", 0)]
 	public partial class Plane : GeometryBase, IDirection, IPlanar, IProjectionTarget, GARSALIA.Core.INominalLengthProvider
     {
         public Plane() { }
@@ -85,6 +85,22 @@ namespace GARSALIA.Geometry
             D = -abcNormal.Dot(loc);
         }
 
+        // Setting the xAxis and zAxis of the frame of this plane to arbitrary values can sometimes lead to difficulties.
+        // The frame determines whether points are above or below the plane.  If you take a pt below the plane and fail
+        // to update the axes or translation in a way that is consistent with the intended values for a, b, c and d, then the
+        // pt may end up above the plane.  There are case where the solutions have 180 degree ambiguity even after taking
+        // the sign of d into account.
+        public void SetFromCoefficients(NVector3 abcNormal, double D)
+        {
+            NVector3 nextOrigin = abcNormal * -D;
+            NVector3 oldXAxis = Frame.GetXAxis();
+            if (Math.Abs(abcNormal.Dot(oldXAxis)) < 0.95)
+                Frame.SetRotationZAxisXAxis(abcNormal, oldXAxis);
+            else
+                Frame.SetRotationZAxisYAxis(abcNormal, Frame.GetYAxis());
+            Frame.SetTranslation(nextOrigin);
+        }
+
         public double EvaluatePoint(NVector3 pt) => (!Frame * pt).z;
 
         public NVector3 ProjectPointToPlane(NVector3 ptInput)
@@ -129,7 +145,8 @@ namespace GARSALIA.Geometry
             return IsEqualWithinTolerance(other, linearEqualityTolerance, angleEqualityTolerance);
         }
 
-        public override void ScaleLength(double s) { var frame = this.Frame.ToScalingTransform(); frame.PostMultiplyScale(s); this.Frame = frame; }
+        // A plane has no length of its own (Scale has already moved its origin); a scaled frame would leave EvaluatePoint in the old unit.
+        public override void ScaleLength(double s) { }
 
         public override void ScaleAngle(double s) { }
 
@@ -143,10 +160,9 @@ namespace GARSALIA.Geometry
             otherPlane.GetCoefficients(out var otherNormalCoeffs, out var otherDistCoeffs);
             if (false == normalCoeffs.IsEqualWithinToleranceDegrees(otherNormalCoeffs, angleToleranceDeg, treatOppositeDirectionAsEqual))
                 return false;
-            if (treatOppositeDirectionAsEqual)
+            if (treatOppositeDirectionAsEqual && normalCoeffs.Dot(otherNormalCoeffs) < 0)
             {
-                distCoeff = Math.Abs(distCoeff);
-                otherDistCoeffs = Math.Abs(otherDistCoeffs);
+                otherDistCoeffs = -otherDistCoeffs;
             }
             if (false == distCoeff.IsEqualWithinTolerance(otherDistCoeffs, linearTolerance))
                 return false;

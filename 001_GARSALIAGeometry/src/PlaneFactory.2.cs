@@ -1,15 +1,99 @@
     using GARSALIA.Core;
     using GARSALIA.Logging;
+    using GARSALIA.Optimization;
 
 namespace GARSALIA.Geometry
 {
     using System.Collections.Generic;
+    using System.Linq;
 
     public static class PlaneFactory
     {
         #region Statics
         private static readonly ILogIt logger = LogItFactory.Instance.GetLogger(nameof(PlaneFactory));
         #endregion
+
+        /// <summary>
+        /// The plane that bisects the two planes (the mid-plane when they are parallel); with perpendicularPlane, the
+        /// other bisector.
+        /// </summary>
+        public static bool MakePlane(Plane plane1, Plane plane2, bool perpendicularPlane, out BoundedPlane resultingPlane, out string resultStr)
+        {
+            resultStr = "";
+            resultingPlane = null;
+            NVector3 z1 = plane1.GetDirection();
+            NVector3 b1 = plane1.GetOrigin();
+            NVector3 z2 = plane2.GetDirection();
+            NVector3 b2 = plane2.GetOrigin();
+
+            NVector3 likeWaysZ = ((z1 + z2) / 2).Normalize();
+
+            NTransform trans = new NTransform();
+
+            if (!LineFactory.MakeLine(plane1, plane2, out Line perpLine, out _))
+            {
+                NVector3 b2Prj = plane2.ProjectPointToPlane(b1);
+                NVector3 avgCenter = (b1 + b2Prj) / 2;
+                trans.SetOriginAndZAxis(avgCenter, z1);
+                logger.Error("PlaneFactory.MakePlane:  Parallel Planes.");
+                resultStr = "Parallel Planes: mid-plane returned";
+            }
+            else
+            {
+                NVector3 ptCenter = perpLine.GetMidPoint();
+                NVector3 zNormal = perpLine.GetDirection();
+
+                NVector3 yNormal = zNormal.Cross(likeWaysZ).Normalize();
+                NVector3 xNormal = zNormal;
+                NVector3 vecThird = yNormal.Cross(zNormal).Normalize();
+
+                trans.SetAxes(xNormal, vecThird, yNormal);
+                trans.SetTranslation(ptCenter);
+
+                NTransform transR = !trans; //reverse transform
+
+                NVector3 b1Rot = transR * b1;
+                NVector3 b2Rot = transR * b2;
+
+                bool expectPlanesPointInXPositive = ((b1Rot.z < 0) && (b2Rot.z > 0)) || ((b1Rot.z > 0) && (b2Rot.z < 0));
+
+                if (perpendicularPlane)
+                {
+                    expectPlanesPointInXPositive = !expectPlanesPointInXPositive;
+                }
+
+                if (expectPlanesPointInXPositive == false)
+                {
+                    //if not, we need to flip the transform
+                    trans.Flip90DegAboutX();
+                }
+
+                NVector3 centerPt = (!trans * ((b1 + b2) / 2)).ZeroZComponent();
+                centerPt = trans * centerPt;
+                trans.SetTranslation(centerPt);
+
+                //and we make sure our axes are properly handed
+                if (z1.Dot(trans.GetZAxis()) < 0)
+                {
+                    trans.FlipZAxisWhilePreservingXAxis();
+                }
+                resultStr = "Non-Parallel planes.  Bisecting plane returned";
+            }
+
+            resultingPlane = new BoundedPlane();
+            resultingPlane.Frame.Set(trans);
+
+            //Bounding points
+            List<NVector3> boundPts = new List<NVector3>();
+            List<NVector3> plane1Pts = (plane1 as BoundedPlane)?.GetBoundingPointsInWorld();
+            if (plane1Pts != null) { boundPts.AddRange(plane1Pts); }
+            List<NVector3> plane2Pts = (plane2 as BoundedPlane)?.GetBoundingPointsInWorld();
+            if (plane2Pts != null) { boundPts.AddRange(plane2Pts); }
+
+            resultingPlane.SetBoundingPoints(boundPts, true);
+
+            return true;
+        }
 
         /// <summary>
         /// Makes a plane through the point whose normal is the direction of the line.
@@ -75,6 +159,66 @@ namespace GARSALIA.Geometry
 
 
             resultingPlane = planePossibility;
+            return true;
+        }
+
+        /// <summary>
+        /// Least-squares plane through the points (the singular vector of the centred points with the smallest
+        /// singular value), bounded by their convex hull; maxFitError is the largest distance of a point from it.
+        /// </summary>
+        public static bool MakePlane(IList<NVector3> points, out double maxFitError, out BoundedPlane resultingPlane, out string resultStr)
+        {
+            maxFitError = 0;
+            resultingPlane = null;
+            resultStr = null;
+            if (points.Count < 3)
+            {
+                return false;
+            }
+
+            //determine where the data are centered
+            NVector3 ptCenter = points.Avg();
+
+            double[,] pointMatrix = new double[points.Count, 3];
+
+            for (int ix = 0; ix < points.Count; ix++)
+            {
+                NVector3 delX = points[ix] - ptCenter;
+                pointMatrix[ix, 0] = delX.x;
+                pointMatrix[ix, 1] = delX.y;
+                pointMatrix[ix, 2] = delX.z;
+            }
+
+            ISingularValueDecompositionProvider svd = GarsaliaOptimizationMathProviderFactoryInstance.Instance.GetSingularValueDecompositionInstance();
+
+            svd.SetAMatrixAndDecompose(pointMatrix);
+
+            double[] sVals = svd.GetSingularValues();
+            int minIdx = 0;
+
+            for (int ix = 1; ix < sVals.Length; ix++)
+            {
+                if (sVals[ix] < sVals[minIdx])
+                {
+                    minIdx = ix;
+                }
+            }
+
+            double[,] vMatrix = svd.GetVMatrix();
+
+            NVector3 zDir = new NVector3(vMatrix[0, minIdx], vMatrix[1, minIdx], vMatrix[2, minIdx]).Normalize();
+
+            NTransform trans = new NTransform(ptCenter, zDir);
+
+            BoundedPlane plane = new BoundedPlane { Transform = trans };
+            plane.SetBoundingPoints(points, true);
+            //gather the max fit error to plane
+            List<double> fitErr = points.Select(pt => plane.EvaluatePoint(pt)).ToList();
+
+            maxFitError = fitErr.MaxAbs();
+
+            resultingPlane = plane;
+
             return true;
         }
 

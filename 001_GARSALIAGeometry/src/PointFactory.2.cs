@@ -33,6 +33,32 @@ namespace GARSALIA.Geometry
             return true;
         }
 
+        /// <summary>
+        /// Where the line (taken as infinite) meets the plane; distAlongLine is the signed distance from the line start.
+        /// </summary>
+        public static bool TryToMakePoint(Line line, Plane plane, out NVector3 resultingPoint, out string resultStr, out double distAlongLine)
+        {
+            line.GetEndPoints(out NVector3 lp1Result, out NVector3 lp2Result);
+            double val1 = plane.EvaluatePoint(lp1Result);
+            double val2 = plane.EvaluatePoint(lp2Result);
+            NVector3 axis = line.GetAxis();
+            double len = line.Length;
+
+            double denom = val2 - val1;
+            distAlongLine = 0;
+            if (Math.Abs(denom) < 1e-14)
+            {
+                resultingPoint = lp1Result;
+                resultStr = "No intersection found.";
+                return false;
+            }
+
+            distAlongLine = -1 * len * val1 / denom;
+            resultingPoint = lp1Result + axis * distAlongLine;
+            resultStr = "";
+            return true;
+        }
+
         public static bool TryToMakePoint(NVector3 point, Line line, out NVector3 resultingPoint, out string resultStr)
         {
             resultingPoint = line.ProjectPointToLine(point);
@@ -73,6 +99,55 @@ namespace GARSALIA.Geometry
             if (LineFactory.MakeLine(circlePlane, plane, out Line line, out _))
             {
                 return TryToMakePoints(line, circle, out resultingPoint1, out resultingPoint2, out resultStr);
+            }
+            return false;
+        }
+
+        public static bool TryToMakePoints(Line line, Circle circle, out NVector3 resultingPoint1, out NVector3 resultingPoint2, out string resultStr)
+        {
+            // a line in the circle's plane meets the circle where it meets the cylinder of the circle's radius along its axis
+            var cylinder = new Cylinder { Frame = circle.Frame.MakeCopy(), Radius = circle.Radius };
+            return TryToMakePoints(line, cylinder, out resultingPoint1, out resultingPoint2, out resultStr);
+        }
+
+        /// <summary>
+        /// Where the line meets the cone (vertex at the cone origin, on the side the cone axis points to).
+        /// </summary>
+        public static bool TryToMakePoint(Line line, Cone cone, out NVector3 resultingPoint, out string resultStr)
+        {
+            resultingPoint = NVector3.Invalid;
+            resultStr = null;
+            // in the cone's frame the surface is x^2 + y^2 = (z tan(half angle))^2
+            var newLine = new Line(line) { Transform = !cone.Transform * line.Transform };
+            NVector3 p = newLine.GetOrigin();
+            NVector3 d = newLine.GetDirection();
+            double k = Math.Tan(cone.IncludedAngle / 2 * Math.PI / 180).Square();
+            double a = d.x.Square() + d.y.Square() - k * d.z.Square();
+            double b = 2 * (p.x * d.x + p.y * d.y - k * p.z * d.z);
+            double c = p.x.Square() + p.y.Square() - k * p.z.Square();
+
+            (double, double) t = (double.NaN, double.NaN);
+            if (a.Abs() < toleranceEquals)
+            {
+                if (b.Abs() < toleranceEquals)
+                    return false;
+                t.Item1 = -c / b;
+            }
+            else
+            {
+                double determinant = b.Square() - 4 * a * c;
+                if (determinant < 0)
+                    return false;
+                determinant = determinant.SafeSqrt();
+                t = OrderCoefficients(((-b - determinant) / (2 * a), (-b + determinant) / (2 * a)));
+            }
+            foreach (double tCandidate in new[] { t.Item1, t.Item2 })
+            {
+                if (!double.IsNaN(tCandidate) && p.z + tCandidate * d.z >= 0)
+                {
+                    resultingPoint = line.GetOrigin() + line.GetDirection() * tCandidate;
+                    return true;
+                }
             }
             return false;
         }
@@ -141,6 +216,13 @@ namespace GARSALIA.Geometry
             return true;
         }
 
+
+        private static NVector3 GetLineCylinderPointFromCoefficient(Line line, Cylinder cylinder, double t)
+        {
+            var newLine = new Line(line) { Transform = !cylinder.Transform * line.Transform };
+            NVector3 p = newLine.GetOrigin() + newLine.GetDirection() * t;
+            return cylinder.Transform * p;
+        }
 
         static (double, double) OrderCoefficients((double,double) t)
         {

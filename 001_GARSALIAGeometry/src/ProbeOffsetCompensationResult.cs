@@ -88,5 +88,13 @@ namespace GARSALIA.Geometry
 		{
 			signedDistance = -signedDistance;
 		}
+
+		/// <summary>
+		/// The vector from the projected point to the probe surface point
+		/// </summary>
+		public NVector3 GetProbeSurfaceToProjectedPoint()
+		{
+			return probeSufacePoint - projectedPoint;
+		}
 	}
 }

@@ -77,7 +77,7 @@ namespace GARSALIA.Geometry
 
         public override double? GetSize() => (Length + Width) / 2.0;
 
-        public (List<NVector3>, List<NVector3>) SimulateMeasurements(double measurementSpacing, double noiseMagnitude, double planarOffset, double radialOffset)
+        public (List<NVector3> pts, List<NVector3> dirs) SimulateMeasurements(double measurementSpacing, double noiseMagnitude, double planarOffset, double radialOffset)
         {
             if (InwardPositiveNormals && radialOffset >= Width / 2.0)
                 return (null, null);
@@ -184,7 +184,8 @@ namespace GARSALIA.Geometry
                             var phi = 90 - i * angleDelta;
                             var x = lineDist + w * phi.ToRadians().Cos();
                             var y = w * phi.ToRadians().Sin();
-                            SimulateMeasurementsPt(x, y, new NVector3(x, y, 0), new NVector3(x, y, 0), i);
+                            var norm = GetArcNormal(phi);
+                            SimulateMeasurementsPt(x, y, norm, norm.MapDirectionToWorld(Frame).Normalize(), i);
                         }
                     }),
                     Task.Run(() =>
@@ -195,13 +196,97 @@ namespace GARSALIA.Geometry
                             var x = -lineDist + w * phi.ToRadians().Cos();
                             var y = w * phi.ToRadians().Sin();
                             var idx = totalDivisionsInt + i;
-                            SimulateMeasurementsPt(x, y, new NVector3(x, y, 0), new NVector3(x, y, 0), idx);
+                            var norm = GetArcNormal(phi);
+                            SimulateMeasurementsPt(x, y, norm, norm.MapDirectionToWorld(Frame).Normalize(), idx);
+                        }
+                    }),
+                    Task.Run(() =>
+                    {
+                        var norm = GetArcNormal(90);
+                        for (int i = 0; i < numStraightDivisions; i++)
+                        {
+                            var x = lineStart + (i * measurementSpacing);
+                            SimulateMeasurementsPt(x, w, norm, norm.MapDirectionToWorld(Frame).Normalize(), (totalDivisionsInt * 2) + i);
+                        }
+                    }),
+                    Task.Run(() =>
+                    {
+                        var norm = GetArcNormal(270);
+                        for (int i = 0; i < numStraightDivisions; i++)
+                        {
+                            var x = lineStart + (i * measurementSpacing);
+                            SimulateMeasurementsPt(x, -w, norm, norm.MapDirectionToWorld(Frame).Normalize(), (totalDivisionsInt * 2) + numStraightDivisions + i);
                         }
                     })
                 };
                 Task.WaitAll(tasks);
             }
             return (simPts, simDirs);
+
+            // normal of the round slot's outline at the angle phi (degrees) about an arc centre
+            NVector3 GetArcNormal(double phi)
+            {
+                var norm = new NVector3(phi.ToRadians().Cos(), phi.ToRadians().Sin(), 0);
+                return InwardPositiveNormals ? norm.Reverse() : norm;
+            }
+
+            // writes point idx: the outline point (x, y) moved by the planar offset along the slot axis and by
+            // the radial offset (plus noise) along its normal
+            void SimulateMeasurementsPt(double x, double y, NVector3 norm, NVector3 worldNorm, int idx)
+            {
+                var noise = noiseMagnitude > 0 ? Globals.Rand.GetDouble(-noiseMagnitude / 2, noiseMagnitude / 2) : 0;
+                var localPt = new NVector3(x, y, planarOffset) + norm * (radialOffset + noise);
+                simPts[idx] = localPt.MapPointToWorld(Frame);
+                simDirs[idx] = worldNorm;
+            }
+        }
+
+        public override IList<NVector3> GetRepresentativePoints()
+        {
+            var halfLength = Length / 2.0;
+            var halfWidth = Width / 2.0;
+            List<NVector3> representativePts;
+            if (SlotType == TypeOfSlot.Square)
+            {
+                representativePts = new List<NVector3>()
+                {
+                    Frame * new NVector3(halfLength, halfWidth, 0.0),
+                    Frame * new NVector3(0, halfWidth, 0),
+                    Frame * new NVector3(-halfLength, halfWidth, 0),
+                    Frame * new NVector3(-halfLength, 0, 0),
+                    Frame * new NVector3(-halfLength, -halfWidth, 0),
+                    Frame * new NVector3(0, -halfWidth, 0),
+                    Frame * new NVector3(halfLength, -halfWidth, 0),
+                    Frame * new NVector3(halfLength, 0, 0)
+                };
+            }
+            else
+            {
+                representativePts = new List<NVector3>()
+                {
+                    Frame * new NVector3(0, halfWidth, 0),
+                    Frame * new NVector3(0, -halfWidth, 0),
+                };
+                double th = -90;
+                // right end of the slot
+                for (int i = 0; i < 5; i++, th += 45.0)
+                {
+                    if (i == 4)
+                        th = 90.0;
+                    var pt = new NVectorCylindric(halfWidth, th, 0).GetCartesian();
+                    representativePts.Add(Frame * (pt + new NVector3(halfLength - halfWidth, 0, 0)));
+                }
+                th = 90.0;
+                // left end of the slot
+                for (int i = 0; i < 5; i++, th += 45.0)
+                {
+                    if (i == 4)
+                        th = 270.0;
+                    var pt = new NVectorCylindric(halfWidth, th, 0).GetCartesian();
+                    representativePts.Add(Frame * (pt + new NVector3(-(halfLength - halfWidth), 0, 0)));
+                }
+            }
+            return representativePts;
         }
 
         public override double GetDifferenceScore(GeometryBase other)
@@ -338,7 +423,7 @@ namespace GARSALIA.Geometry
         public bool TryGetLineThatIntersectsWithinGeom(Line extensionLine, out Line lineThroughGeom)
         {
             var boundingPoints = GetBoundaryPoints();
-            var boundPlane = new BoundedPlane();
+            var boundPlane = new BoundedPlane(GetPlane());
             boundPlane.SetBoundingPoints(boundingPoints, false);
             return boundPlane.TryGetLineThatIntersectsWithinGeom(extensionLine, out lineThroughGeom);
         }

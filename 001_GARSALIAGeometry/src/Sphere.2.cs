@@ -116,6 +116,16 @@ namespace GARSALIA.Geometry
         public override string ToString()
             => base.ToString() + $", Radius: {Radius}, InwardPositiveNormals: {InwardPositiveNormals}";
 
+        public override PointAndNormal ProjectPoint(NVector3 measuredPt, NVector3f measuredDirPartToInst)
+        {
+            var center = GetOrigin();
+            var normal = (measuredPt - center).Normalize();
+            var point = center + normal * Radius;
+            if (InwardPositiveNormals)
+                normal = normal.Reverse();
+            return new PointAndNormal(point, normal);
+        }
+
         public override IList<PointAndNormal> ProjectPoints(List<NVector3> measuredPts,
             List<NVector3f> measuredDirsPartToInst, CancellationToken cancelToken = default)
         {
@@ -129,9 +139,9 @@ namespace GARSALIA.Geometry
             return results;
         }
 
-        public (List<NVector3>, List<NVector3>) SimulateMeasurements(double measurementSpacing, double noiseMagnitude, double planarOffset, double radialOffset)
+        public (List<NVector3> pts, List<NVector3> dirs) SimulateMeasurements(double measurementSpacing, double noiseMagnitude, double planarOffset, double radialOffset)
         {
-            if (InwardPositiveNormals && planarOffset >= Radius)
+            if (InwardPositiveNormals && radialOffset >= Radius)
                 return (null, null);
 
             var r = Radius;
@@ -167,8 +177,8 @@ namespace GARSALIA.Geometry
             var simPts = totalMeasurements.CreateListWithSize<NVector3>();
             var simDirs = totalMeasurements.CreateListWithSize<NVector3>();
             if (InwardPositiveNormals)
-                r = r - planarOffset;
-            else r = r + planarOffset;
+                r = r - radialOffset;
+            else r = r + radialOffset;
 
             Parallel.For(0, numPhiDivisions, phiIdx =>
             {
@@ -184,12 +194,12 @@ namespace GARSALIA.Geometry
                     var worldPt = Frame * cart;
 
                     var mNorm = worldPt - GetOrigin();
-                    if (!InwardPositiveNormals)
+                    if (InwardPositiveNormals)
                         mNorm = mNorm.Reverse();
                     mNorm = mNorm.Normalize();
 
                     var n = mNorm;
-                    var measNoise = noiseMagnitude * (-n);
+                    var measNoise = (noiseMagnitude > 0 ? Globals.Rand.GetDouble(-noiseMagnitude / 2, noiseMagnitude / 2) : 0) * n;
                     var measPt = worldPt + measNoise;
 
                     var idx = thetaIdx + startIdx;
@@ -198,6 +208,23 @@ namespace GARSALIA.Geometry
                 });
             });
             return (simPts, simDirs);
+        }
+
+        /// <summary>
+        /// The chord that the extension line cuts through the sphere.
+        /// </summary>
+        public bool TryGetLineThatIntersectsWithinGeom(Line extensionLine, out Line lineThroughGeom)
+        {
+            lineThroughGeom = null;
+            var start = extensionLine.GetOrigin();
+            var dir = extensionLine.GetAxis();
+            var along = GetOrigin().DistanceAlongAxisToPointGivenStartAndDirection(start, dir);
+            var halfChordSquared = Radius.Square() - GetOrigin().DistanceFromAxisToPointGivenStartAndDirection(start, dir).Square();
+            if (halfChordSquared < 0)
+                return false;
+            var halfChord = halfChordSquared.SafeSqrt();
+            lineThroughGeom = new Line(start + dir * (along - halfChord), start + dir * (along + halfChord));
+            return true;
         }
     }
 }

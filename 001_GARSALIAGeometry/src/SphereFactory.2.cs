@@ -39,5 +39,19 @@ namespace GARSALIA.Geometry
             resultingSphere = new Sphere(ptSolution, ptSolution.Distance(ref pt1));
             return true;
         }
+
+        // this is the perpendicular bisector for two points
+        static bool GetMidPlane(NVector3 p1, NVector3 p2, out NVector3 norm, out double d)
+        {
+            norm = NVector3.Invalid;
+            d = 0;
+            NVector3 vector = p2 - p1;
+            if (vector.Length() < 1e-12)
+                return false;
+            norm = vector.Normalize();
+            NVector3 midPt = (p1 + p2) / 2;
+            d = -norm.Dot(midPt);
+            return true;
+        }
     }
 }

@@ -1,16 +1,33 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using GARSALIA.Core;
 using GARSALIA.Optimization;
 
 namespace GARSALIA.Geometry
 {
-	[Serializable]
+	[Blur("Torus", 0)]
 	public class Torus : GeometryBase, IRadius, IDirection, IPointReducible, IProjectionTarget
 	{
 		public double MajorRadius { get; set; }
 		public double MinorRadius { get; set; }
 		public bool InwardPositiveNormals { get; set; }
+
+		public override void Serialize(BlurSerializer s)
+		{
+			base.Serialize(s);
+			s.Write(MajorRadius);
+			s.Write(MinorRadius);
+			s.Write(InwardPositiveNormals);
+		}
+
+		protected Torus(BlurSerializer s) : base(s)
+		{
+			MajorRadius = s.ReadDouble();
+			MinorRadius = s.ReadDouble();
+			InwardPositiveNormals = s.ReadBool();
+		}
 
 		public Torus()
 			: base()
@@ -32,18 +49,11 @@ namespace GARSALIA.Geometry
 			this.InwardPositiveNormals = source.InwardPositiveNormals;
 		}
 
-		public void Set(NVector origin, NUnitVector normal, double majorRadius, double minorRadius)
+		public void Set(NVector3 origin, NVector3 normal, double majorRadius, double minorRadius)
 		{
 			this.Frame.SetOriginAndZAxis(origin, normal);
 			this.MajorRadius = majorRadius;
 			this.MinorRadius = minorRadius;
-		}
-
-		public override void Quantize(double nearestValue)
-		{
-			base.Quantize(nearestValue);
-			MajorRadius = MajorRadius.Quantize(nearestValue);
-			MinorRadius = MinorRadius.Quantize(nearestValue);
 		}
 
 		public override bool ValidateGeometry()
@@ -90,6 +100,11 @@ namespace GARSALIA.Geometry
 			return true;
 		}
 
+		public override bool Merge(GeometryBase other, double linearEqualityTolerance, double angleEqualityTolerance)
+		{
+			return IsEqualWithinTolerance(other, linearEqualityTolerance, angleEqualityTolerance);
+		}
+
 		public override double GetDifferenceScore(GeometryBase other)
 		{
 			Torus torus = other as Torus;
@@ -124,7 +139,7 @@ namespace GARSALIA.Geometry
 		#endregion
 
 		#region IDirection
-		public NUnitVector GetDirection()
+		public NVector3 GetDirection()
 		{
 			return GetAxis();
 		}
@@ -136,20 +151,26 @@ namespace GARSALIA.Geometry
 		#endregion
 
 		#region IPointReducible
-		public NVector GetReduciblePoint()
+		public NVector3 GetReduciblePoint()
 		{
 			return GetOrigin();
 		} 
 		#endregion
 		#endregion
 
-		public override PointAndNormal ProjectPoint(NVector measuredPt)
+		public override PointAndNormal ProjectPoint(NVector3 measuredPt, NVector3f measuredDirPartToInst)
 		{
 			PointAndNormal target = new PointAndNormal();
-			UnitsProfile unitsProfile = Units ?? new UnitsProfile();
-			if (!GeometryMathProviderInstance.geomMathProvider.ProjectPointToTorus(this, measuredPt, unitsProfile, out target.point, out target.normal))
+			if (!GeometryMathProviderInstance.geomMathProvider.ProjectPointToTorus(this, measuredPt, null, out target.point, out target.normal))
 				return null;
 			return target;
+		}
+
+		public override IList<PointAndNormal> ProjectPoints(List<NVector3> measuredPts, List<NVector3f> measuredDirsPartToInst, CancellationToken cancelToken = default)
+		{
+			var results = new PointAndNormal[measuredPts.Count];
+			Parallel.For(0, measuredPts.Count, i => results[i] = ProjectPoint(measuredPts[i], NVector3f.Invalid));
+			return results;
 		}
 	}
 }

@@ -67,6 +67,11 @@ public class BoundingBox {
     /// </summary>
     public bool IsEmpty() => !(MinPt.x <= MaxPt.x && MinPt.y <= MaxPt.y && MinPt.z <= MaxPt.z);
 
+    /// <summary>
+    /// The largest extent of the box along X, Y or Z.
+    /// </summary>
+    public double GetLargestDimension() => (MaxPt - MinPt).GetLargestComponent();
+
     public bool IsPointInXYBox(NVector3 testPt) {
         return MinPt.x <= testPt.x && testPt.x <= MaxPt.x &&
                MinPt.y <= testPt.y && testPt.y <= MaxPt.y;

@@ -1149,6 +1149,14 @@ namespace GARSALIA.Core
         }
 
         /// <summary>
+        /// Moves the origin by d along the transform's own Z axis; the rotation is unchanged.
+        /// </summary>
+        public void ShiftTranslationAlongZAxis(double d)
+        {
+            SetTranslation(GetTranslation() + GetZAxis() * d);
+        }
+
+        /// <summary>
         /// Rotation angle and translation are filtered such that they are rounded to the nearest
         /// increment in the arg. Useful so you have nice units on output, prior to calibrations,
         /// where the transforms are not in tune because the "camera" is not set up yet.

@@ -111,6 +111,9 @@ namespace GARSALIA.Core
 		public double DistanceFromRayToPoint(NVector3 v)
 			=> v.DistanceFromAxisToPointGivenStartAndDirection(startPoint, normal);
 
+		// start + normal * Length / 2; Invalid when the ray has no Length
+		public NVector3 GetMidPoint() => HasLength() ? startPoint + normal * (Length.Value / 2.0) : NVector3.Invalid;
+
 		public double AngleBetween(Ray r, bool ignoreSign = false)
 			=> ignoreSign ?
 				this.normal.AngleBetweenIgnoreSign(r.normal) :

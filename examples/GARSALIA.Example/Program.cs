@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using GARSALIA.Core;
 using GARSALIA.Core.Tolerance.Entities;
+using GARSALIA.Geometry;
 using GARSALIA.Logging;
 using GARSALIA.Optimization;
 using GARSALIA.Stubs;
@@ -18,6 +19,7 @@ namespace GARSALIA.Example
 		{
 			GarsaliaOptimizationMathProviderFactoryInstance.Instance = new MathNetMathProviderFactory();
 			GarsaliaCoreMathProviderFactoryInstance.Instance = new MathNetMathProviderFactory();
+			GeometryMathProviderInstance.geomMathProvider = new GeometryMathProvider();
 
 			var log = LogItFactory.Instance.GetLogger("Example");
 			log.Info("Logging through NLog");
@@ -46,6 +48,14 @@ namespace GARSALIA.Example
 			var octree = new Octree(CloudMetadata.None, 0.125);
 			octree.AddData(new List<NVector3> { new(0, 0, 0), new(1, 0, 0), new(5, 5, 5) });
 			Console.WriteLine("Octree: points within 1.5 of the origin: " + string.Join(",", octree.GetIndicesInRadius(new NVector3(), 1.5)) + "; nearest to the line x=5, y=5: " + octree.GetClosestIndexToRay(new Ray(new NVector3(5, 5, -10), new NVector3(0, 0, 1), null)));
+
+			var onPlane = Enumerable.Range(0, 8).Select(i => new NVector3(Math.Cos(i) * (i + 1), Math.Sin(i * 1.7) * 3, 3)).ToList();
+			PlaneFactory.MakePlane(onPlane, out double fitError, out BoundedPlane fitted, out _);
+			Console.WriteLine($"Plane fit of 8 points on z=3: normal ({fitted.GetAxis()}), max fit error {fitError}");
+			var cylinder = new Cylinder { Radius = 2, Length = 10 };
+			Console.WriteLine($"Cylinder r 2 along Z: (5,0,4) projects to ({cylinder.ProjectPoint(new NVector3(5, 0, 4), NVector3f.Invalid).point})");
+			var onTorus = new Torus { MajorRadius = 5, MinorRadius = 1 }.ProjectPoint(new NVector3(5, 0, 3), NVector3f.Invalid);
+			Console.WriteLine($"Torus R 5, r 1: (5,0,3) projects to ({onTorus.point}), normal ({onTorus.normal})");
 		}
 	}
 

@@ -94,7 +94,7 @@ namespace GARSALIA.Tests
 			var list = new GarsaliaThreadSafeList<int>();
 			list.AddIfNew(3);
 			list.AddIfNew(3);
-			Assert.Equal(1, list.Count);
+			Assert.Single(list);
 
 			var seen = new List<int>();
 			using (var nq = new NQueue<object>(pk => { lock (seen) seen.AddRange(pk.Cast<int>()); }, "nq"))
