@@ -241,7 +241,7 @@ namespace GARSALIA.Enterprise.MetrologyReporting
                // A response of JSON null deserializes to null and is reported as Unknown.
                if(response == null)
                {
-                   OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.Unknown);
+                   OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.UnknownResponse);
                    logger.Trace("Unknown Response from Nexus Uploader: " + sResponse);
                    return;
                }
@@ -252,16 +252,16 @@ namespace GARSALIA.Enterprise.MetrologyReporting
                        OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.Success);
                        break;
                    case 400:
-                       OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.DataError);
+                       OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.ErrorDataFormat);
                        break;
                    case 401:
-                       OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.NotLicensed);
+                       OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.ErrorAuth);
                        break;
                    case 500:
-                       OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.ServerError);
+                       OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.ErrorServer);
                        break;
                    default:
-                       OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.Unknown);
+                       OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.UnknownResponse);
                        break;
                }
                logger.Trace("MR Upload Data Response: " + sResponse);

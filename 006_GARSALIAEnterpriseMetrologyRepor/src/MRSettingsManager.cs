@@ -19,7 +19,7 @@ namespace GARSALIA.Enterprise.MetrologyReporting
         );
 
         private const string SettingsFileName = "MRSettings.json";
-        private static string _settingsFilePath = Path.Combine(SettingsFolder, SettingsFileName);
+        private static string _settingsFilePath => Path.Combine(SettingsFolder, SettingsFileName);
 
         public static void SaveSettings(MRSettings settings)
         {

@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Composition.Hosting;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using GARSALIA.Core;
 using GARSALIA.Core.Tolerance.Entities;
+using GARSALIA.Enterprise;
+using GARSALIA.Enterprise.MetrologyReporting;
+using GARSALIA.Enterprise.Models;
 using GARSALIA.Geometry;
 using GARSALIA.Logging;
 using GARSALIA.Optimization;
@@ -56,6 +60,19 @@ namespace GARSALIA.Example
 			Console.WriteLine($"Cylinder r 2 along Z: (5,0,4) projects to ({cylinder.ProjectPoint(new NVector3(5, 0, 4), NVector3f.Invalid).point})");
 			var onTorus = new Torus { MajorRadius = 5, MinorRadius = 1 }.ProjectPoint(new NVector3(5, 0, 3), NVector3f.Invalid);
 			Console.WriteLine($"Torus R 5, r 1: (5,0,3) projects to ({onTorus.point}), normal ({onTorus.normal})");
+
+			// The program that loads the export plug-in composes it; the upload needs a token in the settings file.
+			var export = new ContainerConfiguration().WithAssembly(typeof(ExportToMetrologyReporting).Assembly).CreateContainer().GetExport<IExportData>();
+			export.OnStatusUpdated += (_, status) => Console.WriteLine($"Export status: {status} (authorized: {export.IsAuthorized}, settings in {MRSettingsManager.SettingsFolder})");
+			((ExportToMetrologyReporting)export).BypassUI = true;
+			var hole = new Circle { Radius = 1 };
+			hole.SetOrigin(new NVector3(1, 2, 3));
+			var inches = new UnitsProfile { LengthUnits = UnitOfLength.UnitType.Inches };
+			var data = new EnterpriseData { ProgramName = "Bracket", ProgramId = Guid.NewGuid(), SampleId = Guid.NewGuid() };
+			data.Features.Add(new EnterpriseFeature { FeatureId = Guid.NewGuid(), FeatureName = "Hole", FeatureType = MeasurementFeatureType.Circle, NominalGeometry = hole, SourceUnits = inches });
+			data.Features.Add(new EnterpriseFeature { FeatureId = Guid.NewGuid(), FeatureName = "Top", FeatureType = MeasurementFeatureType.Plane, NominalGeometry = new Plane(), SourceUnits = inches });
+			export.ExportData(data);
+			Console.WriteLine("Uploader outbox: " + (Environment.GetEnvironmentVariable("NEXUS_STUB_OUTBOX") ?? Path.Combine(Path.GetTempPath(), "NexusOutbox")));
 		}
 	}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using GARSALIA.Core;
@@ -11,8 +12,8 @@ namespace GARSALIA.Enterprise.MetrologyReporting.Converters
     {
         private static UnitsProfile MRFeatureUnits = new UnitsProfile
         {
-            LengthUnits = UnitOfLength.UnitType.mm,
-            AngleUnits = UnitOfAngle.UnitType.deg,
+            LengthUnits = UnitOfLength.UnitType.Millimeters,
+            AngleUnits = UnitOfAngle.UnitType.Degrees,
             TemperatureUnits = UnitOfTemperature.UnitType.C,
         };
 
@@ -23,12 +24,12 @@ namespace GARSALIA.Enterprise.MetrologyReporting.Converters
             convertedData.ProgramId = dataToConvert.ProgramId.ToString();
             convertedData.Evaluation = dataToConvert.Evaluation.ToString();
             convertedData.SampleId = dataToConvert.SampleId.ToString();
-            convertedData.SampleStartMeasured = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
-            convertedData.SampleEndMeasured = DateTime.UtcNow.AddMinutes(1).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            convertedData.SampleStartMeasured = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
+            convertedData.SampleEndMeasured = DateTime.UtcNow.AddMinutes(1).ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
             foreach (var enterpriseFile in dataToConvert.FileList)
             {
                 var mrBinary = new Binary();
-                mrBinary.Type = enterpriseFile.FileType == FileType.PartModel ? "PartModelGLB" : "Report";
+                mrBinary.Type = enterpriseFile.FileType == FileType.CAD ? "PartModelGLB" : "Report";
                 mrBinary.Id = enterpriseFile.FileId.ToString();
                 mrBinary.DisplayName = enterpriseFile.DisplayName;
                 mrBinary.Filename = enterpriseFile.Filename;
@@ -39,12 +40,20 @@ namespace GARSALIA.Enterprise.MetrologyReporting.Converters
 
             foreach (var enterpriseFeature in dataToConvert.Features)
             {
-                enterpriseFeature.NominalGeometry = enterpriseFeature.NominalGeometry?
+                // The converted geometry goes into a copy of the feature, so the caller's data keeps its units.
+                var convertedFeature = new EnterpriseFeature
+                {
+                    FeatureId = enterpriseFeature.FeatureId,
+                    FeatureType = enterpriseFeature.FeatureType,
+                    FeatureName = enterpriseFeature.FeatureName,
+                    SourceUnits = MRFeatureUnits,
+                };
+                convertedFeature.NominalGeometry = enterpriseFeature.NominalGeometry?
                     .Convert(enterpriseFeature.SourceUnits, MRFeatureUnits);
-                enterpriseFeature.ActualGeometry = enterpriseFeature.ActualGeometry?
+                convertedFeature.ActualGeometry = enterpriseFeature.ActualGeometry?
                     .Convert(enterpriseFeature.SourceUnits, MRFeatureUnits);
 
-                var mrFeature = FeatureConverterFactory.GetConvertedFeature(enterpriseFeature);
+                var mrFeature = FeatureConverterFactory.GetConvertedFeature(convertedFeature);
                 if (mrFeature != null) convertedData.FeaturesData.Add(mrFeature);
             }
 

@@ -12,7 +12,7 @@ namespace GARSALIA.Enterprise.MetrologyReporting.Models
 
     public class UploaderSettings
     {
-        public string language => LanguageConverter.ConvertLanguageCode(CultureInfo.CurrentCulture.Name);
+        public string language => LanguageConverter.ConvertLanguageCode(CultureInfo.CurrentCulture.TwoLetterISOLanguageName);
         public string viewToOpen { get; set; } = "settings";
         public bool uploaderSettingsModeManual { get; set; } = true;
         public bool showDevtoolsOnCefWindowOpen { get; set; } = false;
@@ -21,7 +21,7 @@ namespace GARSALIA.Enterprise.MetrologyReporting.Models
             get
             {
                 string environment = "prod";
-                DevFlags.GetValue(DevFlags.Flags.METROLOGY_REPORTING_TARGET_ENVIRONMENT, ref environment);
+                DevFlags.GetValue(DevFlags.Flags.METROLOGY_REPORTING_SERVER, ref environment);
                 return environment;
             }
         }
