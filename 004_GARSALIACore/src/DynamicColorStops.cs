@@ -119,7 +119,7 @@ namespace GARSALIA.Core
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(HighLimit, HighWarning, HighTolerance, PercentStops, LowTolerance, LowWarning, LowLimit);
+            return HashCode.Combine(HighLimit, HighWarning, HighTolerance, LowTolerance, LowWarning, LowLimit);
         }
 
         private IStopColors StopColors

@@ -103,7 +103,7 @@ namespace GARSALIA.Core
     /// <inheritdoc />
     public override int GetHashCode()
     {
-      return (HighLimit, HighWarning, HighTolerance, PercentStops, LowTolerance, LowWarning, LowLimit).GetHashCode();
+      return (HighLimit, HighWarning, HighTolerance, LowTolerance, LowWarning, LowLimit).GetHashCode();
     }
   }
 }
