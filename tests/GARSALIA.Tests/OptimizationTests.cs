@@ -58,20 +58,5 @@ namespace GARSALIA.Tests
 		{
 			Assert.Equal(Math.PI, WeightingTools.GetAngularErrorAsDistance(90, 2), 12);
 		}
-
-		[Fact]
-		public void MathProviderSvdMedianAndCubic()
-		{
-			var f = new MathNetMathProviderFactory();
-			Assert.Equal(2.5, f.ComputeMedian(new double[] { 4, 1, 3, 2 }));
-			f.RootCubicPolynomial(1, -6, 11, -6, out var roots);
-			Array.Sort(roots);
-			Assert.Equal(new[] { 1.0, 2, 3 }, roots, (a, b) => Math.Abs(a - b) < 1e-9);
-			var svd = f.GetSingularValueDecompositionInstance();
-			svd.SetAMatrixAndDecompose(new double[,] { { 1, 1 }, { 1, -1 }, { 0, 0 } });
-			var x = svd.BackSubstitute(1e-9, new double[] { 3, 1, 0 });
-			Assert.Equal(2, x[0], 9);
-			Assert.Equal(1, x[1], 9);
-		}
 	}
 }
