@@ -186,11 +186,7 @@ namespace GARSALIA.Geometry
       Frame.SetTranslation( Frame.GetTranslation() + originDelta );
       Length += deltaLength;
     }
-    public NVector3 GetCenter()
-    {
-      GetEndPoints( out NVector3 start, out NVector3 end );
-      return (start + end) / 2.0;
-    }
+    public NVector3 GetCenter() => GetMidPoint();
     public Circle GetCircle( bool farEnd )
     {
       var f = Frame.MakeCopy();

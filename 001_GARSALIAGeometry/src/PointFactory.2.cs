@@ -219,9 +219,7 @@ namespace GARSALIA.Geometry
 
         private static NVector3 GetLineCylinderPointFromCoefficient(Line line, Cylinder cylinder, double t)
         {
-            var newLine = new Line(line) { Transform = !cylinder.Transform * line.Transform };
-            NVector3 p = newLine.GetOrigin() + newLine.GetDirection() * t;
-            return cylinder.Transform * p;
+            return line.GetOrigin() + line.GetDirection() * t;
         }
 
         static (double, double) OrderCoefficients((double,double) t)

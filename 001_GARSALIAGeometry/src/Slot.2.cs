@@ -77,7 +77,7 @@ namespace GARSALIA.Geometry
 
         public override double? GetSize() => (Length + Width) / 2.0;
 
-        public (List<NVector3> pts, List<NVector3> dirs) SimulateMeasurements(double measurementSpacing, double noiseMagnitude, double planarOffset, double radialOffset)
+        public (List<NVector3>, List<NVector3>) SimulateMeasurements(double measurementSpacing, double noiseMagnitude, double planarOffset, double radialOffset)
         {
             if (InwardPositiveNormals && radialOffset >= Width / 2.0)
                 return (null, null);

@@ -139,7 +139,7 @@ namespace GARSALIA.Geometry
             return results;
         }
 
-        public (List<NVector3> pts, List<NVector3> dirs) SimulateMeasurements(double measurementSpacing, double noiseMagnitude, double planarOffset, double radialOffset)
+        public (List<NVector3>, List<NVector3>) SimulateMeasurements(double measurementSpacing, double noiseMagnitude, double planarOffset, double radialOffset)
         {
             if (InwardPositiveNormals && radialOffset >= Radius)
                 return (null, null);

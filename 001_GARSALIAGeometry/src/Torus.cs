@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using System.Threading.Tasks;
 using GARSALIA.Core;
 using GARSALIA.Optimization;
 
@@ -168,9 +167,7 @@ namespace GARSALIA.Geometry
 
 		public override IList<PointAndNormal> ProjectPoints(List<NVector3> measuredPts, List<NVector3f> measuredDirsPartToInst, CancellationToken cancelToken = default)
 		{
-			var results = new PointAndNormal[measuredPts.Count];
-			Parallel.For(0, measuredPts.Count, i => results[i] = ProjectPoint(measuredPts[i], NVector3f.Invalid));
-			return results;
+			return this.ProjectPointsUsingSingle(measuredPts, cancelToken);
 		}
 	}
 }
