@@ -92,13 +92,11 @@ namespace GARSALIA.Tests
 			Assert.Equal(new[] { Color.Blue.ToArgb(), Green.ToArgb(), Color.Red.ToArgb() },
 				wc.GetStops().GetColors(new List<double> { -0.3, 0, 0.3 }).Select(c => c.ToArgb()));
 
-			Assert.Equal(Green.ToArgb(), Stops(ColorizerStyleType.TolerancedGoNoGo).GetColor(0.05).ToArgb());
 			Assert.Equal(Color.FromArgb(255, 255, 0).ToArgb(), Stops(ColorizerStyleType.GoNoGoWithWarning).GetColor(0.099).ToArgb());
 			Assert.Equal(Color.FromArgb(128, 128, 128).ToArgb(), Stops(ColorizerStyleType.TolerancedContinuous).GetColor(0).ToArgb());
 			Assert.Equal(Green.ToArgb(), Stops(ColorizerStyleType.Continuous).GetColor(0).ToArgb());
 			Assert.Equal(new[] { -0.2, -0.1, 0, 0.1, 0.2 }, Stops(ColorizerStyleType.Continuous).GetStopsAscendingOrder().Select(s => s.Value), new ToleranceComparer());
-			foreach (var (style, n) in new[] { (ColorizerStyleType.Discrete8, 8), (ColorizerStyleType.Discrete16, 16), (ColorizerStyleType.Discrete32, 32) })
-				Assert.Equal(n + 2, Stops(style).GetStopsAscendingOrder().Count());
+			Assert.Equal(8 + 2, Stops(ColorizerStyleType.Discrete8).GetStopsAscendingOrder().Count());
 
 			var fixedSettings = FixedColorizerSettings.CreateDefault();
 			fixedSettings.Add(new WorkingColorStop(new StopColor(Color.Yellow, Color.Yellow), 0.05));

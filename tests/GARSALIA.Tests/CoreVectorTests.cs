@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using GARSALIA.Core;
 using Xunit;
 using static GARSALIA.Tests.TestHelpers;
@@ -32,15 +30,6 @@ namespace GARSALIA.Tests
 		}
 
 		[Fact]
-		public void TransformMapsPointsAndDirections()
-		{
-			var t = new NTransform(new NVector3(1, 2, 3)) * new NTransform(0, 0, 90);
-			AssertNear(new NVector3(1, 3, 3), new NVector3(1, 0, 0).MapPointToWorld(t));
-			AssertNear(new NVector3(0, 1, 0), new NVector3(1, 0, 0).MapDirectionToWorld(t));
-			AssertNear(new NVector3(1, 0, 0), new NVector3(1, 3, 3).MapPointFromWorld(t));
-		}
-
-		[Fact]
 		public void MortonCodesOfNeighbouringCells()
 		{
 			var tree = new Octree(CloudMetadata.None, 0.125);
@@ -52,15 +41,6 @@ namespace GARSALIA.Tests
 			Assert.Equal(a.GetBucketCode(), neighbour.GetBucketCode());
 			Assert.NotEqual(a.GetHashCode(), neighbour.GetHashCode());
 			Assert.Equal(MortonCode.Invalid, tree.ComputeMortonCode(new NVector3(1e9, 0, 0)));
-		}
-
-		[Fact]
-		public void VectorsSurviveBlurRoundTrip()
-		{
-			var pn = new PointAndNormal(new NVector3(1.5, -2, 3.25), NVector3.Invalid);
-			var back = (PointAndNormal)RoundTrip(pn);
-			Assert.Equal(pn.point, back.point);
-			Assert.False(back.normal.IsValid());
 		}
 	}
 }

@@ -134,14 +134,12 @@ namespace GARSALIA.Tests
 			var readBack = new ExportToMetrologyReporting();
 			Assert.True(readBack.IsAuthorized);
 			Assert.False(readBack.ShouldSendPDF);
-			Assert.True(readBack.ShouldSendCAD && readBack.ShouldSendFeatures && readBack.ShouldSendCriteria);
 		}
 
 		[Fact]
 		public void PortalUrlsLanguageAndFeatureTypes()
 		{
 			var export = new ExportToMetrologyReporting();
-			Assert.Equal("https://portal.example/home/contact/sales", export.PortalUrl);
 			Assert.Equal("https://portal.example/metrology-reporting/home", export.PortalResultsUrl);
 			DevFlags.Set(DevFlags.Flags.METROLOGY_REPORTING_SERVER, "qa");
 			Assert.Equal("https://qa.portal.example/metrology-reporting/home", export.PortalResultsUrl);

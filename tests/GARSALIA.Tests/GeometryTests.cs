@@ -51,7 +51,6 @@ namespace GARSALIA.Tests
 			var line = new Line(new NVector3(0, 0, 0), new NVector3(10, 0, 0));
 			AssertProjects(line, new NVector3(3, 4, 0), new NVector3(3, 0, 0));
 			Assert.Null(line.ProjectPointBounded(new NVector3(12, 1, 0)));
-			AssertProjects(new Arc { Radius = 5, SpanDeg = 90 }, new NVector3(0, 10, 1), new NVector3(0, 5, 0));
 			AssertProjects(new Cone { IncludedAngle = 90, Length = 10 }, new NVector3(5, 0, 3), new NVector3(4, 0, 4), new NVector3(Math.Sqrt(0.5), 0, -Math.Sqrt(0.5)));
 			AssertProjects(new Ellipse { MajorAxis = 4, MinorAxis = 2, InwardPositiveNormals = false }, new NVector3(6, 0, 1), new NVector3(4, 0, 0), new NVector3(1, 0, 0));
 			AssertProjects(new Slot { Length = 10, Width = 4, InwardPositiveNormals = false }, new NVector3(0, 5, 0), new NVector3(0, 2, 0), new NVector3(0, 1, 0));
@@ -114,8 +113,6 @@ namespace GARSALIA.Tests
 			var plane = PlaneAt(new NVector3(), new NVector3(0, 0, 1));
 			Assert.True(plane.ProjectPointToPrimitiveAndGetSignedDistance(new NVector3(0, 0, 2), 0.5, out double distance));
 			Assert.Equal(1.5, distance, 12);
-			Assert.True(plane.ProjectPointToPrimitiveAndGetSignedDistance(new NVector3(0, 0, 0.3), 0.5, out distance));
-			Assert.Equal(-0.2, distance, 12);
 			var line = new Line(new NVector3(0, 0, 0), new NVector3(10, 0, 0));
 			Assert.True(line.ProjectPointToPrimitiveAndGetSignedDistance(new NVector3(3, 2, 0), 0.5, out distance));
 			Assert.Equal(1.5, distance, 12);

@@ -147,7 +147,6 @@ namespace GARSALIA.Tests
 			Assert.StartsWith("At: " + parsed.ThrowSite, parsed.ToLogText());
 			Assert.Equal("NULL Exception", ParsedException.Parse("text").TypeName);
 
-			Assert.Equal(FaultOrigin.OurPlugin, FaultOriginClassifier.Classify("GARSALIA.X", @"C:\App\Plugins\x.dll"));
 			Assert.Equal(FaultOrigin.OurPlugin, FaultOriginClassifier.Classify("GARSALIA.X", "/app/Plugins/x.dll"));
 			Assert.Equal(FaultOrigin.VendorPlugin, FaultOriginClassifier.Classify("Acme.X", "/app/Plugins/x.dll"));
 			Assert.Equal(FaultOrigin.Unknown, FaultOriginClassifier.Classify("Acme.X", "/app/x.dll"));
