@@ -15,8 +15,8 @@ namespace GARSALIA.Core
         public const double DegreesToRadians = Math.PI / 180.0;
 
         /// <summary>
-        /// Set by test runs before anything else touches Core; it keeps MemoryUtilities from
-        /// starting its operating-system monitor.
+        /// When set before MemoryUtilities is first touched (by a test run), it keeps
+        /// MemoryUtilities from starting its operating-system monitor.
         /// </summary>
         public static bool InUnitTest { get; set; }
 

@@ -238,7 +238,7 @@ namespace GARSALIA.Enterprise.MetrologyReporting
             _nexusUploadDataCallback = new UploadCallbackStringParam((IntPtr _, string sResponse) =>
            {
                var response = JsonConvert.DeserializeObject<UploaderReturnObject>(sResponse);
-               // A response of JSON null deserializes to null and is reported as Unknown.
+               // A response of JSON null deserializes to null and is reported as UnknownResponse.
                if(response == null)
                {
                    OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.UnknownResponse);
@@ -246,7 +246,7 @@ namespace GARSALIA.Enterprise.MetrologyReporting
                    return;
                }
                // Only these four codes map to specific statuses; any other code, for example 403,
-               // becomes Unknown.
+               // becomes UnknownResponse.
                switch (response.statusCode) {
                    case 200:
                        OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.Success);

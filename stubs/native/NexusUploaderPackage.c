@@ -7,8 +7,7 @@
  * Every call answers synchronously, before it returns, through the callback with a JSON object
  * {"statusCode":..., "message":..., "settings":..., "payload":...}:
  * - UploadDataToNexus: a local upload. 401 when the settings carry no
- *   uploaderSettings.authorizationToken (or, if NEXUS_STUB_TOKEN is set, another one); no token is
- *   ever made up. 400 when the payload is not a JSON object or a file named in a "Filename" of it
+ *   uploaderSettings.authorizationToken; no token is ever made up. 400 when the payload is not a JSON object or a file named in a "Filename" of it
  *   is missing. Else payload.json and those files are written to a new folder
  *   <outbox>/<UTC time>-<n>, outbox = $NEXUS_STUB_OUTBOX or $TMPDIR/NexusOutbox (/tmp/NexusOutbox):
  *   200, or 500 when writing fails.
@@ -277,11 +276,10 @@ static int store(const char16_t *jsonData, char *folder, size_t size)
 
 void UploadDataToNexus(const char16_t *jsonData, callback cb, const char16_t *settingsJson, void *extraData)
 {
-	const char *expected = getenv("NEXUS_STUB_TOKEN");
 	const char16_t *v;
 	char *token = settingsJson ? string_value(find_value(settingsJson, "authorizationToken")) : NULL;
 	char folder[4096];
-	int refused = !token || !*token || (expected && *expected && strcmp(token, expected) != 0);
+	int refused = !token || !*token;
 	free(token);
 	if (refused) {
 		answer_status(cb, extraData, 401, "Not authorized: no valid authorization token in the settings", NULL);

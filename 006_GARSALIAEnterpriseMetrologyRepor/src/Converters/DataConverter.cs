@@ -46,7 +46,6 @@ namespace GARSALIA.Enterprise.MetrologyReporting.Converters
                     FeatureId = enterpriseFeature.FeatureId,
                     FeatureType = enterpriseFeature.FeatureType,
                     FeatureName = enterpriseFeature.FeatureName,
-                    SourceUnits = MRFeatureUnits,
                 };
                 convertedFeature.NominalGeometry = enterpriseFeature.NominalGeometry?
                     .Convert(enterpriseFeature.SourceUnits, MRFeatureUnits);
