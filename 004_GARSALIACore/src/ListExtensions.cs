@@ -3,7 +3,6 @@
  * index and move whole blocks of points around.
  */
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace GARSALIA.Core.ExtensionMethods
@@ -23,21 +22,9 @@ namespace GARSALIA.Core.ExtensionMethods
         }
 
         /// <summary>
-        /// The list's own storage array when it holds exactly Count items, which saves a copy for a
-        /// list made with its final capacity; otherwise a copy of the items.
+        /// The items as an array.
         /// </summary>
-        public static T[] GetInternalArray<T>(this List<T> list)
-        {
-            T[] items = ListStorage<T>.Items(list);
-            return items.Length == list.Count ? items : list.ToArray();
-        }
-
-        // The accessor of a generic type's field has to sit in a type with the same type parameters.
-        private static class ListStorage<T>
-        {
-            [UnsafeAccessor(UnsafeAccessorKind.Field, Name = "_items")]
-            public static extern ref T[] Items(List<T> list);
-        }
+        public static T[] GetInternalArray<T>(this List<T> list) => list.ToArray();
 
         /// <summary>
         /// Removes the item at index without shifting the rest: the item at lastIndex (the last

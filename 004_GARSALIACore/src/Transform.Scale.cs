@@ -45,17 +45,8 @@ namespace GARSALIA.Core
         /// The reflection in the plane through pt with the normalized normal dir:
         /// I − 2·n·nᵀ with translation 2·n·(n·pt).
         /// </summary>
-        public static Transform MirrorAboutPlane(in NVector3 pt, in NVector3 dir)
-        {
-            dir.VerifyNormalized();
-            double x = dir.x, y = dir.y, z = dir.z, cm = -dir.Dot(pt);
-            var mirrorMatrix = new double[16] {
-                -2*x*x + 1,     -2*x*y,       -2*x*z,    -2*x*cm,
-                  -2*x*y,    -2*y*y + 1,      -2*y*z,    -2*y*cm,
-                  -2*x*z,       -2*y*z,    -2*z*z + 1,   -2*z*cm,
-                     0,          0,          0,       1 };
-            return FromRowMajorArray(mirrorMatrix);
-        }
+        public static Transform MirrorAboutPlane(in NVector3 pt, in NVector3 dir) =>
+            FromRowMajorArray(NTransform.MirrorAboutPlane(pt, dir).GetAsRowMajorArray());
 
         /// <summary>
         /// Origin at origPt, X axis towards xAxisPt, Y axis in the plane of the three points on

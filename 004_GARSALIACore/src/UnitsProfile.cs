@@ -18,14 +18,6 @@ namespace GARSALIA.Core
         {
         }
 
-        public UnitsProfile(UnitsProfile u)
-        {
-            LengthUnits = u.LengthUnits;
-            AngleUnits = u.AngleUnits;
-            PressureUnits = u.PressureUnits;
-            TemperatureUnits = u.TemperatureUnits;
-        }
-
         protected UnitsProfile(BlurSerializer s)
         {
             LengthUnits = s.Read<UnitOfLength.UnitType>();
