@@ -53,11 +53,23 @@ namespace GARSALIA.Optimization
 
         protected override bool SolveInternal()
         {
+            var startPerturbGain = PerturbGain;
+            try
+            {
+                return DirectSearch();
+            }
+            finally
+            {
+                PerturbGain = startPerturbGain;
+            }
+        }
+
+        private bool DirectSearch()
+        {
             problem.GetXFromObject(x);
             problem.GetPerturbationValues(dx);
 
             var expectIterations = CalculateTotalDecaySteps();
-            var startPerturbGain = PerturbGain;
 
             iterationCount = 0;
             evaluationCount = 0;
@@ -116,7 +128,6 @@ namespace GARSALIA.Optimization
 
             Evaluate(rhs, true);
             finalObjective = lastBaseObjective.SafeSqrt();
-            PerturbGain = startPerturbGain;
 
             if (EnableDebugTraces)
                 logger.Info($"Solver finished.  Iterations {IterationCount}, Evaluations {EvaluationCount}, Objective {FinalObjective}");

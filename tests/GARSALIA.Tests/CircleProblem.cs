@@ -9,6 +9,7 @@ namespace GARSALIA.Tests
 	{
 		public double[] Values = { 0.5, -0.3, 1.5, 4 };
 		public Exception ThrowOnEvaluate;
+		public bool ThrowOnFinalEvaluation;
 		private readonly double[][] points;
 
 		public CircleProblem()
@@ -36,6 +37,7 @@ namespace GARSALIA.Tests
 		public void EvaluateSystem(double[] rhsResult, bool finalEvaluation = false, CancellationToken cancelToken = default)
 		{
 			if (ThrowOnEvaluate != null) throw ThrowOnEvaluate;
+			if (ThrowOnFinalEvaluation && finalEvaluation) throw new InvalidOperationException("final");
 			for (var i = 0; i < points.Length; i++)
 			{
 				var dx = points[i][0] - Values[0];

@@ -31,12 +31,21 @@ namespace GARSALIA.Tests
 		}
 
 		[Fact]
-		public void HookeJeevesFitsCircleTwice()
+		public void HookeJeevesFitsCircleTwiceAfterAFailedSolve()
 		{
 			var p = new CircleProblem();
 			var solver = new SystemSolverHookeJeeves(p);
 			Assert.True(solver.Solve());
 			AssertCircle(p, 1e-4);
+			p.Values = new[] { 0.5, -0.3, 1.5, 4 };
+			Assert.True(solver.Solve());
+			AssertCircle(p, 1e-4);
+
+			// a Solve that fails on its final evaluation leaves the gain as it was
+			p.Values = new[] { 0.5, -0.3, 1.5, 4 };
+			p.ThrowOnFinalEvaluation = true;
+			Assert.False(solver.Solve());
+			p.ThrowOnFinalEvaluation = false;
 			p.Values = new[] { 0.5, -0.3, 1.5, 4 };
 			Assert.True(solver.Solve());
 			AssertCircle(p, 1e-4);
