@@ -153,6 +153,7 @@ namespace GARSALIA.Core
         /// <param name="other">The other octree.</param>
         public override void MergeOctree(IOctree other)
         {
+            _boundingBox = null;
             if (other is VoxelOctree otherV)
             {
                 AddData(otherV.GetAllPointsAsReference(), otherV.GetAllDirectionsAsReference(), otherV.GetAllIntensitiesAsReference(), otherV.GetAllErrorsAsReference(), otherV.GetAllQualitiesAsReference(), otherV.GetAllBoundaryIndicesAsReference());

@@ -186,6 +186,8 @@ namespace GARSALIA.Core
         /// <param name="octreeToMerge">The other octree.</param>
         public override void MergeOctree(IOctree octreeToMerge)
         {
+            _boundingBox = null;
+
             //because we decided its okay to not have an octree that contains duplicate points with a different fine system,
             //we can just iterate over other's known buckets (which necessarily supports being able to merge)
             //iterate over other's buckets

@@ -81,7 +81,9 @@ namespace GARSALIA.Tests
 			a.AddData(new List<NVector3> { new(0, 0, 0), new(1, 0, 0) }, qualities: new byte[] { 7, 8 });
 			var b = Make(CloudMetadata.Qualities);
 			b.AddData(new List<NVector3> { new(4, 0, 0) }, qualities: new byte[] { 9 });
+			Assert.Equal(1, a.GetBoundingBox().MaxPt.x);
 			a.MergeOctree(b);
+			Assert.Equal(4, a.GetBoundingBox().MaxPt.x);
 			Assert.Equal(new[] { 2 }, Sorted(a.GetIndicesInRadius(new NVector3(4, 0, 0), 0.5)));
 			a.Clear();
 			a.AddData(new List<NVector3> { new(2, 0, 0) }, qualities: new byte[] { 1 });
