@@ -341,10 +341,5 @@ namespace GARSALIA.Geometry
 
       return (simPts, simDirs);
     }
-
-    public bool TryGetLineThatIntersectsWithinGeom( Line extensionLine, out Line lineThroughGeom )
-    {
-      return ToLine().TryGetLineThatIntersectsWithinGeom( extensionLine, out lineThroughGeom );
-    }
   }
 }

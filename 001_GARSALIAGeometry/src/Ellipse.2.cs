@@ -239,15 +239,5 @@ namespace GARSALIA.Geometry
 
             return (simPts, simDirs);
         }
-
-        public bool TryGetLineThatIntersectsWithinGeom( Line extensionLine, out Line lineThroughGeom )
-        {
-            var outline = new List<NVector3>();
-            for( int i = 0; i < 36; i++ )
-                outline.Add( new NVector3( this.MajorAxis * Math.Cos( i * Math.PI / 18 ), this.MinorAxis * Math.Sin( i * Math.PI / 18 ), 0 ).MapPointToWorld( this.Frame ) );
-            var boundPlane = new BoundedPlane( this.GetPlane() );
-            boundPlane.SetBoundingPoints( outline, true );
-            return boundPlane.TryGetLineThatIntersectsWithinGeom( extensionLine, out lineThroughGeom );
-        }
     }
 }

@@ -48,6 +48,5 @@ namespace GARSALIA.Geometry
 
 	public interface IFindLineIntersection
 	{
-		bool TryGetLineThatIntersectsWithinGeom(Line extensionLine, out Line lineThroughGeom);
 	}
 }

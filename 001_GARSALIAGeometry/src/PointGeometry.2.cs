@@ -69,15 +69,5 @@ namespace GARSALIA.Geometry
         }
 
         public NVector3 GetReduciblePoint() => GetOrigin();
-
-        /// <summary>
-        /// The point itself, moved along its normal by the planar offset (plus noise), measured along the normal.
-        /// </summary>
-        public (List<NVector3> pts, List<NVector3> dirs) SimulateMeasurements(double measurementSpacing, double noiseMagnitude, double planarOffset, double radialOffset)
-        {
-            var normal = Frame.GetZAxis();
-            var noise = noiseMagnitude > 0 ? Globals.Rand.GetDouble(-noiseMagnitude / 2, noiseMagnitude / 2) : 0;
-            return (new List<NVector3> { GetOrigin() + normal * (planarOffset + noise) }, new List<NVector3> { normal });
-        }
     }
 }

@@ -209,22 +209,5 @@ namespace GARSALIA.Geometry
             });
             return (simPts, simDirs);
         }
-
-        /// <summary>
-        /// The chord that the extension line cuts through the sphere.
-        /// </summary>
-        public bool TryGetLineThatIntersectsWithinGeom(Line extensionLine, out Line lineThroughGeom)
-        {
-            lineThroughGeom = null;
-            var start = extensionLine.GetOrigin();
-            var dir = extensionLine.GetAxis();
-            var along = GetOrigin().DistanceAlongAxisToPointGivenStartAndDirection(start, dir);
-            var halfChordSquared = Radius.Square() - GetOrigin().DistanceFromAxisToPointGivenStartAndDirection(start, dir).Square();
-            if (halfChordSquared < 0)
-                return false;
-            var halfChord = halfChordSquared.SafeSqrt();
-            lineThroughGeom = new Line(start + dir * (along - halfChord), start + dir * (along + halfChord));
-            return true;
-        }
     }
 }

@@ -272,13 +272,6 @@ namespace GARSALIA.Geometry
 
             return (simPts, simDirs);
         }
-
-        public bool TryGetLineThatIntersectsWithinGeom( Line extensionLine, out Line lineThroughGeom )
-        {
-            var boundPlane = new BoundedPlane( this.GetPlane() );
-            boundPlane.SetBoundingPoints( this.GetPointsAroundCircle( 36 ), true );
-            return boundPlane.TryGetLineThatIntersectsWithinGeom( extensionLine, out lineThroughGeom );
-        }
     }
 
     [Blur( "Cone", 2 )]
@@ -524,39 +517,6 @@ namespace GARSALIA.Geometry
         {
             double radius = distance * Math.Tan( this.IncludedAngle / 2 * Math.PI / 180.0 );
             return radius;
-        }
-
-        public bool TryGetLineThatIntersectsWithinGeom( Line extensionLine, out Line lineThroughGeom )
-        {
-            return new Line( this.GetRay() ).TryGetLineThatIntersectsWithinGeom( extensionLine, out lineThroughGeom );
-        }
-
-        /// <summary>
-        /// Rings of points from StartOffsetFromOrigin to Length, moved along the surface normal by the radial offset
-        /// (plus noise); the directions are the surface normals.
-        /// </summary>
-        public (List<NVector3> pts, List<NVector3> dirs) SimulateMeasurements( double measurementSpacing, double noiseMagnitude, double planarOffset, double radialOffset )
-        {
-            var simPts = new List<NVector3>();
-            var simDirs = new List<NVector3>();
-            var halfAngle = this.IncludedAngle / 2 * Math.PI / 180.0;
-            for( var z = Math.Max( this.StartOffsetFromOrigin, measurementSpacing ); z <= this.Length; z += measurementSpacing )
-            {
-                var r = this.GetRadiusAtDistanceFromVertex( z );
-                var numPts = Circle.CalculateNumSimMeas( r, measurementSpacing );
-                for( int i = 0; i < numPts; i++ )
-                {
-                    var angle = 360.0 * i / numPts;
-                    var normal = new NVectorCylindric( Math.Cos( halfAngle ), angle, -Math.Sin( halfAngle ) ).GetCartesian();
-                    if( this.InwardPositiveNormals )
-                        normal = normal.Reverse();
-                    var noise = noiseMagnitude > 0 ? Globals.Rand.GetDouble( -noiseMagnitude / 2, noiseMagnitude / 2 ) : 0;
-                    var ptLocal = new NVectorCylindric( r, angle, z ).GetCartesian() + normal * (radialOffset + noise);
-                    simPts.Add( ptLocal.MapPointToWorld( this.Frame ) );
-                    simDirs.Add( normal.MapDirectionToWorld( this.Frame ) );
-                }
-            }
-            return (simPts, simDirs);
         }
     }
 

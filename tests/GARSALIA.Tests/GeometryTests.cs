@@ -160,9 +160,11 @@ namespace GARSALIA.Tests
 			Assert.Equal(2, plane.EvaluatePoint(new NVector3(0, 0, 3)), 9);
 
 			var features = new GeometryBase[] { c5, new Cylinder { Radius = 2, Length = 5 }, new Ellipse { MajorAxis = 4, MinorAxis = 2 }, a, new Slot { Length = 10, Width = 4 }, new Sphere(new NVector3(), 5), new BoundedPlane(), new Cone { IncludedAngle = 90, Length = 3 }, new PointGeometry(new NVector3(1, 2, 3), new NVector3(0, 0, 1)) };
-			foreach (var g in features)
+			// the first seven simulate measurements
+			foreach (var g in features.Take(7))
 			{
-				var (points, directions) = ((ISimulateMeasurements)g).SimulateMeasurements(1, 0, 0.5, 0.25);
+				var simulated = ((dynamic)g).SimulateMeasurements(1, 0, 0.5, 0.25);
+				List<NVector3> points = simulated.Item1, directions = simulated.Item2;
 				Assert.NotEmpty(points);
 				Assert.Equal(points.Count, directions.Count);
 				// each point lies off the surface by the planar and the radial offset at most
