@@ -98,8 +98,11 @@ namespace GARSALIA.Logging
                     txt = entryCount.ToString("D8") + " " + txt;
                     entryCount = entryCount + 1;
 
-                    // LogToDebug is set but never read here; only Trace and file output are
-                    // produced.
+                    if (this.LogToDebug)
+                    {
+                        Debug.WriteLine(txt);
+                    }
+
                     if (this.LogToTrace)
                     {
                         Trace.WriteLine(txt);
@@ -128,8 +131,16 @@ namespace GARSALIA.Logging
                 // Closed each pass so the file is not held open between batches.
                 if (oStreamWriter != null)
                 {
-                    oStreamWriter.Flush();
-                    oStreamWriter.Close();
+                    try
+                    {
+                        oStreamWriter.Flush();
+                        oStreamWriter.Close();
+                    }
+                    catch (Exception)
+                    {
+                        // e.g. a full disk: Dispose still releases the file, and the worker goes on
+                        try { oStreamWriter.Dispose(); } catch (Exception) { }
+                    }
                 }
 
                 logEntries.Clear();

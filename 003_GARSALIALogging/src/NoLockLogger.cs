@@ -83,6 +83,11 @@ namespace GARSALIA.Logging
 					line = counter.ToString("D8") + " " + line;
 					counter ++;
 
+                    if (LogToDebug)
+                    {
+						System.Diagnostics.Debug.WriteLine(line);
+					}
+
                     if (LogToTrace)
                     {
 						System.Diagnostics.Trace.WriteLine(line);
@@ -108,8 +113,16 @@ namespace GARSALIA.Logging
 				// Close the text file
 				if (textFile != null)
 				{
-					textFile.Flush();
-					textFile.Close();
+					try
+					{
+						textFile.Flush();
+						textFile.Close();
+					}
+					catch (Exception)
+					{
+						// e.g. a full disk: Dispose still releases the file, and the worker goes on
+						try { textFile.Dispose(); } catch (Exception) { }
+					}
 				}
 
 				// Clear the list

@@ -106,12 +106,24 @@ namespace GARSALIA.Tests
 		[Fact]
 		public void NoLockLoggerQueuesToTrace()
 		{
+			// /dev/full stands for a full disk
+			string full = System.Reflection.Assembly.GetEntryAssembly().Location + ".full.txt";
+			File.Delete(full);
+			File.CreateSymbolicLink(full, "/dev/full");
 			var lines = CaptureTrace(() =>
 			{
 				var log = new LogItNoLockLogger(new NoLockLogger { LogToTrace = true }, "NL2");
 				log.Warn("with trace", new Exception("exmsg"));
+				new NoLockLogger().WriteLine("debug output by default");
+				var onFullDisk = new NoLockLogger { LogToDebug = false, LogToFile = true, LogFileSuffix = "full" };
+				onFullDisk.WriteLine("lost");
+				Thread.Sleep(300);
+				onFullDisk.LogToTrace = true;
+				onFullDisk.WriteLine("after a full disk");
 			}, 400);
 			Assert.Contains(lines, l => l.StartsWith("00000000 [") && l.EndsWith("] LN:WARN |NL2-> with trace exmsg"));
+			Assert.Contains(lines, l => l.EndsWith("] debug output by default"));
+			Assert.Contains(lines, l => l.EndsWith("] after a full disk"));
 		}
 
 		[Fact]
