@@ -237,8 +237,9 @@ namespace GARSALIA.Enterprise.MetrologyReporting
         {
             _nexusUploadDataCallback = new UploadCallbackStringParam((IntPtr _, string sResponse) =>
            {
-               var response = JsonConvert.DeserializeObject<UploaderReturnObject>(sResponse);
-               // A response of JSON null deserializes to null and is reported as UnknownResponse.
+               UploaderReturnObject response = null;
+               try { response = JsonConvert.DeserializeObject<UploaderReturnObject>(sResponse); } catch (JsonException) { }
+               // A response of JSON null, or of no JSON, gives null and is reported as UnknownResponse.
                if(response == null)
                {
                    OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.UnknownResponse);
@@ -277,8 +278,14 @@ namespace GARSALIA.Enterprise.MetrologyReporting
             // to disk and uploads the reviewed data.
             _nexusUploadStagingCallback = new NexusViewCallbackStringParam((_, sResponse) =>
            {
-               var response = JsonConvert.DeserializeObject<UploaderReturnObject>(sResponse);
-               if(response.statusCode == 499)
+               UploaderReturnObject response = null;
+               try { response = JsonConvert.DeserializeObject<UploaderReturnObject>(sResponse); } catch (JsonException) { }
+               if(response == null)
+               {
+                   OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.UnknownResponse);
+                   logger.Trace("Unknown Response from Nexus Uploader: " + sResponse);
+               }
+               else if(response.statusCode == 499)
                {
                     // cancelled
                     this.OnStatusUpdated?.Invoke(this, EnterpriseUploadStatus.Cancelled);
@@ -290,9 +297,9 @@ namespace GARSALIA.Enterprise.MetrologyReporting
                    if (response.settings != null) UpdateSettings(response.settings);
                     
                     // The payload is read from the raw JSON, which keeps any edits made in the
-                    // window exactly as sent; without a payload, the originally converted data is
-                    // uploaded.
-                    var payload = JObject.Parse(sResponse)["payload"]?.ToString();
+                    // window exactly as sent; without a payload, or with a null one, the originally
+                    // converted data is uploaded.
+                    var payload = JObject.Parse(sResponse)["payload"] is JToken token && token.Type != JTokenType.Null ? token.ToString() : null;
                    var finalJson = payload ?? jsonData;
                    // Reassigns the captured parameter so the upload uses the merged settings
                    // rather than those from before the review.

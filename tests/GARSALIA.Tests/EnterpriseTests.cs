@@ -4,6 +4,7 @@ using System.Composition.Hosting;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using GARSALIA.Core;
 using GARSALIA.Enterprise;
@@ -100,6 +101,15 @@ namespace GARSALIA.Tests
 			setenv("NEXUS_STUB_CANCEL", "1", 1);
 			export.ExportData(data);
 			Assert.Equal(EnterpriseUploadStatus.Cancelled, statuses.Last());
+
+			// review replies of JSON null, of no JSON, and with a null payload
+			var review = (Delegate)typeof(ExportToMetrologyReporting).GetField("_nexusUploadStagingCallback", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(export);
+			review.DynamicInvoke(IntPtr.Zero, "null");
+			review.DynamicInvoke(IntPtr.Zero, "not json");
+			Assert.Equal(new[] { EnterpriseUploadStatus.UnknownResponse, EnterpriseUploadStatus.UnknownResponse }, statuses.TakeLast(2));
+			review.DynamicInvoke(IntPtr.Zero, "{\"statusCode\":200,\"payload\":null}");
+			Assert.Equal(EnterpriseUploadStatus.Success, statuses.Last());
+			Assert.Equal(25.4, (double)Payloads().Last()["FeaturesData"][0]["NominalCenterX"], 9);
 		}
 
 		[Fact]
