@@ -132,14 +132,14 @@ namespace GARSALIA.Geometry
             result.normal = normal;
             return result;
         }
-        public bool ProjectPointToPrimitivePlane(NVector measuredPt)
+        public PointAndNormal ProjectPointToPrimitivePlane(NVector measuredPt)
         {
             var result = new PointAndNormal();
             NVector measuredPtInCircFrame = !Frame * measuredPt;
             measuredPtInCircFrame.z = 0;//fix point to circle plane
             result.point = Frame * measuredPtInCircFrame;
             result.normal = GetAxis();//UnitVector pointing in circle frame z
-            return true;
+            return result;
         }
 
         public List<NVector> GetPointsAroundCircle(int num)

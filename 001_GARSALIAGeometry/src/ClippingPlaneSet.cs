@@ -102,7 +102,7 @@ namespace GARSALIA.Geometry
         public static ClippingPlaneSet CombineSets(ClippingPlaneSet a, ClippingPlaneSet b)
         {
             var rtn = new ClippingPlaneSet();
-            if (a != null)
+            if (a?.clipPlanes != null)
             {
                 foreach (var plane in a.clipPlanes)
                 {
@@ -110,7 +110,7 @@ namespace GARSALIA.Geometry
                 }
             }
 
-            if (b != null)
+            if (b?.clipPlanes != null)
             {
                 foreach (var plane in b.clipPlanes)
                 {

@@ -163,6 +163,8 @@ namespace GARSALIA.Geometry
 			plane.GetCoefficients(out abcNorm2, out d2);
 			if (!abcNorm1.IsEqualWithinToleranceDegrees(abcNorm2, angleToleranceDeg, treatOppositeDirectionAsEqual))
 				return false;
+			if (treatOppositeDirectionAsEqual && abcNorm1.Dot(abcNorm2) < 0)
+				d2 = -d2;
 			if (!(d1.IsEqualWithinTolerance(d2, linearTolerance)))
 				return false;
 			return true;
