@@ -133,21 +133,18 @@ namespace GARSALIA.Geometry
             {
                 NVector pt1 = pts[i - 1];
                 NVector pt2 = pts[i];
-                double a = (pt1 - pt0).LengthXY();
-                double b = (pt1 - pt2).LengthXY();
-                double c = (pt2 - pt0).LengthXY();
-                double s = (a + b + c) / 2.0;
+                double s = ((pt1.x - pt0.x) * (pt2.y - pt0.y) - (pt1.y - pt0.y) * (pt2.x - pt0.x)) / 2.0; // signed area of the fan triangle
                 NVector sum = (pt1 + pt2 + pt0) / 3;
                 segments.Add(new Tuple<double, NVector>(s, sum));
             }
-            double totalLength = segments.Sum(tuple => tuple.Item1);
-            if (totalLength < 0.0001)
+            double totalArea = segments.Sum(tuple => tuple.Item1);
+            if (Math.Abs(totalArea) < 0.0001)
                 return null;
             List<NVector> weightedAveList = segments.Select(tuple => tuple.Item2 * tuple.Item1).ToList();
             var ptSumVector = new NVector();
             foreach (NVector p in weightedAveList)
                 ptSumVector = ptSumVector + p;
-            return ptSumVector / totalLength;
+            return ptSumVector / totalArea;
         }
         private List<NVector> ComputeBoundingPoints(IEnumerable<NVector> worldPointsIn, bool convexHull)
         {
