@@ -230,7 +230,7 @@ namespace GARSALIA.Geometry
                 NVector3 pt = new NVector3( radius * cos, radius * sin, planarOffset );
                 pt = pt.MapPointToWorld( this.Frame );
 
-                NVector3 meaDir = this.Frame.GetZAxis();
+                NVector3 meaDir = new NVector3( cos, sin, 0 ).MapDirectionToWorld( this.Frame );
                 if( this.InwardPositiveNormals )
                     meaDir = -1 * meaDir;
                 simPts[i] = pt;

@@ -169,6 +169,10 @@ namespace GARSALIA.Tests
 				// each point lies off the surface by the planar and the radial offset at most
 				Assert.All(points, p => Assert.True((p - g.ProjectPoint(p, NVector3f.Invalid).point).Length() <= Math.Sqrt(0.5 * 0.5 + 0.25 * 0.25) + 1e-9, g.GetType().Name));
 			}
+			// an ellipse is probed along its radius in its plane, toward the centre for inward normals
+			var (ellipsePts, ellipseDirs) = new Ellipse { MajorAxis = 4, MinorAxis = 2 }.SimulateMeasurements(1, 0, 0, 0.25);
+			for (int i = 0; i < ellipsePts.Count; i++)
+				AssertNear(ellipsePts[i].Normalize().Reverse(), ellipseDirs[i]);
 
 			foreach (var g in features.Concat(new GeometryBase[] { arc, new Torus { MajorRadius = 5, MinorRadius = 1 }, new Paraboloid { FocalLength = 1, Length = 5 }, new Plane() }))
 			{
