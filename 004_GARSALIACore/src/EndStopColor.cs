@@ -81,7 +81,8 @@ namespace GARSALIA.Core {
             _color = newColor;
             ModifyAdjacentBelowStop(newColor);
             ModifyAdjacentAboveStop(newColor);
-            OnPropertyChanged();
+            OnPropertyChanged(nameof(Above));
+            OnPropertyChanged(nameof(Below));
         }
 
         private void ModifyAdjacentBelowStop(Color newColor) {

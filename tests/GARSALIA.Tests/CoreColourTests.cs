@@ -155,7 +155,10 @@ namespace GARSALIA.Tests
 			Assert.True(a.IsProfileEqual(b));
 			a.Apply(a.FactoryDefaults);
 			Assert.True(a.IsProfileEqual(DynamicColorizerSettings.CreateDefault()));
+			var changed = new List<string>();
+			a.StopColorSettings.HighLimit.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
 			a.StopColorSettings.HighLimit.Above = Color.Purple;
+			Assert.Equal(new[] { "Above", "Below" }, changed);
 			((DynamicColorizerSettings)a.FactoryDefaults).StopColorSettings.LowLimit.Above = Color.Orange;
 			var fresh = DynamicColorizerSettings.CreateDefault();
 			Assert.Equal(Color.Red, fresh.StopColorSettings.HighLimit.Above);
