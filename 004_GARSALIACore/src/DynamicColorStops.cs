@@ -131,6 +131,7 @@ namespace GARSALIA.Core
                     HighLimit = HighLimit?.StopColor,
                     HighTolerance = HighTolerance?.StopColor,
                     HighWarning = HighWarning?.StopColor,
+                    PercentStops = PercentStops?.Select(p => p.StopColor).OfType<IPercentStopColor>().ToList(),
                     LowWarning = LowWarning?.StopColor,
                     LowTolerance = LowTolerance?.StopColor,
                     LowLimit = LowLimit?.StopColor

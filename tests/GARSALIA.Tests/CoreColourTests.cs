@@ -97,6 +97,7 @@ namespace GARSALIA.Tests
 			Assert.Equal(Green.ToArgb(), Stops(ColorizerStyleType.Continuous).GetColor(0).ToArgb());
 			Assert.Equal(new[] { -0.2, -0.1, 0, 0.1, 0.2 }, Stops(ColorizerStyleType.Continuous).GetStopsAscendingOrder().Select(s => s.Value), new ToleranceComparer());
 			Assert.Equal(8 + 2, Stops(ColorizerStyleType.Discrete8).GetStopsAscendingOrder().Count());
+			Assert.Equal(3, ((IStopColors)Stops(ColorizerStyleType.Continuous)).PercentStops?.Count);
 
 			var fixedSettings = FixedColorizerSettings.CreateDefault();
 			fixedSettings.Add(new WorkingColorStop(new StopColor(Color.Yellow, Color.Yellow), 0.05));
