@@ -117,9 +117,10 @@ namespace GARSALIA.Core
             return Equals((LimitStopValueSettings) obj);
         }
 
+        // The two doubles are left out, as Equals compares them within a tolerance.
         public override int GetHashCode()
         {
-            return HashCode.Combine((int) _behavior, _userDefinedValue, _percentOfTolerance);
+            return HashCode.Combine((int) _behavior);
         }
 
         public override string ToString()

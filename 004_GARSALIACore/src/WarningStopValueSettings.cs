@@ -106,9 +106,10 @@ namespace GARSALIA.Core
             return Equals((WarningStopValueSettings) obj);
         }
 
+        // Both offsets are left out, as Equals compares them within a tolerance.
         public override int GetHashCode()
         {
-            return HashCode.Combine(_upperOffset, _lowerOffset);
+            return 0;
         }
 
         public override string ToString()

@@ -131,6 +131,11 @@ namespace GARSALIA.Tests
 			Assert.Contains(d.MakeCopy(), new HashSet<DynamicColorizerSettings> { d });
 			var f = FixedColorizerSettings.CreateDefault();
 			Assert.Contains(f.MakeCopy(), new HashSet<FixedColorizerSettings> { f });
+			var v1 = StopValueSettings.CreateDefault();
+			var v2 = StopValueSettings.CreateDefault();
+			v1.HighLimitSettings.UserSpecifiedValue = 0.1;
+			v2.HighLimitSettings.UserSpecifiedValue = 0.3 - 0.2;
+			Assert.Contains(v2, new HashSet<StopValueSettings> { v1 });
 		}
 
 		[Fact]
