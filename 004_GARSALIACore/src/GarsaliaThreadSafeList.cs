@@ -281,16 +281,19 @@ namespace GARSALIA.Core
             }
         }
 
+        // The lists' locks are taken one after the other, never one inside the other, so two
+        // threads working on the same two lists in opposite directions cannot deadlock.
         public void TransferElements(IThreadSafeList<T> source)
         {
+            List<T> sourceElements;
+            lock (source.GetLockObject ())
+            {
+                sourceElements = source.GetInternalUnSafeList ().ToList ();
+                source.GetInternalUnSafeList ().Clear ();
+            }
             lock (this)
             {
-                lock (source.GetLockObject ())
-                {
-                    var sourceElements = source.GetInternalUnSafeList ();
-                    internalList.AddRange (sourceElements);
-                    sourceElements.Clear ();
-                }
+                internalList.AddRange (sourceElements);
             }
         }
 
@@ -378,25 +381,30 @@ namespace GARSALIA.Core
             return internalList;
         }
 
+        // As in TransferElements, the source is copied under its own lock before this one is taken.
         public void AddRangeFullySafe (IThreadSafeList<T> source)
         {
+            List<T> sourceElements;
+            lock (source.GetLockObject ())
+            {
+                sourceElements = source.GetInternalUnSafeList ().ToList ();
+            }
             lock (this)
             {
-                lock (source.GetLockObject ())
-                {
-                    internalList.AddRange (source.GetInternalUnSafeList());
-                }
+                internalList.AddRange (sourceElements);
             }
         }
 
 		public void InsertRangeFullySafe (int destIndex, IThreadSafeList<T> source)
 		{
+			List<T> sourceElements;
+			lock (source.GetLockObject ())
+			{
+				sourceElements = source.GetInternalUnSafeList ().ToList ();
+			}
 			lock (this)
 			{
-				lock (source.GetLockObject ())
-				{
-					internalList.InsertRange (destIndex, source.GetInternalUnSafeList());
-				}
+				internalList.InsertRange (destIndex, sourceElements);
 			}
 		}
 
