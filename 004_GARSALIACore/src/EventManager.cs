@@ -80,11 +80,12 @@ namespace GARSALIA.Core
 		}
 		public void Dispose()
 		{
-			Dispose(true);
+			// waits for the dispose handlers, so they have finished and their failures reach the caller
+			Dispose(true).GetAwaiter().GetResult();
 			GC.SuppressFinalize(this);
 		}
 
-		private async void Dispose(bool disposing)
+		private async System.Threading.Tasks.Task Dispose(bool disposing)
 		{
 
 			if (_disposed) return;
