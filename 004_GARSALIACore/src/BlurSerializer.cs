@@ -616,13 +616,13 @@ namespace GARSALIA.Core
                 long read = 0;
                 while (read + 1024 <= length)
                 {
-                    read += _stream.Read(data, 0, 1024);
+                    read += _stream.ReadAtLeast(data, 1024);
                     stream.Write(data, 0, 1024);
                 }
                 int remainingBytes = (int)(length - read);
                 if (remainingBytes > 0)
                 {
-                    _stream.Read(data, 0, remainingBytes);
+                    _stream.ReadExactly(data, 0, remainingBytes);
                     stream.Write(data, 0, remainingBytes);
                 }
             }
@@ -684,7 +684,7 @@ namespace GARSALIA.Core
             var ptr = handle.AddrOfPinnedObject();
             using (var ums = new UnmanagedMemoryStream((byte*)ptr.ToPointer(), totalBytes))
             {
-                ums.CopyTo(_stream, totalBytes);
+                ums.CopyTo(_stream);
             }
             handle.Free();
         }
