@@ -240,7 +240,8 @@ namespace GARSALIA.Core
                     catch (Exception ex)
                     {
                         _logger.Error($"Caught exception {ex.GetType().Name} on NQueue thread {_executionThread.Name}. Execution will continue.");
-                        Debugger.Break();
+                        if (Debugger.IsAttached)
+                            Debugger.Break();
                     }
                     _packetList.Clear();
                 }

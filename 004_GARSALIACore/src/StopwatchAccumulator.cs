@@ -27,7 +27,7 @@ namespace GARSALIA.Core
 		
 		public void Report(ILogIt logger, string prefix)
 		{
-			if (_lastReportSW.Elapsed.TotalMilliseconds < _reportingFrequencyMS)
+			if (_lastReportSW.Elapsed.TotalMilliseconds < _reportingFrequencyMS || _values.Count == 0)
 				return;
 			
 			logger.Trace($"{prefix} count={_values.Count}, min={_values.Min()}, max={_values.Max()}, avg={_values.Avg()}");
