@@ -208,6 +208,8 @@ namespace GARSALIA.Core
 			}
 			catch (Exception)
 			{
+				// the file is read again on the next call
+				_valueOverridesFileLastWriteTime = null;
 			}
 		}
 

@@ -300,6 +300,7 @@ namespace GARSALIA.Core
                 catch (Exception e)
                 {
                     Debug.Assert (e == null);                    
+                    throw;
                 }
             }
 
