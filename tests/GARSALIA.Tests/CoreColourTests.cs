@@ -69,6 +69,8 @@ namespace GARSALIA.Tests
 			var pts = new List<PointAndNormal> { new(new NVector3(1, 2, 3), new NVector3(0, 0, 1)), new(new NVector3(-4, 5.5, 0.25), new NVector3(1, 0, 0)) { edgeProjection = true } };
 			var pts2 = ((PointList)RoundTrip(new PointList(pts))).Points;
 			Assert.Equal(pts.Select(p => (p.point, p.normal, p.edgeProjection)), pts2.Select(p => (p.point, p.normal, p.edgeProjection)));
+
+			Assert.Equal(3, ((Grid)RoundTrip(new Grid(new double[0, 3]))).Cells.GetLength(1));
 		}
 
 		[Fact]

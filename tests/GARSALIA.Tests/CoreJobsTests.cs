@@ -24,6 +24,16 @@ namespace GARSALIA.Tests
 		}
 	}
 
+	// A caller's document holding a grid of values.
+	[Blur("TestGrid")]
+	public class Grid : IBlurSerializable
+	{
+		public double[,] Cells;
+		public Grid(double[,] c) { Cells = c; }
+		protected Grid(BlurSerializer s) { Cells = s.Read2DArray<double>(); }
+		public void Serialize(BlurSerializer s) => s.Write(Cells);
+	}
+
 	public class CoreJobsTests
 	{
 		private static readonly NVector3 Far = new NVector3(5e6, 0, 0);
@@ -98,6 +108,23 @@ namespace GARSALIA.Tests
 			list.AddIfNew(3);
 			Assert.Single(list);
 
+			// transfers both ways at once between the same two lists
+			var other = new GarsaliaThreadSafeList<int>(Enumerable.Range(0, 100));
+			var movers = new[] { new Thread(() => { for (var i = 0; i < 20000; i++) list.TransferElements(other); }), new Thread(() => { for (var i = 0; i < 20000; i++) other.TransferElements(list); }) };
+			foreach (var m in movers) { m.IsBackground = true; m.Start(); }
+			Assert.All(movers, m => Assert.True(m.Join(10000)));
+			Assert.Equal(101, list.Count + other.Count);
+
+			// Dispose waits for the dispose handlers, and a handler's failure reaches its caller
+			var handled = false;
+			var events = new AsyncEventManager<string>("disposed");
+			events.Register("disposed", async _ => { await Task.Delay(50); handled = true; });
+			events.Dispose();
+			Assert.True(handled);
+			var failing = new AsyncEventManager<string>("disposed");
+			failing.Register("disposed", async _ => { await Task.Delay(50); throw new InvalidOperationException(); });
+			Assert.Throws<InvalidOperationException>(failing.Dispose);
+
 			var seen = new List<int>();
 			using (var nq = new NQueue<object>(pk => { lock (seen) seen.AddRange(pk.Cast<int>()); }, "nq"))
 			{
@@ -146,6 +173,14 @@ namespace GARSALIA.Tests
 			Assert.Equal(Math.Sqrt(2), spc.StdDev, 12);
 			Assert.Equal(spc.Cp, spc.Cpk, 12);
 			Assert.Equal(1 / Math.Sqrt(2), spc.Cp, 12);
+
+			// a report that falls due before any sample is skipped
+			var log = new RecordingLog();
+			var acc = new StopwatchAccumulator(0, 10);
+			acc.Report(log, "t");
+			acc.AddSample(System.Diagnostics.Stopwatch.StartNew());
+			acc.Report(log, "t");
+			Assert.Single(log.Lines);
 		}
 
 		[Fact]
