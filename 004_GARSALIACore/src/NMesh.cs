@@ -4,12 +4,13 @@
  * through the validating factory or the constructors. Every walk over faces, from counting and
  * validation to appending, compacting, filtering and STL export, steps through the face list by
  * reading a count and skipping count plus one entries. The face count is cached in a field that
- * starts at -1, is reset by Clear and is kept current by Append. Colours and normals may be per
- * vertex or per face, and Compact and the bounding-box filter remap or drop them to match the new
- * vertex numbering.
+ * starts at -1, is reset by Clear and ImportBinarySTL and is kept current by Append. Colours and
+ * normals may be per vertex or per face, and Compact and the bounding-box filter remap or drop them
+ * to match the new vertex numbering.
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -183,16 +184,16 @@ namespace GARSALIA.Core
 				_numFaces = 0;
 				// Each face occupies its count entry plus that many indices, so jumping Faces[i] +
 				// 1 lands on the next count. For {3,0,1,2,4,3,4,5,6}, i goes 0, 4, 9 and the
-				// result is 2.
+				// result is 2. A negative count, which validation rejects, still moves on by one.
 				int i = 0;
 				while (i < Faces.Count)
 				{
 					_numFaces++;
-					i += Faces[i] + 1;
+					i += Math.Max(Faces[i], 0) + 1;
 				}
 			}
 			// Later calls return the cached value unchanged, so any code that changes the face
-			// list must reset or update _numFaces, as Clear and Append do.
+			// list must reset or update _numFaces, as Clear, Append and ImportBinarySTL do.
 			return _numFaces;
 		}
 
@@ -512,9 +513,16 @@ namespace GARSALIA.Core
 			}
 
 			// Vertices, colours and normals are concatenated in order, which keeps per-vertex and
-			// per-face attributes aligned with the renumbered faces.
+			// per-face attributes aligned with the renumbered faces. Two meshes of one colour each
+			// keep that one colour, or, when the colours differ, get one colour per vertex.
 			_vertices.AddRange(other.Vertices);
-			_colors.AddRange(other.Colors);
+			if (Colors.Count != 1 || other.Colors.Count != 1)
+				_colors.AddRange(other.Colors);
+			else if (Colors[0] != other.Colors[0])
+			{
+				_colors.InsertRange(1, Enumerable.Repeat(Colors[0], vertAdjust - 1));
+				_colors.AddRange(Enumerable.Repeat(other.Colors[0], other.Vertices.Count));
+			}
 			_normals.AddRange(other.Normals);
 
 			if (_numFaces >= 0) // Only update if already calculated, otherwise we will update it later, when it is needed
@@ -576,11 +584,11 @@ namespace GARSALIA.Core
 							norms[1] = Normals[vertInds[1]];
 							norms[2] = Normals[vertInds[2]];
 							NVector3 n = NVectorListExtensions.Avg(norms);
-							stlMesh.Add(string.Format("facet normal {0} {1} {2}", n.x, n.y, n.z));
+							stlMesh.Add(string.Format(CultureInfo.InvariantCulture, "facet normal {0} {1} {2}", n.x, n.y, n.z));
 						}
 						else
 						{
-							stlMesh.Add(string.Format("facet normal {0} {1} {2}", Normals[currFace].x,
+							stlMesh.Add(string.Format(CultureInfo.InvariantCulture, "facet normal {0} {1} {2}", Normals[currFace].x,
 								        Normals[currFace].y, Normals[currFace].z));
 						}
 					}
@@ -589,7 +597,7 @@ namespace GARSALIA.Core
 					stlMesh.Add("   outer loop");
 					for (int i = 0; i < 3; i++)
 					{
-						stlMesh.Add(string.Format("      vertex {0} {1} {2}", vertices[i].x, vertices[i].y, vertices[i].z));
+						stlMesh.Add(string.Format(CultureInfo.InvariantCulture, "      vertex {0} {1} {2}", vertices[i].x, vertices[i].y, vertices[i].z));
 					}
 					stlMesh.Add("   endloop");
 					stlMesh.Add("endfacet");
@@ -615,9 +623,11 @@ namespace GARSALIA.Core
 			// Reads the binary layout: an 80-byte header, a 4-byte facet count, then one 50-byte
 			// record per facet. Each record holds a normal and three vertices, each as three
 			// 4-byte floats, followed by two attribute bytes that are never used.
+			// Faces are added below, so the cached face count is recomputed when next asked for.
+			_numFaces = -1;
 			try
 			{
-				using (var fs = File.Open(fileName, FileMode.Open))
+				using (var fs = File.Open(fileName, FileMode.Open, FileAccess.Read))
 				using (BinaryReader br = new BinaryReader(fs))
 				{
 					int i, k;
