@@ -659,15 +659,21 @@ namespace GARSALIA.Core
                 }
                 return 0;
             });
-            List<NVector3> rhsSorted = new List<NVector3>(rhs);
-            rhsSorted.Sort(sortComparator);
+            // rhsOrder[j] is the caller's index of rhsSorted[j]
+            int[] rhsOrder = Enumerable.Range(0, rhs.Count).OrderBy(j => rhs[j], sortComparator).ToArray();
+            List<NVector3> rhsSorted = rhsOrder.Select(j => rhs[j]).ToList();
 
             Parallel.For(0, lhs.Count, i =>
             {
-                int value = rhsSorted.BinarySearch(lhs[i], tolComparator);
-                if (value >= 0)
+                // Points within tolerance in x need not be in y order, so the search finds the
+                // first point not below x - tolerance and walks on through x + tolerance.
+                int value = rhsSorted.BinarySearch(new NVector3(lhs[i].x - tolerance, double.NegativeInfinity, double.NegativeInfinity), sortComparator);
+                if (value < 0) value = ~value;
+                while (value < rhsSorted.Count && rhsSorted[value].x <= lhs[i].x + tolerance && tolComparator.Compare(rhsSorted[value], lhs[i]) != 0)
+                    value++;
+                if (value < rhsSorted.Count && rhsSorted[value].x <= lhs[i].x + tolerance)
                 {
-                    results[i] = value;
+                    results[i] = rhsOrder[value];
                     return;
                 }
                 else
