@@ -798,7 +798,17 @@ namespace GARSALIA.Core
                 // The skew-symmetric differences equal 2·sin(angle) times the axis. For 90 degrees
                 // about Z they are (0, 0, 2), which normalizes to (0, 0, 1).
                 axis = new NVector3(
-                T[2, 1] - T[1, 2], T[0, 2] - T[2, 0], T[1, 0] - T[0, 1]).Normalize();
+                T[2, 1] - T[1, 2], T[0, 2] - T[2, 0], T[1, 0] - T[0, 1]);
+                if (axis.Length() < 1e-6)
+                {
+                    // Near a half-turn they are lost in rounding, but R + Rᵀ + 2·I is then 4·n·nᵀ:
+                    // its column with the largest diagonal lies along the axis, and what is left
+                    // of the differences picks its direction.
+                    int k = T[0, 0] >= T[1, 1] && T[0, 0] >= T[2, 2] ? 0 : T[1, 1] >= T[2, 2] ? 1 : 2;
+                    var column = new NVector3(T[0, k] + T[k, 0] + (k == 0 ? 2 : 0), T[1, k] + T[k, 1] + (k == 1 ? 2 : 0), T[2, k] + T[k, 2] + (k == 2 ? 2 : 0));
+                    axis = column.Dot(axis) < 0 ? column * -1 : column;
+                }
+                axis = axis.Normalize();
             }
         }
         /// <summary>

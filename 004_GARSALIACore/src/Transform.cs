@@ -477,11 +477,22 @@ namespace GARSALIA.Core
             angle = (MathUtils.SafeACos((T[0, 0] + T[1, 1] + T[2, 2] - 1) / 2.0)) / MathUtils.Deg2Rad;
             // At zero angle every axis is valid, so Z is returned. Otherwise the axis comes from
             // the antisymmetric part R − Rᵀ. For 90° about Z that part is (0, 0, 2), which
-            // normalizes to (0, 0, 1).
+            // normalizes to (0, 0, 1). Near a half-turn that part is lost in rounding, but
+            // R + Rᵀ + 2·I is then 4·n·nᵀ: its column with the largest diagonal lies along the
+            // axis, and what is left of R − Rᵀ picks its direction.
             if (Math.Abs(angle) < 0.00000000000001)
                 normalizedAxis = new NVector3(0, 0, 1);
             else
-                normalizedAxis = new NVector3(T[2, 1] - T[1, 2], T[0, 2] - T[2, 0], T[1, 0] - T[0, 1]).Normalize();
+            {
+                normalizedAxis = new NVector3(T[2, 1] - T[1, 2], T[0, 2] - T[2, 0], T[1, 0] - T[0, 1]);
+                if (normalizedAxis.Length() < 1e-6)
+                {
+                    int k = T[0, 0] >= T[1, 1] && T[0, 0] >= T[2, 2] ? 0 : T[1, 1] >= T[2, 2] ? 1 : 2;
+                    var column = new NVector3(T[0, k] + T[k, 0] + (k == 0 ? 2 : 0), T[1, k] + T[k, 1] + (k == 1 ? 2 : 0), T[2, k] + T[k, 2] + (k == 2 ? 2 : 0));
+                    normalizedAxis = column.Dot(normalizedAxis) < 0 ? column * -1 : column;
+                }
+                normalizedAxis = normalizedAxis.Normalize();
+            }
         }
 
         // Returns the transform as a double[16], in row-major format
@@ -775,15 +786,13 @@ namespace GARSALIA.Core
         public void Normalize()
         {
             // With unit scale the block is rebuilt from its own Euler angles, which gives an
-            // orthonormal rotation. Otherwise RemoveScale runs and the measured scale is passed
-            // back to PostMultiplyScale.
+            // orthonormal rotation. Otherwise RemoveScale divides the measured scale out.
             var scale = GetScale();
             if (DoubleExtensionMethods.IsEqualWithinTolerance(scale, 1, 1e-14, false))
                 SetRotation(GetRotation());
             else
             {
                 RemoveScale();
-                PostMultiplyScale(scale);
             }
         }
 
