@@ -80,7 +80,7 @@ namespace GARSALIA.Core
             {
                 AddScanLine(line);
             }
-            if (values != null)
+            if (values != null && firstLine.points.Count > 0)
             {
                 int lineIdx = lines.IndexOf(firstLine);
                 numInLine = 0;
@@ -90,7 +90,7 @@ namespace GARSALIA.Core
                 foreach (var val in values)
                 {
                     line.values.Add(val);
-                    if (++numInLine >= maxPerLine)
+                    if (++numInLine >= maxPerLine && lineIdx + 1 < lines.Count)
                     {
                         lineIdx++;
                         line = lines[lineIdx];

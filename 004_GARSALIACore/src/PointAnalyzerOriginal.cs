@@ -57,9 +57,10 @@ namespace GARSALIA.Core
 					rayA = rayA.SetComponent(NVector3.Component.y, prevPt.y - pt.y);
 					rayB = rayB.SetComponent(NVector3.Component.y, P.y - pt.y);
 
-					if (rayA.y > 0 && rayB.y > 0 || rayA.y < 0 && rayB.y < 0)
+					if ((rayA.y > 0) == (rayB.y > 0))
 					{
-						// both on same side of x axis
+						// both on same side of x axis (a point on it counts as below, so an outline
+						// passing through a vertex on it crosses once)
 						intersectionPossible = false;
 					}
 					else
