@@ -51,6 +51,18 @@ namespace GARSALIA.Tests
 			AssertNear(new NVector3(1, 0, 0), !t * p);
 			AssertNear(new NVector3(0, 1, 0), t.MultiplyRot(new NVector3(1, 0, 0)));
 			Assert.Equal(90, t.GetRotation().rZ, 9);
+
+			// a half-turn read from its matrix decodes to its axis; Normalize removes a scale
+			var halfTurn = new double[] { 1, 0, 0, 0, 0, -1, 0, 0, 0, 0, -1, 0, 0, 0, 0, 1 };
+			NTransform.FromRowMajorArray(halfTurn).GetRotation(out NVector3 axis, out double angle);
+			Assert.Equal(180, angle, 9);
+			AssertNear(new NVector3(1, 0, 0), axis);
+			AssertNear(new NVector3(0, -1, 0), NTransform.Average(new[] { NTransform.FromRowMajorArray(halfTurn) }).MultiplyRot(new NVector3(0, 1, 0)));
+			Transform.FromRowMajorArray(halfTurn).GetRotation(out axis, out angle);
+			AssertNear(new NVector3(1, 0, 0), axis);
+			var scaled = new Transform(2);
+			scaled.Normalize();
+			Assert.Equal(1, scaled.GetScale(), 12);
 		}
 
 		[Theory]
@@ -98,6 +110,23 @@ namespace GARSALIA.Tests
 			a.Clear();
 			a.AddData(new List<NVector3> { new(2, 0, 0) }, qualities: new byte[] { 1 });
 			Assert.Equal(new byte[] { 1 }, a.GetAllQualitiesAsReference());
+
+			// a voxel octree of the older schema (its voxel size after the base data) is rebuilt
+			// afresh: two outer points of a smaller voxel size fall into one voxel of the saved one
+			if (!voxel) return;
+			var old = Make(CloudMetadata.None);
+			old.AddData(new List<NVector3> { Far, Far });
+			var ms = new MemoryStream();
+			BlurSerializer.Serialize(ms, old);
+			var bytes = ms.ToArray();
+			int typesAt = (int)BitConverter.ToInt64(bytes, 4);
+			var oldBytes = bytes.Take(typesAt - 4).Concat(BitConverter.GetBytes(0.25)).Concat(bytes.Skip(typesAt - 4)).ToArray();
+			BitConverter.GetBytes(typesAt + 8L).CopyTo(oldBytes, 4);
+			BitConverter.GetBytes(BitConverter.ToInt64(bytes, 12) + 8).CopyTo(oldBytes, 12);
+			BitConverter.GetBytes(1).CopyTo(oldBytes, typesAt + 12); // VoxelOctree's schema
+			var rebuilt = (VoxelOctree)BlurSerializer.Deserialize(new MemoryStream(oldBytes));
+			Assert.Equal(1, rebuilt.PointCount);
+			Assert.Empty(rebuilt.GetOuterIndicesAsReference());
 		}
 
 		[Fact]
