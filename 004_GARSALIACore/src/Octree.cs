@@ -52,7 +52,6 @@ namespace GARSALIA.Core
             {
                 _buckets.Clear();
                 _nodes.Clear();
-                _outerIndices.Clear();
                 var pts = _points;
                 var dirs = _directions != null ? _directions : null;
                 var its = _intensities != null ? _intensities : null;
