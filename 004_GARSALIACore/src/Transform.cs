@@ -477,20 +477,15 @@ namespace GARSALIA.Core
             angle = (MathUtils.SafeACos((T[0, 0] + T[1, 1] + T[2, 2] - 1) / 2.0)) / MathUtils.Deg2Rad;
             // At zero angle every axis is valid, so Z is returned. Otherwise the axis comes from
             // the antisymmetric part R − Rᵀ. For 90° about Z that part is (0, 0, 2), which
-            // normalizes to (0, 0, 1). Near a half-turn that part is lost in rounding, but
-            // R + Rᵀ + 2·I is then 4·n·nᵀ: its column with the largest diagonal lies along the
-            // axis, and what is left of R − Rᵀ picks its direction.
+            // normalizes to (0, 0, 1). Near a half-turn that part is lost in rounding, so
+            // NTransform's decode, which handles that case, gives the axis.
             if (Math.Abs(angle) < 0.00000000000001)
                 normalizedAxis = new NVector3(0, 0, 1);
             else
             {
                 normalizedAxis = new NVector3(T[2, 1] - T[1, 2], T[0, 2] - T[2, 0], T[1, 0] - T[0, 1]);
                 if (normalizedAxis.Length() < 1e-6)
-                {
-                    int k = T[0, 0] >= T[1, 1] && T[0, 0] >= T[2, 2] ? 0 : T[1, 1] >= T[2, 2] ? 1 : 2;
-                    var column = new NVector3(T[0, k] + T[k, 0] + (k == 0 ? 2 : 0), T[1, k] + T[k, 1] + (k == 1 ? 2 : 0), T[2, k] + T[k, 2] + (k == 2 ? 2 : 0));
-                    normalizedAxis = column.Dot(normalizedAxis) < 0 ? column * -1 : column;
-                }
+                    NTransform.FromRowMajorArray(GetAsRowMajorArray()).GetRotation(out normalizedAxis, out _);
                 normalizedAxis = normalizedAxis.Normalize();
             }
         }
