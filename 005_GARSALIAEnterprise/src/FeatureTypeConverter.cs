@@ -14,7 +14,7 @@ namespace GARSALIA.Enterprise
                 case Line _: return MeasurementFeatureType.Line;
                 case Ellipse _: return MeasurementFeatureType.Ellipse;
                 case Plane _: return MeasurementFeatureType.Plane;
-                case Slot _: return ((Slot)geo).SlotType == Slot.TypeOfSlot.Round ? MeasurementFeatureType.SlotRound : MeasurementFeatureType.SlotSquare;
+                case Slot slot: return slot.SlotType == Slot.TypeOfSlot.Round ? MeasurementFeatureType.SlotRound : MeasurementFeatureType.SlotSquare;
                 case Torus _: return MeasurementFeatureType.Torus;
                 case Cone _: return MeasurementFeatureType.Cone;
                 case Cylinder _: return MeasurementFeatureType.Cylinder;
