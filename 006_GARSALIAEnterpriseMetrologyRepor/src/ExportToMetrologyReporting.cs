@@ -330,20 +330,18 @@ namespace GARSALIA.Enterprise.MetrologyReporting
         private void UpdateSettings(MRSettings newSettings)
         {
 
-            // Despite the names, fromModel holds the incoming settings and fromCallback holds the
-            // current ones.
-            JObject fromModel = JObject.FromObject(newSettings);
-            JObject fromCallback = JObject.FromObject(_settings);
+            JObject incomingSettings = JObject.FromObject(newSettings);
+            JObject currentSettings = JObject.FromObject(_settings);
 
             // Incoming values overwrite current ones, arrays are replaced rather than appended,
             // and under default merge settings null incoming values keep the current value; for
             // example, current [a,b] merged with incoming [c] gives [c].
-            fromCallback.Merge(fromModel, new JsonMergeSettings
+            currentSettings.Merge(incomingSettings, new JsonMergeSettings
             {
                 MergeArrayHandling = MergeArrayHandling.Replace
             });
 
-            _settings = fromCallback.ToObject<MRSettings>();
+            _settings = currentSettings.ToObject<MRSettings>();
             // Every merge is saved at once, so cancelled reviews are the only path that leaves the
             // file unchanged.
             MRSettingsManager.SaveSettings(_settings);
