@@ -71,12 +71,12 @@ namespace GARSALIA.Enterprise.MetrologyReporting
         /// JSON response string.
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        internal delegate void UploadCallbackStringParam(IntPtr extraData, [MarshalAs(UnmanagedType.LPWStr)] string x);
+        internal delegate void UploadCallbackStringParam(IntPtr extraData, [MarshalAs(UnmanagedType.LPWStr)] string jsonResponse);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate void NexusViewCallbackStringParam(
             IntPtr i_ExtraData,
-            [MarshalAs(UnmanagedType.LPWStr)] string i_X);
+            [MarshalAs(UnmanagedType.LPWStr)] string i_JsonResponse);
 
         /// <summary>
         /// The constructor immediately replaces this empty instance with the loaded settings.
