@@ -53,11 +53,11 @@ namespace GARSALIA.Core
                 _buckets.Clear();
                 _nodes.Clear();
                 var pts = _points;
-                var dirs = _directions != null ? _directions : null;
-                var its = _intensities != null ? _intensities : null;
-                var errs = _errors != null ? _errors : null;
-                var quas = _qualities != null ? _qualities : null;
-                var bnds = _boundaryIndices != null ? _boundaryIndices : null;
+                var dirs = _directions;
+                var its = _intensities;
+                var errs = _errors;
+                var quas = _qualities;
+                var bnds = _boundaryIndices;
                 _points = new List<NVector3>();
                 _directions = dirs != null ? new List<NVector3f>() : null;
                 _intensities = its != null ? new List<byte>() : null;
@@ -338,8 +338,7 @@ namespace GARSALIA.Core
                         foreach (var validIndex in _outerIndices)
                         {
                             var thatPoint = _points[validIndex];
-                            var thisPoint = pts[a];
-                            if (thatPoint.IsEqualWithinTolerance(thisPoint))
+                            if (thatPoint.IsEqualWithinTolerance(point))
                                 indexes.Add(validIndex);
                         }
                     }
@@ -392,7 +391,7 @@ namespace GARSALIA.Core
             // The index map building is synchronous to be thread safe in the deletion stage
             var deletionMapWaiter = BuildDeletionMap(indicesToRemove, indexMap);
 
-            // Phase 1: Perform deletion loop on the main thread
+            // Perform deletion loop on the main thread
             for (var i = 0; i < indicesToRemove.Length; ++i)
             {
                 var removingIndex = indicesToRemove[i];
@@ -449,7 +448,7 @@ namespace GARSALIA.Core
             // Wait for pack if necessary before modifying the IndexMap
             deletionMapWaiter.Wait();
 
-            // Phase 3: Update the points of the pointlookup to query voxels
+            // Update the points of the pointlookup to query voxels
 
             var oldIndicesWeCareAbout = indexMap.Keys.ToList();
             var newIndicesWeAreGoingToOverwrite = indexMap.Values.ToList();

@@ -75,11 +75,11 @@ namespace GARSALIA.Core
                 _nodes.Clear();
                 _outerIndices.Clear();
                 var pts = _points;
-                var dirs = _directions != null ? _directions : null;
-                var its = _intensities != null ? _intensities : null;
-                var errs = _errors != null ? _errors : null;
-                var quas = _qualities != null ? _qualities : null;
-                var bnds = _boundaryIndices != null ? _boundaryIndices : null;
+                var dirs = _directions;
+                var its = _intensities;
+                var errs = _errors;
+                var quas = _qualities;
+                var bnds = _boundaryIndices;
                 _points = new List<NVector3>();
                 _directions = dirs != null ? new List<NVector3f>() : null;
                 _intensities = its != null ? new List<byte>() : null;
@@ -418,8 +418,7 @@ namespace GARSALIA.Core
                         foreach (var validIndex in _outerIndices)
                         {
                             var thatPoint = _points[validIndex];
-                            var thisPoint = pts[a];
-                            if (thatPoint.IsEqualWithinTolerance(thisPoint))
+                            if (thatPoint.IsEqualWithinTolerance(point))
                             {
                                 indexes.Add(validIndex);
                                 break;
@@ -472,7 +471,7 @@ namespace GARSALIA.Core
 
             var numCodes = removingCodes.Length;
 
-            // Phase 1: Perform deletion loop on the main thread
+            // Perform deletion loop on the main thread
             for (var i = 0; i < numCodes; ++i)
             {
                 var bucket = bucketCodes[i];
@@ -535,7 +534,7 @@ namespace GARSALIA.Core
             deletionMapWaiter.Wait();
 
 
-            // Phase 3: Update the points of the pointlookup to query voxels
+            // Update the points of the pointlookup to query voxels
 
             var oldIndicesWeCareAbout = indexMap.Keys.ToList();
             var newIndicesWeAreGoingToOverwrite = indexMap.Values.ToList();
