@@ -435,18 +435,18 @@ namespace GARSALIA.Core
             // Inverts SetRotation. ry = atan2(−T20, √(T00² + T10²)) lies in [−90°, 90°], and rx
             // and rz lie in (−180°, 180°]. Example: the identity gives atan2(0,1) = 0 for all
             // three. A uniform positive scale cancels out of every atan2.
-            var ry1 = Math.Atan2(-1 * T[2, 0], DoubleExtensionMethods.SafeSqrt(T[0, 0] * T[0, 0] + T[1, 0] * T[1, 0]));
-            var rz1 = Math.Cos(ry1);
+            var ry = Math.Atan2(-1 * T[2, 0], DoubleExtensionMethods.SafeSqrt(T[0, 0] * T[0, 0] + T[1, 0] * T[1, 0]));
+            var cosRy = Math.Cos(ry);
             double rz;
             double rx;
             // When cos(ry) is about zero (ry = ±90°), X and Z turn about the same line and only
             // their combination can be recovered. rz is then fixed at 0 and the whole turn goes
             // into rx.
-            if (Math.Abs(rz1) <= 0.00000000000001)
+            if (Math.Abs(cosRy) <= 0.00000000000001)
             {
                 // At ry = +90°, T01 = sin(rx − rz) and T11 = cos(rx − rz), so atan2 returns rx −
                 // rz. At −90° the pair is −sin(rx + rz) and cos(rx + rz), hence the sign flip.
-                if (ry1 > 0)
+                if (ry > 0)
                 {
                     rz = 0;
                     rx = Math.Atan2(T[0, 1], T[1, 1]);
@@ -464,10 +464,10 @@ namespace GARSALIA.Core
             }
             // Converts back to degrees and returns them in (rx, ry, rz) order, the same order that
             // SetRotation(NVector3) takes.
-            var ryY = ry1 / MathUtils.Deg2Rad;
-            var rzZ = rz / MathUtils.Deg2Rad;
-            var rxX = rx / MathUtils.Deg2Rad;
-            return new NVector3(rxX, ryY, rzZ);
+            var ryDegrees = ry / MathUtils.Deg2Rad;
+            var rzDegrees = rz / MathUtils.Deg2Rad;
+            var rxDegrees = rx / MathUtils.Deg2Rad;
+            return new NVector3(rxDegrees, ryDegrees, rzDegrees);
         }
 
         public void GetRotation(out NVector3 normalizedAxis, out double angle)
