@@ -850,10 +850,10 @@ namespace GARSALIA.Core
             // Without getFirst the other two angles start at zero, so setting rZ to 30 leaves a
             // pure 30-degree Z rotation. With getFirst the current angles are decoded first.
             // Either way the block is rebuilt as a pure rotation.
-            var n = new NAngleVector();
-            if (getFirst) n = GetRotation();
-            n.SetComponent(component, newValue);
-            SetRotation(n);
+            var angles = new NAngleVector();
+            if (getFirst) angles = GetRotation();
+            angles.SetComponent(component, newValue);
+            SetRotation(angles);
         }
 
         /// <summary>
@@ -862,9 +862,9 @@ namespace GARSALIA.Core
         public void SetRotationRandom(double deg = 180)
         {
             // Only the rotation block changes; the translation is kept.
-            var x = new NAngleVector();
-            x.SetRandom(deg);
-            SetRotation(x);
+            var angles = new NAngleVector();
+            angles.SetRandom(deg);
+            SetRotation(angles);
         }
         /// <summary>
         /// Set the translation component to a random vector no more than max length in length.
@@ -1245,8 +1245,7 @@ namespace GARSALIA.Core
             // Measures the length of the third column: 1 for a pure rotation, while scale that
             // affects only the X or Y columns is not seen.
             var v = new NVector3(0, 0, 1); // z-axis
-            var x = MultiplyRot(v).Length();
-            return x;
+            return MultiplyRot(v).Length();
         }
         /// <summary>
         ///  Return (Rot, Trans, Z-Axis) formatted string containing this transform's
@@ -1281,12 +1280,12 @@ namespace GARSALIA.Core
             // Logs one debug line per row, each element padded by two spaces on both sides.
             for (int i = 0; i < 4; i++)
             {
-                StringBuilder txm = new StringBuilder();
+                StringBuilder rowText = new StringBuilder();
                 for (int j = 0; j < 4; j++)
                 {
-                    txm.Append("  " + T[i, j].ToString() + "  ");
+                    rowText.Append("  " + T[i, j].ToString() + "  ");
                 }
-                logger.Debug(txm.ToString());
+                logger.Debug(rowText.ToString());
             }
         }
         /// <summary>
@@ -1392,9 +1391,9 @@ namespace GARSALIA.Core
                 var quat = t.GetQuaternionAsArray();
                 // q and -q describe the same rotation, so flipping those with a negative dot
                 // against the reference keeps them from cancelling in the sum.
-                double valNeg = (quatAvg[0] * quat[0]) + (quatAvg[1] * quat[1]) + (quatAvg[2] * quat[2]) + (quatAvg[3] * quat[3]);
+                double dot = (quatAvg[0] * quat[0]) + (quatAvg[1] * quat[1]) + (quatAvg[2] * quat[2]) + (quatAvg[3] * quat[3]);
                 // if the two quaternions are further than 90 degrees from each other then use the -quaternion representation
-                if (valNeg < 0)
+                if (dot < 0)
                 {
                     quat[0] *= -1;
                     quat[1] *= -1;
