@@ -98,15 +98,15 @@ namespace GARSALIA.Core.Tolerance
 		{
 			tolerance.Upper = newValue.Upper;
 
-			var at = tolerance as ISetToleranceDeviation;
-			if (at != null)
+			var deviation = tolerance as ISetToleranceDeviation;
+			if (deviation != null)
 			{
-				var nt = newValue as IToleranceDeviation;
-				if (nt != null)
+				var newDeviation = newValue as IToleranceDeviation;
+				if (newDeviation != null)
 				{
-					at.Lower = nt.Lower;
-					at.UseLower = nt.UseLower;
-					at.UseUpper = nt.UseUpper;
+					deviation.Lower = newDeviation.Lower;
+					deviation.UseLower = newDeviation.UseLower;
+					deviation.UseUpper = newDeviation.UseUpper;
 				}
 			}
 		}
