@@ -32,9 +32,9 @@ namespace GARSALIA.Core
 
 		protected Perimeter(BlurSerializer s)
 		{
-			int v = s.GetSavedSchema<Perimeter>(this);
+			int schema = s.GetSavedSchema<Perimeter>(this);
 
-			bool hasLegacyPoints3D = v < 1;
+			bool hasLegacyPoints3D = schema < 1;
 
 			_closePerimeter = s.ReadBool();
 			if (hasLegacyPoints3D)

@@ -26,8 +26,8 @@ namespace GARSALIA.Core
 		#region =============== Blur ==============
 		protected Ray(BlurSerializer s)
 		{
-			int v = s.GetSavedSchema<Ray>(this);
-			if (v < 1)
+			int schema = s.GetSavedSchema<Ray>(this);
+			if (schema < 1)
 			{
 				startPoint = NVector3.ReadLegacyVector(s);
 				normal = NVector3.ReadLegacyVector(s);
