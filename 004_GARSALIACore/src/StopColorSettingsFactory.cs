@@ -39,9 +39,9 @@ namespace GARSALIA.Core
 
     public static StopColorSettings GetStyleFromStyleType(ColorizerStyleType styleType)
     {
-      var d = _defaultStyles[styleType];
-      var c = d.CloneColors();
-      return new StopColorSettings(c, styleType);
+      var defaultStyle = _defaultStyles[styleType];
+      var colors = defaultStyle.CloneColors();
+      return new StopColorSettings(colors, styleType);
     }
 
     static StopColorSettingsFactory()

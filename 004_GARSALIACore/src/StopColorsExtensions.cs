@@ -226,11 +226,11 @@ namespace GARSALIA.Core
 
         public static (Color startColor, Color endColor) GetStartAndEndColorForPercentStops(IStopColors stopColors)
         {
-            var limit = stopColors.HighLimit;
-            var end = stopColors.LowLimit;
-            var color1 = limit?.Below ?? StopColorSettingsFactory.HighColor;
-            var color2 = end?.Above ?? StopColorSettingsFactory.LowColor;
-            return (color1, color2);
+            var highLimit = stopColors.HighLimit;
+            var lowLimit = stopColors.LowLimit;
+            var startColor = highLimit?.Below ?? StopColorSettingsFactory.HighColor;
+            var endColor = lowLimit?.Above ?? StopColorSettingsFactory.LowColor;
+            return (startColor, endColor);
         }
 
         public static bool IsDefault(this StopColorSettings s, out (ColorizerStyleType type, StopColorSettings reference) defaultReference)
