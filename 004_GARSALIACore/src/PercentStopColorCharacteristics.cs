@@ -66,8 +66,7 @@ namespace GARSALIA.Core  {
             // 3 and so Continuous.
             if (list.OfType<DiscretePercentStopColor>().Count() == count)
                 percentStopColorStyle = PercentStopsColorStyle.Discrete;
-            var percentStopColorCharacteristics = new PercentStopColorCharacteristics() { NumberOfStops = count, PercentStopsColorStyle = percentStopColorStyle };
-            return percentStopColorCharacteristics;
+            return new PercentStopColorCharacteristics() { NumberOfStops = count, PercentStopsColorStyle = percentStopColorStyle };
         }
 
         public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;

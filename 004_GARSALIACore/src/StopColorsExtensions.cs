@@ -31,9 +31,7 @@ namespace GARSALIA.Core
 
             stops.AddRange(upperStops);
 
-            var nonNullStops = stops.Where(stop => stop != null).ToList();
-
-            return nonNullStops;
+            return stops.Where(stop => stop != null).ToList();
         }
 
         private static List<TType> GetLowerStopsAscendingOrder<TType, TPercentStop>(IStops<TType, TPercentStop> s)

@@ -56,12 +56,11 @@ namespace GARSALIA.Core
 		public static double GetValueRange(this IList<WorkingColorStop> stops)
 		{
 			var allStopValues = stops.Select(s => s.Value).Where(IsNotInfiniteOrNaN).ToList();
-			var listfirst = allStopValues[0];
-			var listlast = allStopValues.Last();
+			var first = allStopValues[0];
+			var last = allStopValues.Last();
 			if (allStopValues.Count == 1)
-				listfirst = 0;
-			var range = Math.Abs(listfirst - listlast);
-			return range;
+				first = 0;
+			return Math.Abs(first - last);
 		}
 
 		private static bool IsNotInfiniteOrNaN(double val) => !double.IsNaN(val) && !double.IsInfinity(val);

@@ -64,14 +64,12 @@ namespace GARSALIA.Core
 
 		private IColorizer GetActiveColorizer()
 		{
-			var colorizer = Settings.CreationMethod switch
+			return Settings.CreationMethod switch
 			{
 				StopCreationMethod.Dynamic => DynamicColorizer,
 				StopCreationMethod.Fixed => Settings.FixedColorizerSettings,
 				_ => throw new ArgumentOutOfRangeException()
 			};
-
-			return colorizer;
 		}
 
 		public IHaveColorStops GetStops() => Stops;
