@@ -217,10 +217,10 @@ namespace GARSALIA.Core
                 int idx = -1;
                 while(start < end)
                 {
-                    double tmpDist = input.SquaredDistance(pts[start]);
-                    if(tmpDist > dist)
+                    double squaredDist = input.SquaredDistance(pts[start]);
+                    if(squaredDist > dist)
                     {
-                        dist = tmpDist;
+                        dist = squaredDist;
                         idx = start;
                     }
                     start++;
@@ -287,7 +287,6 @@ namespace GARSALIA.Core
             NVector3 v2 = pts[f2];
 
             // find third farthest point from the axis containing the two previous farthest points
-            int idx = f1;
             int f3a = -1;
             double maxDistance = 0.0;
             for(int i=0; i<pts.Count; i++)
@@ -312,7 +311,7 @@ namespace GARSALIA.Core
             for (int i = 0; i < pts.Count; i++)
             {
                 NVector3 pt = pts[i];
-                if (i == idx || i == f3a) continue;
+                if (i == f1 || i == f3a) continue;
 
                 double dist = pt.DistanceFromAxisToPointGivenEndpoints(v1, v2);
                 if (dist > maxDistance)
@@ -365,8 +364,8 @@ namespace GARSALIA.Core
                 NVector3 vecTwo = pts[i];
                 foreach (int refPt in referencePoints)
                 {
-                    double tmpDist = vecTwo.SquaredDistance(pts[refPt]);
-                    if (tmpDist < minDist) minDist = tmpDist;
+                    double squaredDist = vecTwo.SquaredDistance(pts[refPt]);
+                    if (squaredDist < minDist) minDist = squaredDist;
                 }
                 if (minDist > maxDistance)
                 {
@@ -667,13 +666,13 @@ namespace GARSALIA.Core
             {
                 // Points within tolerance in x need not be in y order, so the search finds the
                 // first point not below x - tolerance and walks on through x + tolerance.
-                int value = rhsSorted.BinarySearch(new NVector3(lhs[i].x - tolerance, double.NegativeInfinity, double.NegativeInfinity), sortComparator);
-                if (value < 0) value = ~value;
-                while (value < rhsSorted.Count && rhsSorted[value].x <= lhs[i].x + tolerance && tolComparator.Compare(rhsSorted[value], lhs[i]) != 0)
-                    value++;
-                if (value < rhsSorted.Count && rhsSorted[value].x <= lhs[i].x + tolerance)
+                int sortedIndex = rhsSorted.BinarySearch(new NVector3(lhs[i].x - tolerance, double.NegativeInfinity, double.NegativeInfinity), sortComparator);
+                if (sortedIndex < 0) sortedIndex = ~sortedIndex;
+                while (sortedIndex < rhsSorted.Count && rhsSorted[sortedIndex].x <= lhs[i].x + tolerance && tolComparator.Compare(rhsSorted[sortedIndex], lhs[i]) != 0)
+                    sortedIndex++;
+                if (sortedIndex < rhsSorted.Count && rhsSorted[sortedIndex].x <= lhs[i].x + tolerance)
                 {
-                    results[i] = rhsOrder[value];
+                    results[i] = rhsOrder[sortedIndex];
                     return;
                 }
                 else
