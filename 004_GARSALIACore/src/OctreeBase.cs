@@ -1032,12 +1032,12 @@ namespace GARSALIA.Core
                 return;
             }
 
-            var nodeOrParent = _nodes[searchCode];
+            var childMask = _nodes[searchCode];
             var childHalfSize = searchHalfSize / 2;
             var childCode = searchCode << 3;
             for (byte i = 0; i < 8; ++i)
             {
-                if ((nodeOrParent & (1 << i)) == 0)
+                if ((childMask & (1 << i)) == 0)
                     continue;
 
                 var nextChildCode = childCode | i;
@@ -1152,12 +1152,12 @@ namespace GARSALIA.Core
 
         private void GetClosestIndexToRay(ulong parentCode, in NVector3 parentCenter, Ray ray, double parentHalfSize, RaySearchInfo searchInfo)
         {
-            var parentChild = _nodes[parentCode];
+            var childMask = _nodes[parentCode];
             var nodeChild = parentCode << 3;
 
             for (byte i = 0; i < 8; ++i)
             {
-                if ((parentChild & (1 << i)) <= 0)
+                if ((childMask & (1 << i)) <= 0)
                     continue;
 
                 var searchCode = nodeChild | i;
