@@ -18,17 +18,17 @@ namespace GARSALIA.Core
             });
             Task<double[]> yTask = Task.Run(() =>
             {
-                double[] x = new double[vecs.Count];
-                for (int i = 0; i < vecs.Count; i++) x[i] = vecs[i].y;
-                Array.Sort(x);
-                return x;
+                double[] values = new double[vecs.Count];
+                for (int i = 0; i < vecs.Count; i++) values[i] = vecs[i].y;
+                Array.Sort(values);
+                return values;
             });
             Task<double[]> zTask = Task.Run(() =>
             {
-                double[] x = new double[vecs.Count];
-                for (int i = 0; i < vecs.Count; i++) x[i] = vecs[i].z;
-                Array.Sort(x);
-                return x;
+                double[] values = new double[vecs.Count];
+                for (int i = 0; i < vecs.Count; i++) values[i] = vecs[i].z;
+                Array.Sort(values);
+                return values;
             });
 
             Task.WaitAll(xTask, yTask, zTask);
