@@ -353,17 +353,17 @@ namespace GARSALIA.Geometry
         public override void SetWithRandomData()
         {
             base.SetWithRandomData();
-            var val1 = Globals.Rand.GetDouble(4, 10);
-            var val2 = Globals.Rand.GetDouble(1, 5);
-            if (val1 > val2)
+            var length = Globals.Rand.GetDouble(4, 10);
+            var width = Globals.Rand.GetDouble(1, 5);
+            if (length > width)
             {
-                Length = val1;
-                Width = val2;
+                Length = length;
+                Width = width;
             }
             else
             {
-                Length = val2;
-                Width = val1;
+                Length = width;
+                Width = length;
             }
         }
 

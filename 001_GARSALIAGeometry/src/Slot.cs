@@ -189,19 +189,19 @@ namespace GARSALIA.Geometry
 		public override void SetWithRandomData()
 		{
 			base.SetWithRandomData();
-			double radius = 0;
+			double length = 0;
 			double width = 0;
-			radius = Globals.Rand.GetDouble(4.0, 10.0);
+			length = Globals.Rand.GetDouble(4.0, 10.0);
 			width = Globals.Rand.GetDouble(1.0, 5.0);
-			if(radius > width)
+			if(length > width)
 			{
-				this.Length = radius;
+				this.Length = length;
 				this.Width = width;
 			}
 			else
 			{
 				this.Length = width;
-				this.Width = radius;
+				this.Width = length;
 			}
 		}
 
@@ -212,20 +212,20 @@ namespace GARSALIA.Geometry
 
 		public override bool IsEqualWithinTolerance(GeometryBase geom, double linearTolerance = 1e-14, double angleToleranceDeg = 1e-14, bool treatOppositeDirectionAsEqual = false)
 		{
-			var plane = geom as Slot;
-			if (plane == null)
+			var slot = geom as Slot;
+			if (slot == null)
 				return false;
-			if (!GetOrigin().IsEqualWithinTolerance(plane.GetOrigin(), linearTolerance))
+			if (!GetOrigin().IsEqualWithinTolerance(slot.GetOrigin(), linearTolerance))
 				return false;
-			if (!Frame.GetZAxis().IsEqualWithinToleranceDegrees(plane.Frame.GetZAxis(), angleToleranceDeg, treatOppositeDirectionAsEqual))
+			if (!Frame.GetZAxis().IsEqualWithinToleranceDegrees(slot.Frame.GetZAxis(), angleToleranceDeg, treatOppositeDirectionAsEqual))
 				return false;
-			if (!Frame.GetXAxis().IsEqualWithinToleranceDegrees(plane.Frame.GetXAxis(), angleToleranceDeg, treatOppositeDirectionAsEqual))
+			if (!Frame.GetXAxis().IsEqualWithinToleranceDegrees(slot.Frame.GetXAxis(), angleToleranceDeg, treatOppositeDirectionAsEqual))
 				return false;
-			if (!Length.IsEqualWithinTolerance(plane.Length, linearTolerance))
+			if (!Length.IsEqualWithinTolerance(slot.Length, linearTolerance))
 				return false;
-			if (!Width.IsEqualWithinTolerance(plane.Width, linearTolerance))
+			if (!Width.IsEqualWithinTolerance(slot.Width, linearTolerance))
 				return false;
-			if (SlotType != plane.SlotType)
+			if (SlotType != slot.SlotType)
 				return false;
 			return true;
 		}
