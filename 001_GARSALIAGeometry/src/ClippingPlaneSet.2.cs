@@ -122,9 +122,9 @@ public partial class ClippingPlaneSet :  IClippingSet, IBlurSerializable
     {
         if (clipPlanes == null)
             clipPlanes = new List<SimplePlane>();
-        pl.GetCoefficients(out NVector3 a, out double b);
-        SimplePlane c = new SimplePlane(a, b);
-        clipPlanes.Add(c);
+        pl.GetCoefficients(out NVector3 abcNormal, out double d);
+        SimplePlane simplePlane = new SimplePlane(abcNormal, d);
+        clipPlanes.Add(simplePlane);
     }
     private void AddPlane(SimplePlane plSource)
     {
