@@ -60,11 +60,11 @@ namespace GARSALIA.Geometry
 		/// </summary>
 		public void ReverseAngle()
 		{
-			double temp = 360 - SpanDeg;
+			double reversedSpanDeg = 360 - SpanDeg;
 			NTransform t = new NTransform();
 			t.SetRotation(new NAngleVector(0, 0, SpanDeg));
 			this.Frame *= t;
-			SpanDeg = temp;
+			SpanDeg = reversedSpanDeg;
 		}
 
 		/// <summary>
@@ -109,8 +109,8 @@ namespace GARSALIA.Geometry
 		public override bool IsEqualWithinTolerance(GeometryBase geom, double linearTolerance = 1e-14,
 			double angleToleranceDeg = 1e-14, bool treatOppositeDirectionAsEqual = false)
 		{
-			var archHelper = geom as Arc;
-			if (archHelper == null)
+			var otherArc = geom as Arc;
+			if (otherArc == null)
 			{
 				return false;
 			}
@@ -122,13 +122,13 @@ namespace GARSALIA.Geometry
 			}
 
 			var axis1 = Frame.GetXAxis();
-			var axis2 = archHelper.Frame.GetXAxis();
+			var axis2 = otherArc.Frame.GetXAxis();
 			if (!axis1.IsEqualWithinToleranceDegrees(axis2, angleToleranceDeg, treatOppositeDirectionAsEqual))
 			{
 				return false;
 			}
 
-			if (!archHelper.SpanDeg.IsEqualWithinTolerance(SpanDeg, angleToleranceDeg, false))
+			if (!otherArc.SpanDeg.IsEqualWithinTolerance(SpanDeg, angleToleranceDeg, false))
 			{
 				return false;
 			}

@@ -48,8 +48,8 @@ namespace GARSALIA.Geometry
                 return false;
             resultingCircle = new Circle();
             resultingCircle.Frame.SetOriginAndZAxis(projectedPoint, plane.GetAxis());
-            double a = probeRadius * probeRadius - distToModelPoint * distToModelPoint;
-            resultingCircle.Radius = a.SafeSqrt();
+            double radiusSquared = probeRadius * probeRadius - distToModelPoint * distToModelPoint;
+            resultingCircle.Radius = radiusSquared.SafeSqrt();
             return true;
         }
 

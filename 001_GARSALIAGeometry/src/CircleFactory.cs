@@ -61,8 +61,8 @@ namespace GARSALIA.Geometry
 
             // compute the radius of the circle using pythagoras
 
-            var temp = (probeRadius * probeRadius) - (dist * dist);
-            resultingCircle.Radius = temp.SafeSqrt();
+            var radiusSquared = (probeRadius * probeRadius) - (dist * dist);
+            resultingCircle.Radius = radiusSquared.SafeSqrt();
 
             return true;
         }
