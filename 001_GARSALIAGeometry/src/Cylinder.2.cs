@@ -213,10 +213,10 @@ namespace GARSALIA.Geometry
       NVector3 thisAxis = GetAxis();
       if( !thisAxis.IsEqualWithinToleranceDegrees( o.GetAxis(), angleToleranceDeg, treatOppositeDirectionAsEqual ) )
         return false;
-      thisAxis = GetOrigin();
+      NVector3 thisOrigin = GetOrigin();
       NVector3 o0 = o.GetOrigin();
       NVector3 oAxis = o.GetAxis();
-      double dist = thisAxis.DistanceFromAxisToPointGivenStartAndDirection( ref o0, ref oAxis );
+      double dist = thisOrigin.DistanceFromAxisToPointGivenStartAndDirection( ref o0, ref oAxis );
       if( !dist.IsZeroWithinTolerance( linearTolerance ) )
         return false;
       if( !Radius.IsEqualWithinTolerance( o.Radius, linearTolerance ) )
@@ -328,8 +328,8 @@ namespace GARSALIA.Geometry
           var cyl = new NVectorCylindric( radius, angle, height );
           var cartPt = cyl.GetCartesian();
           NVector3 mPt = cartPt.MapPointToWorld( Frame );
-          var cone = new NVectorCylindric( 1, angle, 0 );
-          var dirPt = cone.GetCartesian();
+          var dirCyl = new NVectorCylindric( 1, angle, 0 );
+          var dirPt = dirCyl.GetCartesian();
           if( InwardPositiveNormals )
             dirPt = dirPt.Reverse();
           var mDir = dirPt.MapDirectionToWorld( Frame );
