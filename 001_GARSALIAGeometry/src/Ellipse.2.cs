@@ -203,10 +203,10 @@ namespace GARSALIA.Geometry
 
             double aSquared = this.MajorAxis * this.MajorAxis;
             double bSquared = this.MinorAxis * this.MinorAxis;
-            double monster = this.MajorAxis + this.MinorAxis;
+            double axisSum = this.MajorAxis + this.MinorAxis;
             double numerator = this.MajorAxis * this.MinorAxis;
-            double upper = Math.PI * (3 * monster - Math.Sqrt( (3 * this.MajorAxis + this.MinorAxis) * (this.MajorAxis + 3 * this.MinorAxis) ));
-            int numPts = (int) Math.Round( upper / measurementSpacing );
+            double circumference = Math.PI * (3 * axisSum - Math.Sqrt( (3 * this.MajorAxis + this.MinorAxis) * (this.MajorAxis + 3 * this.MinorAxis) ));
+            int numPts = (int) Math.Round( circumference / measurementSpacing );
             double delta = 2.0 * Math.PI / numPts;
 
             var simPts = Core.ExtensionMethods.ListExtensions.CreateListWithSize<NVector3>( numPts );
