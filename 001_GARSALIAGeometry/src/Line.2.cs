@@ -61,10 +61,10 @@ namespace GARSALIA.Geometry
 			if (other is not Line otherLine) return double.MaxValue;
 			var list = new List<double>();
 			var otherRay = otherLine.GetRay();
-            var otherMidPoint = GetMidPoint();
-			var error = otherRay.DistanceFromRayToPoint(otherMidPoint);
+            var midPoint = GetMidPoint();
+			var error = otherRay.DistanceFromRayToPoint(midPoint);
 			list.Add(error);
-			error = otherRay.DistanceAlongRayBeyondBounds(otherMidPoint).GetValueOrDefault();
+			error = otherRay.DistanceAlongRayBeyondBounds(midPoint).GetValueOrDefault();
 			list.Add(error);
             var angErr = GetAxis().AngleBetweenIgnoreSign(otherLine.GetAxis());
 			list.Add(WeightingTools.GetAngularErrorAsDistance(angErr, GetSize().GetValueOrDefault(1.0)));
@@ -199,8 +199,8 @@ namespace GARSALIA.Geometry
 
         public void Reverse()
         {
-            GetEndPoints(out NVector3 end0, out NVector3 end2);
-            SetFromEndpoints(end2, end0);
+            GetEndPoints(out NVector3 end0, out NVector3 end1);
+            SetFromEndpoints(end1, end0);
         }
 
         public override PointAndNormal ProjectPoint(NVector3 measuredPt, NVector3f measuredDirPartToInst)

@@ -283,9 +283,9 @@ namespace GARSALIA.Geometry
             NVector AB = A - lineStart;
             NVector AV = lineEnd - lineStart;
 
-            double sek = AV.LengthSquared();
+            double lengthSquared = AV.LengthSquared();
 
-            double t = AB.Dot(AV) / sek;
+            double t = AB.Dot(AV) / lengthSquared;
 
             //Check if the measured point projection lies beyond the ends of the line defined by the geometry
             //Correct result to be the nearest endpoint if this is the case.
