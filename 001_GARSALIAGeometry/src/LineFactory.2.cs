@@ -28,11 +28,11 @@ namespace GARSALIA.Geometry
             EquationSystem3x4 equations = new EquationSystem3x4();
             for (int i = 0; i < 2; i++) // only set the first two, so the third row is zeroed out.
             {
-                planes[i].GetCoefficients(out NVector3 pl_a, out double pl_B);
-                equations.A[i, 0] = pl_a.x;
-                equations.A[i, 1] = pl_a.y;
-                equations.A[i, 2] = pl_a.z;
-                equations.b[i] = -pl_B;
+                planes[i].GetCoefficients(out NVector3 normal, out double planeD);
+                equations.A[i, 0] = normal.x;
+                equations.A[i, 1] = normal.y;
+                equations.A[i, 2] = normal.z;
+                equations.b[i] = -planeD;
             }
             equations.A[2, 0] = axis.x;
             equations.A[2, 1] = axis.y;
@@ -144,9 +144,9 @@ namespace GARSALIA.Geometry
         /// </summary>
         public static bool MakeLine(NVector3 point, Line line, out Line resultingLine, out string resultStr)
         {
-            NVector3 tempPt = line.ProjectPointToLine(point);
+            NVector3 projectedPt = line.ProjectPointToLine(point);
             resultingLine = new Line();
-            resultingLine.SetFromEndpoints(point, tempPt);
+            resultingLine.SetFromEndpoints(point, projectedPt);
             resultStr = "";
             return true;
         }

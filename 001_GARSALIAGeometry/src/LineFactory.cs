@@ -18,12 +18,12 @@ namespace GARSALIA.Geometry
 
             for (var iPlane = 0; iPlane < 2; iPlane++)
             {
-                planes[iPlane].GetCoefficients(out var normal, out var sgItem4);
+                planes[iPlane].GetCoefficients(out var normal, out var planeD);
 
                 system.A[iPlane, 0] = normal.x;
                 system.A[iPlane, 1] = normal.y;
                 system.A[iPlane, 2] = normal.z;
-                system.b[iPlane] = -sgItem4;
+                system.b[iPlane] = -planeD;
             }
                     
             system.A[2, 0] = lineDir.x;
@@ -158,10 +158,10 @@ namespace GARSALIA.Geometry
         {
             var distFromOrigin = point.DistanceAlongAxisToPoint(line.GetOrigin(), line.GetAxis());
 
-            var tempPt = line.GetOrigin() + (NVector)line.GetAxis() * distFromOrigin;
+            var projectedPt = line.GetOrigin() + (NVector)line.GetAxis() * distFromOrigin;
 
             resultingLine = new Line();
-            resultingLine.Set(point, tempPt);
+            resultingLine.Set(point, projectedPt);
             resultStr = "";
             return true;
         }
