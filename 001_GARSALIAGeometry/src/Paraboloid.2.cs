@@ -154,8 +154,7 @@ namespace GARSALIA.Geometry
         public override PointAndNormal ProjectPoint(NVector3 measuredPt, NVector3f measuredDirPartToInst)
         {
             var ptInParab = measuredPt.MapPointFromWorld(Frame);
-            PointAndNormal ret = ProjectPointInternal(ptInParab, NVector3f.Invalid);
-            return ret;
+            return ProjectPointInternal(ptInParab, NVector3f.Invalid);
         }
 
         public override IList<PointAndNormal> ProjectPoints(
@@ -192,13 +191,13 @@ namespace GARSALIA.Geometry
                     {
                         var mindist = double.MaxValue;
                         closestR = double.MaxValue;
-                        foreach (var c1 in res)
+                        foreach (var root in res)
                         {
-                            var dumbelSolution = new NVector3(c1, 0, (1.0 / (4.0 * FocalLength) * c1 * c1) - FocalLength);
-                            var dist = dumbelSolution.Distance(ptInParabSharedPlane);
+                            var rootPt = new NVector3(root, 0, (1.0 / (4.0 * FocalLength) * root * root) - FocalLength);
+                            var dist = rootPt.Distance(ptInParabSharedPlane);
                             if (dist < mindist)
                             {
-                                closestR = c1;
+                                closestR = root;
                                 mindist = dist;
                             }
                         }
@@ -213,15 +212,15 @@ namespace GARSALIA.Geometry
                 (ptInParabSolution.x * Math.Cos(theta)),
                 (ptInParabSolution.x * Math.Sin(theta)),
                 ptInParabSolution.z);
-            NVector3 normalInParabSolutionPartToModPartToMod = new NVector3(
+            NVector3 projNormal = new NVector3(
                 normalInParabSolutionPartToMod.z * Math.Cos(theta),
                 normalInParabSolutionPartToMod.z * Math.Sin(theta),
                 -normalInParabSolutionPartToMod.x).Normalize();
 			if(InwardPositiveNormals)
-				normalInParabSolutionPartToModPartToMod = normalInParabSolutionPartToModPartToMod.Reverse();
+				projNormal = projNormal.Reverse();
 			return new PointAndNormal(
                 ptInParabSolutionPartToMod.MapPointToWorld(Frame),
-                normalInParabSolutionPartToModPartToMod.MapDirectionToWorld(Frame).Normalize());
+                projNormal.MapDirectionToWorld(Frame).Normalize());
         }
 
         public override PointAndNormal ProjectPointBounded(NVector3 measuredPt)
@@ -240,9 +239,9 @@ namespace GARSALIA.Geometry
             if (ptInParab.z > zMax)
             {
                 PointAndNormal ret = new PointAndNormal();
-                var r = Math.Atan2(ptInParab.y, ptInParab.x);
+                var theta = Math.Atan2(ptInParab.y, ptInParab.x);
                 var maxR = (4.0 * FocalLength * Length).SafeSqrt();
-                var ptInParabSolution = new NVectorCylindric(maxR, r / (Math.PI / 180.0), zMax).GetCartesian();
+                var ptInParabSolution = new NVectorCylindric(maxR, theta / (Math.PI / 180.0), zMax).GetCartesian();
                 var normalInParabSolutionPartToMod = new NVector3(ptInParabSolution.x / (2.0 * FocalLength), ptInParabSolution.y / (2.0 * FocalLength), -1.0).Normalize();
                 ret.normal = normalInParabSolutionPartToMod.MapDirectionToWorld(Frame).Normalize();
                 if (InwardPositiveNormals)

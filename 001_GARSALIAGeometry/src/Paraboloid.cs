@@ -244,10 +244,10 @@ namespace GARSALIA.Geometry
                 double rootDistance = 1.0e6;
                 foreach (double root in roots)
                 {
-                    NVector tmp = new NVector();
-                    tmp.x = root;
-                    tmp.z = 1.0 / (4 * FocalLength) * root * root - FocalLength;
-                    double d = tmp.Distance(rotationFreeMeasPt);
+                    NVector rootPt = new NVector();
+                    rootPt.x = root;
+                    rootPt.z = 1.0 / (4 * FocalLength) * root * root - FocalLength;
+                    double d = rootPt.Distance(rotationFreeMeasPt);
                     if (d < rootDistance)
                     {
                         x1 = root;
