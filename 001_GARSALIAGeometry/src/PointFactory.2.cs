@@ -39,12 +39,12 @@ namespace GARSALIA.Geometry
         public static bool TryToMakePoint(Line line, Plane plane, out NVector3 resultingPoint, out string resultStr, out double distAlongLine)
         {
             line.GetEndPoints(out NVector3 lp1Result, out NVector3 lp2Result);
-            double val1 = plane.EvaluatePoint(lp1Result);
-            double val2 = plane.EvaluatePoint(lp2Result);
+            double startDist = plane.EvaluatePoint(lp1Result);
+            double endDist = plane.EvaluatePoint(lp2Result);
             NVector3 axis = line.GetAxis();
             double len = line.Length;
 
-            double denom = val2 - val1;
+            double denom = endDist - startDist;
             distAlongLine = 0;
             if (Math.Abs(denom) < 1e-14)
             {
@@ -53,7 +53,7 @@ namespace GARSALIA.Geometry
                 return false;
             }
 
-            distAlongLine = -1 * len * val1 / denom;
+            distAlongLine = -1 * len * startDist / denom;
             resultingPoint = lp1Result + axis * distAlongLine;
             resultStr = "";
             return true;

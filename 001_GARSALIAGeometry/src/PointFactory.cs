@@ -9,12 +9,12 @@ namespace GARSALIA.Geometry
 		public static bool MakePoint(Line line, Plane plane, out NVector resultingPoint, out string resultStr)
 		{
 			line.GetEndPoints(out NVector lp1Result, out NVector lp2Result);
-			double val1 = plane.EvaluatePoint(lp1Result);
-			double val2 = plane.EvaluatePoint(lp2Result);
+			double startDist = plane.EvaluatePoint(lp1Result);
+			double endDist = plane.EvaluatePoint(lp2Result);
 			var axis = line.GetAxis();
 			double len = line.Length;
 
-			double denom = val2 - val1;
+			double denom = endDist - startDist;
 
 			if (Math.Abs(denom) < 1e-14)
 			{
@@ -23,9 +23,9 @@ namespace GARSALIA.Geometry
 				return false;
 			}
 
-			var pct = -1 * len * val1 / denom;
+			var distAlongLine = -1 * len * startDist / denom;
 
-			resultingPoint = lp1Result + axis * pct;
+			resultingPoint = lp1Result + axis * distAlongLine;
 			resultStr = "";
 
 			return true;
