@@ -43,12 +43,12 @@ namespace GARSALIA.Geometry
 
 		public override double GetDifferenceScore(GeometryBase other)
 		{
-			Plane sphere = other as Plane;
-			if(sphere == null)
+			Plane plane = other as Plane;
+			if(plane == null)
 				return double.MaxValue;
 			List<double> errors = new List<double>();
-			errors.Add(this.EvaluatePoint(sphere.GetOrigin()));
-			double angle = GetAxis().AngleBetween(sphere.GetAxis());
+			errors.Add(this.EvaluatePoint(plane.GetOrigin()));
+			double angle = GetAxis().AngleBetween(plane.GetAxis());
 			errors.Add(WeightingTools.GetAngularErrorAsDistance(angle, GetSize() ?? 1.0));
 			return errors.MaxAbs();
 		}

@@ -188,9 +188,9 @@ namespace GARSALIA.Geometry
 
             var vMatrix = svd.GetVMatrix();
 
-            var xDir = new NUnitVector(vMatrix[0, minIdx], vMatrix[1, minIdx], vMatrix[2, minIdx]);
+            var zDir = new NUnitVector(vMatrix[0, minIdx], vMatrix[1, minIdx], vMatrix[2, minIdx]);
 
-            var trans = new NTransform(ptCenter, xDir);
+            var trans = new NTransform(ptCenter, zDir);
 
             var plane = new BoundedPlane { Transform = trans };
             //gather the max fit error to plane
