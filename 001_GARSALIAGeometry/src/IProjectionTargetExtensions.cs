@@ -8,17 +8,15 @@ namespace GARSALIA.Geometry
 	{
 		public static PointAndNormal ProjectPointUsingMultiple(this IProjectionTarget batchTgt, NVector3 measuredPt)
 		{
-			var batch = batchTgt;
 			var ptList = new List<NVector3>();
 			ptList.Add(measuredPt);
-			var projectionResults = batch.ProjectPoints(ptList, null);
+			var projectionResults = batchTgt.ProjectPoints(ptList, null);
 			return projectionResults?[0];
 		}
 
 		public static IList<PointAndNormal> ProjectPointsUsingSingle(this IProjectionTarget tgt, IEnumerable<NVector3> measuredPts, System.Threading.CancellationToken cancelToken = default)
 		{
-			var projectResults = measuredPts.Select(pt => tgt.ProjectPoint(pt, NVector3f.Invalid)).ToList();
-			return projectResults;
+			return measuredPts.Select(pt => tgt.ProjectPoint(pt, NVector3f.Invalid)).ToList();
 		}
 	}
 }

@@ -192,8 +192,7 @@ namespace GARSALIA.Geometry
         public override PointAndNormal ProjectPoint(NVector3 measuredPt, NVector3f measuredDirPartToInst)
         {
             var ptAboutPlaneCenter = measuredPt.MapPointFromWorld(Frame);
-            PointAndNormal ret = ProjectPointInternal(ptAboutPlaneCenter, NVector3f.Invalid, GetAxis());
-            return ret;
+            return ProjectPointInternal(ptAboutPlaneCenter, NVector3f.Invalid, GetAxis());
         }
 
         public override IList<PointAndNormal> ProjectPoints(

@@ -23,8 +23,7 @@ namespace GARSALIA.Geometry
 		public static double[] GetSignedErrorList(IEnumerable<ProbeOffsetCompensationBundle> bundle)
 		{
 			if (bundle == null) { return null; }
-			var signedErrorList = bundle.Select(b => b.ProbeCompResult.signedDistance).ToArray();
-			return signedErrorList;
+			return bundle.Select(b => b.ProbeCompResult.signedDistance).ToArray();
 		}
 
 		//NX-336 Measured Point-Compensation removed as the concept of Shifted Point is not required

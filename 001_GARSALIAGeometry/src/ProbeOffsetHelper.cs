@@ -70,8 +70,7 @@ namespace GARSALIA.Geometry
 		public static double[] GetSignedErrorList(IEnumerable<ProbeOffsetCompensationBundle> bundle)
 		{
 			if (bundle == null) { return null; }
-			var signedErrorList = bundle.Select(b => b.ProbeCompResult.signedDistance).ToArray();
-			return signedErrorList;
+			return bundle.Select(b => b.ProbeCompResult.signedDistance).ToArray();
 		}
 
 		public static double GetDistanceCompensatedForProbe(ProbeOffsetCompensationInput input)

@@ -198,8 +198,7 @@ namespace GARSALIA.Geometry
                         mNorm = mNorm.Reverse();
                     mNorm = mNorm.Normalize();
 
-                    var n = mNorm;
-                    var measNoise = (noiseMagnitude > 0 ? Globals.Rand.GetDouble(-noiseMagnitude / 2, noiseMagnitude / 2) : 0) * n;
+                    var measNoise = (noiseMagnitude > 0 ? Globals.Rand.GetDouble(-noiseMagnitude / 2, noiseMagnitude / 2) : 0) * mNorm;
                     var measPt = worldPt + measNoise;
 
                     var idx = thetaIdx + startIdx;

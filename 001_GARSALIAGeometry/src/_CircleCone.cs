@@ -223,8 +223,7 @@ namespace GARSALIA.Geometry
             if( radius <= 0 )
                 return 0;
             var circum = 2 * Math.PI * radius;
-            var totalPts = (int)Math.Round( circum / measurementSpacing );
-            return totalPts;
+            return (int)Math.Round( circum / measurementSpacing );
         }
         public (List<NVector3> pts, List<NVector3> dirs) SimulateMeasurements( double measurementSpacing, double noiseMagnitude, double planarOffset, double radialOffset )
         {
@@ -416,8 +415,7 @@ namespace GARSALIA.Geometry
             foreach( var p in pts )
             {
                 var ptInConeCoordinate = ( inv * p );
-                var currAbsZ = Math.Max( maxZ, ptInConeCoordinate.z );
-                maxZ = currAbsZ;
+                maxZ = Math.Max( maxZ, ptInConeCoordinate.z );
             }
             this.Length = maxZ;
             if( this.Length == 0 )
@@ -515,8 +513,7 @@ namespace GARSALIA.Geometry
 
         public double GetRadiusAtDistanceFromVertex( double distance )
         {
-            double radius = distance * Math.Tan( this.IncludedAngle / 2 * Math.PI / 180.0 );
-            return radius;
+            return distance * Math.Tan( this.IncludedAngle / 2 * Math.PI / 180.0 );
         }
     }
 
