@@ -60,9 +60,9 @@ namespace GARSALIA.Geometry
 			projectionResults = (PointAndNormal)s.ReadObject();
 			if (projectionResults.GetType() != typeof(PointAndNormal)) //Convert any old subclasses of PointAndNormal (which was abstract) to PointAndNormal
 			{
-				PointAndNormal ptr = new PointAndNormal(projectionResults.point, projectionResults.normal);
-				ptr.edgeProjection = projectionResults.edgeProjection;
-				projectionResults = ptr;
+				PointAndNormal converted = new PointAndNormal(projectionResults.point, projectionResults.normal);
+				converted.edgeProjection = projectionResults.edgeProjection;
+				projectionResults = converted;
 			}
 			if (savedSchema < 2)
 			{
