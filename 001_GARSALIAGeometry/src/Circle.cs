@@ -142,12 +142,12 @@ namespace GARSALIA.Geometry
             return result;
         }
 
-        public List<NVector> GetPointsAroundCircle(int num)
+        public List<NVector> GetPointsAroundCircle(int numPoints)
         {
             List<NVector> retList = new List<NVector>();
-            double idealAngleIncrementDeg = 360.0 / (double)num;
+            double idealAngleIncrementDeg = 360.0 / numPoints;
             double angleDeg = 0;
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < numPoints; i++)
             {
                 //Calculate an idealized eccentricity location
                 NVector pt1 = new NVectorCylindric(Radius, angleDeg, 0).GetCartesian();

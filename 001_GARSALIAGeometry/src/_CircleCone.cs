@@ -203,12 +203,12 @@ namespace GARSALIA.Geometry
             return ret;
         }
 
-        public List<NVector3> GetPointsAroundCircle( int num )
+        public List<NVector3> GetPointsAroundCircle( int numPoints )
         {
             var points = new List<NVector3>();
-            var deltaAngle = 360.0 / num;
+            var deltaAngle = 360.0 / numPoints;
             double currentAngle = 0;
-            for( int i = 0; i < num; i++, currentAngle += deltaAngle )
+            for( int i = 0; i < numPoints; i++, currentAngle += deltaAngle )
             {
                 var nvc = new NVectorCylindric( this.Radius, currentAngle, 0 );
                 var nvcartesian = nvc.GetCartesian();
