@@ -59,10 +59,10 @@ namespace GARSALIA.Geometry
 
       Cylinder o = (Cylinder) other;
 
-      o.GetEndPoints( out NVector3 p0local, out NVector3 p1local );
+      o.GetEndPoints( out NVector3 otherStart, out NVector3 otherEnd );
       NTransform frameInv = !this.Frame;
-      double z0 = (frameInv * p0local).z;
-      double z1 = (frameInv * p1local).z;
+      double z0 = (frameInv * otherStart).z;
+      double z1 = (frameInv * otherEnd).z;
       double orderedZ0 = Math.Max( z0, z1 );
       double orderedZ1 = Math.Min( z0, z1 );
       double newZ0 = Math.Min( orderedZ1, 0 );
