@@ -367,8 +367,7 @@ namespace GARSALIA.Geometry
 		public List<List<NVector3>> GetBoundingSetsInWorld()
 		{
 			var polygonsInWorld = new List<List<NVector3>>();
-			var boundingXYSetsInPlaneFrame = BoundingXYSetsInPlaneFrame;
-			foreach (var polygonList in boundingXYSetsInPlaneFrame)
+			foreach (var polygonList in BoundingXYSetsInPlaneFrame)
 			{
 				polygonsInWorld.Add(polygonList.Select(nVector => Frame * nVector).ToList());
 			}
@@ -506,10 +505,9 @@ namespace GARSALIA.Geometry
 				}
 			}
 
-			var ptsIn2DConvex = (ptsOnPlane.Count >= 3 && edgeIndices.Count >= 3)
+			return (ptsOnPlane.Count >= 3 && edgeIndices.Count >= 3)
 				? edgeIndices.Select(edgeIndex => ptsOnPlane[edgeIndex]).ToList()
 				: null;
-			return ptsIn2DConvex;
 
 		}
 
