@@ -57,16 +57,16 @@ namespace GARSALIA.Core
 
         private static int IntPow(int x, uint pow)
         {
-            var num = 1;
+            var result = 1;
             while (pow != 0U)
             {
                 if ((pow & 1U) == 1U)
-                    num *= x;
+                    result *= x;
                 x *= x;
                 pow >>= 1;
             }
 
-            return num;
+            return result;
         }
     }
 }

@@ -209,12 +209,12 @@ namespace GARSALIA.Core
         {
             long p = _stream.Position;
             int key = _br.ReadInt32();
-            int schemaVersion = _br.ReadInt32();
+            int typeIndex = _br.ReadInt32();
             _stream.Position = p;
-            if (schemaVersion < 0 || schemaVersion >= _loadedTypes.Count)
+            if (typeIndex < 0 || typeIndex >= _loadedTypes.Count)
                 return null;
             else
-                return _loadedTypes[schemaVersion];
+                return _loadedTypes[typeIndex];
         }
 
         private void RegisterNewTypes(System.Type type)
@@ -329,8 +329,8 @@ namespace GARSALIA.Core
 
             //Write the location of the header info for now...  we'll come back later and overwrite...
             long typePos = _stream.Position;
-            _bw.Write((long)long.MinValue); //types start pos (must overwrite)
-            _bw.Write((long)long.MinValue); //header start pos
+            _bw.Write(long.MinValue); //types start pos (must overwrite)
+            _bw.Write(long.MinValue); //header start pos
             objectToSerialize.Serialize(this);
 
             long thEndPos = _stream.Position;
@@ -467,9 +467,9 @@ namespace GARSALIA.Core
             stream.Position = typesStartPos;
             while (stream.Position < headerStartPos)
             {
-                int key2 = serializer.ReadInt();
+                int typeKey = serializer.ReadInt();
                 var schema = serializer.ReadInt();
-                bool exists = serializer._serializableTypes.TryGetValue(key2, out System.Type t);
+                bool exists = serializer._serializableTypes.TryGetValue(typeKey, out System.Type t);
                 if (exists)
                 {
                     t = serializer.ReadNestedTypeInfo(t, serializer._serializableTypes);
@@ -478,7 +478,7 @@ namespace GARSALIA.Core
                 else
                 {
                     serializer.ReadNestedTypeInfo(null, null);
-                    serializer._schemasForRemovedTypes[key2] = schema;
+                    serializer._schemasForRemovedTypes[typeKey] = schema;
                 }
                 serializer._loadedTypes.Add(t);
             }
@@ -587,10 +587,10 @@ namespace GARSALIA.Core
             var key = BlurAttribute.HashKey(blurkey);
             if (!_serializableTypes.TryGetValue(key, out System.Type t))
             {
-                bool found = _schemasForRemovedTypes.TryGetValue(key, out int ret);
-                return found ? ret : -1;
+                bool found = _schemasForRemovedTypes.TryGetValue(key, out int removedSchema);
+                return found ? removedSchema : -1;
             }
-            return _schemaLookup.TryGetValue(t, out int ret2) ? ret2 : -1;
+            return _schemaLookup.TryGetValue(t, out int schema) ? schema : -1;
         }
 
 
@@ -777,8 +777,7 @@ namespace GARSALIA.Core
             var ret = new Nullable<T>[length];
             for (int i = 0; i < length; i++)
             {
-                Nullable<T> nul = this.ReadNullable<T>();
-                ret[i] = nul;
+                ret[i] = this.ReadNullable<T>();
             }
             return ret;
         }
@@ -1057,12 +1056,12 @@ namespace GARSALIA.Core
             if (key <= 0) //some shenanigans to preserve resolvability of deserialized object references
                 return _loadedObjects[-key];
 
-            var type = this.ReadInt();
+            var typeIndex = this.ReadInt();
 
-            if (type >= _loadedTypes.Count)
+            if (typeIndex >= _loadedTypes.Count)
                 throw new InvalidOperationException();
 
-            var obType = _loadedTypes[type];
+            var obType = _loadedTypes[typeIndex];
             return DeserializeObjectOfType(obType);
         }
 
@@ -1632,8 +1631,8 @@ namespace GARSALIA.Core
             {
                 for (int i = 0; i < length; i++)
                 {
-                    string obj = ReadString();
-                    list.Add((T)(object)obj);
+                    string text = ReadString();
+                    list.Add((T)(object)text);
                 }
             }
             else
@@ -1688,8 +1687,8 @@ namespace GARSALIA.Core
             {
                 for (int i = 0; i < length; i++)
                 {
-                    string obj = ReadString();
-                    list.Add((T)(object)obj);
+                    string text = ReadString();
+                    list.Add((T)(object)text);
                 }
             }
             else
@@ -1753,7 +1752,7 @@ namespace GARSALIA.Core
             if (length == -1) return null;
             if (length < 50) //skip the array thing for a few elements
             {
-                var list = new HashSet<TPrimitive>();
+                var set = new HashSet<TPrimitive>();
                 for (int i = 0; i < length; i++)
                 {
                     this._stream.Read(this._buffer, 0, sizeof(TPrimitive));
@@ -1762,9 +1761,9 @@ namespace GARSALIA.Core
                     {
                         val = *((TPrimitive*)p);
                     }
-                    list.Add(val);
+                    set.Add(val);
                 }
-                return list;
+                return set;
             }
             else
             {
