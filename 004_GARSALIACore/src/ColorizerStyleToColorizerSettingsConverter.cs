@@ -27,13 +27,13 @@ namespace GARSALIA.Core
             return new DynamicColorizerSettings(colorSettings, stopValueSettings);
         }
 
-        private static void ConvertLegacyStopsToStopValueSettings(ColorizerStop highLimit, LimitStopValueSettings limitStopValueSettings, double percentOfTolerance)
+        private static void ConvertLegacyStopsToStopValueSettings(ColorizerStop limitStop, LimitStopValueSettings limitStopValueSettings, double percentOfTolerance)
         {
-            StopLimitValueBehavior stopValueBehavior = GetBehavior(highLimit);
+            StopLimitValueBehavior stopValueBehavior = GetBehavior(limitStop);
             limitStopValueSettings.Behavior = stopValueBehavior;
 
             if (stopValueBehavior == StopLimitValueBehavior.UserSpecified)
-                limitStopValueSettings.UserSpecifiedValue = highLimit.Val;
+                limitStopValueSettings.UserSpecifiedValue = limitStop.Val;
 
             if (stopValueBehavior == StopLimitValueBehavior.PercentOfTolerance)
                 limitStopValueSettings.PercentOfTolerance = percentOfTolerance;

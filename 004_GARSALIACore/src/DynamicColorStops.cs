@@ -37,14 +37,12 @@ namespace GARSALIA.Core
         public Color GetColor(double val)
         {
             var asc = GetStopsAscendingOrder();
-            var result = WorkingColorStopExtensions.GetColor(asc, val);
-            return result;
+            return WorkingColorStopExtensions.GetColor(asc, val);
         }
         public List<Color> GetColors(IReadOnlyList<double> values, int fromIndex=0)
         {
             var asc = GetStopsAscendingOrder();
-            var result = WorkingColorStopExtensions.GetColors(asc, values, fromIndex);
-            return result;
+            return WorkingColorStopExtensions.GetColors(asc, values, fromIndex);
         }
 
         public double GetValueRange()

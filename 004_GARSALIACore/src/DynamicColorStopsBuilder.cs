@@ -45,8 +45,8 @@ namespace GARSALIA.Core
 			var areStopsInValueOrder = workingStops.SequenceEqual(workingStops.OrderBy(stop => stop.Value).ToList());
 			if (!areStopsInValueOrder)
 				return new InvalidColorStops(stops);
-			var areWeASCollapsed = !workingStops.Min(c => c.Value).IsEqualWithinTolerance(workingStops.Max(c => c.Value));
-			if (!areWeASCollapsed)
+			var hasValueRange = !workingStops.Min(c => c.Value).IsEqualWithinTolerance(workingStops.Max(c => c.Value));
+			if (!hasValueRange)
 				return new InvalidColorStops(stops);
 
 			if (!hasTolerances && !hasWarnings)
