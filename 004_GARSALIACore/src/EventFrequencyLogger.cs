@@ -41,7 +41,7 @@ namespace GARSALIA.Core
 				{
 					var delta = currentCount - lastCount;
 					var elapsedTime = ((double) _logIntervalMS) / 1000;
-					var rate = ((double) delta) / elapsedTime;
+					var rate = delta / elapsedTime;
 					_logger?.Trace($"{_eventName}: {delta} events, {rate} events per sec");
 				}
 

@@ -35,7 +35,7 @@ namespace GARSALIA.Core
 		public void Dispose()
 		{
 			// Release a resource
-			Interlocked.Exchange(ref _token.UsingResource, (int) 0);
+			Interlocked.Exchange(ref _token.UsingResource, 0);
 		}
 	}
 }

@@ -123,9 +123,9 @@ namespace GARSALIA.Core
         public static void ProcessQueueMarkers(IEnumerable<object> packets)
         {
             var markers = packets.OfType<QueueMarker>().Where(m => !m.Processed);
-            foreach (var QueueMarker in markers)
+            foreach (var marker in markers)
             {
-                QueueMarker.ProcessMarkerPacket();
+                marker.ProcessMarkerPacket();
             }
         }
 

@@ -199,10 +199,7 @@ namespace GARSALIA.Core
                 {
                     // The lists are swapped instead of copied. _packetList is empty here because
                     // ProcessQueue clears it after each batch.
-                    var temp = _packetList;
-                    var temp2 = _queue;
-                    _queue = temp;
-                    _packetList = temp2;
+                    (_queue, _packetList) = (_packetList, _queue);
                 }
                 // The null marker ends this batch, so only waiters registered before the swap get
                 // released.
