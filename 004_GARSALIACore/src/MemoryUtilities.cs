@@ -110,8 +110,7 @@ namespace GARSALIA.Core
 			{
 				const double MegaByte = 1024 * 1024;
 				// Bytes divided by 1048576. Example: 2147483648 bytes gives 2048.
-				var availRam = memStatus.ullAvailPhys / MegaByte;
-				return availRam;
+				return memStatus.ullAvailPhys / MegaByte;
 			}
 			else
 			{

@@ -169,7 +169,7 @@ namespace GARSALIA.Core
 		{
 			// Only the Z extrema are kept; the two vertex indices that the helper also reports are
 			// discarded.
-			NVectorListExtensions.GetExtremaAlongZAxis(_vertices, inFrame, out minZ, out maxZ, out int dummy1, out int dummy2);
+			NVectorListExtensions.GetExtremaAlongZAxis(_vertices, inFrame, out minZ, out maxZ, out _, out _);
 		}
 
 		/// <summary>
@@ -404,10 +404,10 @@ namespace GARSALIA.Core
 					return false;
 				}
 
-				int i2 = i + numVertsInFace;
-				// i2 is the position of the face's last index, so it must be strictly below Count;
+				int faceEnd = i + numVertsInFace;
+				// faceEnd is the position of the face's last index, so it must be strictly below Count;
 				// a trailing count of 3 with only two indices after it fails here.
-				if (i2 >= Faces.Count)
+				if (faceEnd >= Faces.Count)
 				{
 					error = string.Format("Face overflow: numFaces=={0}, i=={1}, Faces.Count=={2}, numVertsInFace=={3}",
 					                       numFaces, i, Faces.Count, numVertsInFace);
@@ -416,7 +416,7 @@ namespace GARSALIA.Core
 
 				// Move to the start of the face vertex indices and iterate until move to one past last one for this face
 				++i;
-				while (i <= i2)
+				while (i <= faceEnd)
 				{
 					int vert = Faces[i];
 					// Rejecting negative or out-of-range indices here is what lets the other face

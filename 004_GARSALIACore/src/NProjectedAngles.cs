@@ -77,9 +77,9 @@ namespace GARSALIA.Core
         {
             NProjectedAngles ang = new NProjectedAngles
             {
-                rX = TolerancedAtan2(dir.z, dir.y, 1e-8) / (Math.PI / 180),
-                rY = TolerancedAtan2(dir.x, dir.z, 1e-8) / (Math.PI / 180),
-                rZ = TolerancedAtan2(dir.y, dir.x, 1e-8) / (Math.PI / 180)
+                rX = TolerancedAtan2(dir.z, dir.y, 1e-8) / MathUtils.Deg2Rad,
+                rY = TolerancedAtan2(dir.x, dir.z, 1e-8) / MathUtils.Deg2Rad,
+                rZ = TolerancedAtan2(dir.y, dir.x, 1e-8) / MathUtils.Deg2Rad
             };
 
             ang.UnwrapAngles(angleRepresentation360);

@@ -397,8 +397,7 @@ namespace GARSALIA.Core
 			if (!TestOverlap(other))
 				return null;
 
-			var area = (Math.Min(BottomRight.x, other.BottomRight.x) - Math.Max(TopLeft.x, other.TopLeft.x)) * (Math.Min(BottomRight.y, other.BottomRight.y) - Math.Max(TopLeft.y, other.TopLeft.y));
-			return area;
+			return (Math.Min(BottomRight.x, other.BottomRight.x) - Math.Max(TopLeft.x, other.TopLeft.x)) * (Math.Min(BottomRight.y, other.BottomRight.y) - Math.Max(TopLeft.y, other.TopLeft.y));
 		}
 
 		public double? GetOutsideArea(NRectangle outsideRect)

@@ -70,11 +70,11 @@ namespace GARSALIA.Core {
 
 		public void PreMultiplyScale (double scale)
 		{
-			var quatCopy = new NTransform (this);
+			var selfCopy = new NTransform (this);
 			var scaleTrans = new NScalingTransform ();
 			scaleTrans.SetIdentityScale (scale);
 
-			Multiply (scaleTrans, quatCopy);        //this = scaleTrans * copy;
+			Multiply (scaleTrans, selfCopy);        //this = scaleTrans * copy;
 		}
 
 		public override void Normalize ()
@@ -152,8 +152,7 @@ namespace GARSALIA.Core {
 
 		public override string ToString ()
 		{
-			var mat = "Scale: " + GetScale () + " Rot: " + GetRotation () + " Trans: " + GetTranslation ();
-			return mat;
+			return "Scale: " + GetScale () + " Rot: " + GetRotation () + " Trans: " + GetTranslation ();
 		}
 	}
 }

@@ -85,8 +85,7 @@ namespace GARSALIA.Core
                 int lineIdx = lines.IndexOf(firstLine);
                 numInLine = 0;
                 line = lines[lineIdx];
-                var theLine = line;
-                theLine.values ??= new List<double>();
+                line.values ??= new List<double>();
                 foreach (var val in values)
                 {
                     line.values.Add(val);
@@ -94,8 +93,7 @@ namespace GARSALIA.Core
                     {
                         lineIdx++;
                         line = lines[lineIdx];
-                        theLine = line;
-                        theLine.values ??= new List<double>();
+                        line.values ??= new List<double>();
                         numInLine = 0;
                     }
                 }
