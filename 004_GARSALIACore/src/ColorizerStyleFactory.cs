@@ -139,14 +139,14 @@ namespace GARSALIA.Core
             ColorizerStyle newStyle = new ColorizerStyle { StyleType = ColorizerStyleType.Continuous };
 
             //Add Cyan
-            Color MajentaUpper = ColorFromHSV(180, 1, 1);
+            Color CyanUpper = ColorFromHSV(180, 1, 1);
             ColorizerStop UpperStop = new ColorizerStop
             {
                 StopType = ColorizerStopType.Percentage,
                 ValType = StopValDataType.Percentage,
                 Val = 0.25,
-                AboveColor = MajentaUpper,
-                BelowColor = MajentaUpper,
+                AboveColor = CyanUpper,
+                BelowColor = CyanUpper,
             };
 
             newStyle.AddInnerStop(UpperStop);
