@@ -6,7 +6,7 @@ namespace GARSALIA.Optimization
     {
         public static double SafeSqrt(this double val)
         {
-            return val <= 0.0d ? (double)0.0d : Math.Sqrt((double)val);
+            return val <= 0.0d ? 0.0d : Math.Sqrt(val);
         }
     }
 }

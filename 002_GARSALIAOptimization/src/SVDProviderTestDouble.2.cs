@@ -24,8 +24,7 @@ namespace GARSALIA.Optimization
             var r = this.aMatrix.Rank;
             Debug.Assert(r == 2);
             var len = this.aMatrix.GetLength(1);
-            var values = new double[len];
-            return values;
+            return new double[len];
         }
 
         public double[] BackSubstitute(double singularValueTolerance, double[] rhs)

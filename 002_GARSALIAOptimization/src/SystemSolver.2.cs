@@ -88,8 +88,7 @@ namespace GARSALIA.Optimization
             problem.GetXFromObject(x);
             Evaluate(rhs, finalEvaluation);
 
-            double iterationOffValue = SumRhs();
-            return iterationOffValue.SafeSqrt();
+            return SumRhs().SafeSqrt();
         }
 
         protected override bool SolveInternal()

@@ -455,7 +455,7 @@ namespace GARSALIA.Optimization {
 			
 			// Set robustness to negative value to warn of singluar system
 			if( lowCount > 0 ) {
-				robustness = -(double)lowCount;
+				robustness = -lowCount;
 			}
 		}
 

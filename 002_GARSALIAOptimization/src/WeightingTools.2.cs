@@ -6,8 +6,7 @@ namespace GARSALIA.Optimization
     {
         public static double GetAngularErrorAsDistance(double angleDeg, double objectSize)
         {
-            var error = angleDeg * (Math.PI / 180d) * objectSize;
-            return error;
+            return angleDeg * (Math.PI / 180d) * objectSize;
         }
     }
 }
