@@ -106,7 +106,7 @@ namespace GARSALIA.Optimization
             if (EnableDebugTraces)
                 logger.Info($"Solver - Initial Obj = {bestObjective.SafeSqrt()}");
 
-            var solutionNotComplete = false;
+            var stopped = false;
 
             while (true)
             {
@@ -118,7 +118,7 @@ namespace GARSALIA.Optimization
                 iterationCount++;
                 if (!success)
                 {
-                    solutionNotComplete = true;
+                    stopped = true;
                     break;
                 }
 
@@ -126,7 +126,7 @@ namespace GARSALIA.Optimization
                     logger.Info($"  Iteration {iterationCount}, Obj = {bestObjective.SafeSqrt()}, Robustness = {RobustnessFactor}");
                 if (CheckStoppingCondition(bestObjective))
                 {
-                    solutionNotComplete = true;
+                    stopped = true;
                     break;
                 }
 
@@ -147,7 +147,7 @@ namespace GARSALIA.Optimization
             if (EnableDebugTraces)
                 logger.Info($"  Solution Complete - Iteration {IterationCount} -  Obj = {FinalObjective}, Evaluations {EvaluationCount}");
 
-            return solutionNotComplete;
+            return stopped;
         }
 
         private void Evaluate(double[] rhsResult, bool finalEvaluation = false)
@@ -214,29 +214,29 @@ namespace GARSALIA.Optimization
 
         private void Jacobian()
         {
-            for (var w = 0; w < x.Length; w++)
+            for (var i = 0; i < x.Length; i++)
             {
-                var save = x[w];
-                x[w] += dx[w];
+                var save = x[i];
+                x[i] += dx[i];
                 Evaluate(rhsTest);
 
                 if (actualEquationCount > 0)
                 {
-                    for (var q = 0; q < equations; q++)
+                    for (var k = 0; k < equations; k++)
                     {
-                        if (q < actualEquationCount)
-                            aMatrix[q, w] = (rhsTest[q] - rhs[q]) / dx[w];
+                        if (k < actualEquationCount)
+                            aMatrix[k, i] = (rhsTest[k] - rhs[k]) / dx[i];
                         else
-                            aMatrix[q, w] = 0.0d;
+                            aMatrix[k, i] = 0.0d;
                     }
                 }
                 else
                 {
-                    for (var q = 0; q < equations; q++)
-                        aMatrix[q, w] = (rhsTest[q] - rhs[q]) / dx[w];
+                    for (var k = 0; k < equations; k++)
+                        aMatrix[k, i] = (rhsTest[k] - rhs[k]) / dx[i];
                 }
 
-                x[w] = save;
+                x[i] = save;
             }
         }
 
@@ -275,7 +275,7 @@ namespace GARSALIA.Optimization
             var xSource = x.ToArray();
 
             var objIteration = SumRhs();
-            var damp100 = 0.0d;
+            var bestDamping = 0.0d;
             var bestObjectiveTest = objIteration;
             double[] rhsBetterlocal = null;
 
@@ -290,7 +290,7 @@ namespace GARSALIA.Optimization
             if (objectiveDamp50 < bestObjectiveTest)
                 if (!CheckStoppingCondition(objectiveDamp50))
                 {
-                    damp100 = tryWithDamping;
+                    bestDamping = tryWithDamping;
                     bestObjectiveTest = objectiveDamp50;
                     rhsBetterlocal = rhs50;
                 }
@@ -305,7 +305,7 @@ namespace GARSALIA.Optimization
             if (objectiveDamp100 < bestObjectiveTest)
                 if (!CheckStoppingCondition(objectiveDamp100))
                 {
-                    damp100 = tryWithDamping;
+                    bestDamping = tryWithDamping;
                     bestObjectiveTest = objectiveDamp100;
                     rhsBetterlocal = rhs100;
                 }
@@ -327,7 +327,7 @@ namespace GARSALIA.Optimization
                     if (objectiveP < bestObjectiveTest)
                         if (!CheckStoppingCondition(objectiveP))
                         {
-                            damp100 = p;
+                            bestDamping = p;
                             bestObjectiveTest = objectiveP;
                             rhsBetterlocal = rhsp;
                         }
@@ -337,12 +337,12 @@ namespace GARSALIA.Optimization
             if (rhsBetterlocal != null)
             {
                 for (var i = 0; i < variables; i++)
-                    x[i] = xSource[i] - descentVec[i] * damp100;
+                    x[i] = xSource[i] - descentVec[i] * bestDamping;
                 bestObjective = bestObjectiveTest;
                 rhs = rhsBetterlocal;
 
                 if(EnableDebugTraces)
-                    logger.Info($"Initial Parabolic test PICKED {damp100}");
+                    logger.Info($"Initial Parabolic test PICKED {bestDamping}");
 
                 return true;
             }

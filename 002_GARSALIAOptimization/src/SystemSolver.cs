@@ -97,7 +97,7 @@ namespace GARSALIA.Optimization {
 				logger.Info(String.Format("Solver - Initial Obj = {0}", bestObjective.SafeSqrt()));
 			}
 
-			bool stopFlag = false;
+			bool stopped = false;
 
 			// The loop prevents any infinite looping -- the primary exit
 			// condition is inside the loop.
@@ -111,7 +111,7 @@ namespace GARSALIA.Optimization {
 				iterationCount++;
 
 				if( !worked ) {
-					stopFlag = true;
+					stopped = true;
 					break;
 				}
 
@@ -122,14 +122,14 @@ namespace GARSALIA.Optimization {
 
 
 				if( CheckStoppingCondition(bestObjective) ) {
-					stopFlag = true;
+					stopped = true;
 					break;
 				}
 
 				lastObjective = bestObjective;
 			} while( iterationCount < MaxIterations );
 
-			if( !stopFlag ) {
+			if( !stopped ) {
 				logger.Warn(String.Format(
 					"@@@ SystemSolver stopped after hitting Max Iteration limit of {0}.  Objective = {1}",
 					MaxIterations, lastObjective));
@@ -143,7 +143,7 @@ namespace GARSALIA.Optimization {
 					this.IterationCount, FinalObjective, this.EvaluationCount));
 			}
 
-			return stopFlag;
+			return stopped;
 		}
 		
 		/// <summary>
@@ -168,17 +168,17 @@ namespace GARSALIA.Optimization {
 			double[] rhsToUse = rhsLocal ?? rhs;
 			double sum = 0.0;
 
-			var parallelCount = actualEquationCount > 0 ? actualEquationCount : equations;
+			var equationCount = actualEquationCount > 0 ? actualEquationCount : equations;
 
-			for( int i = 0; i < parallelCount ; i++ ) {
+			for( int i = 0; i < equationCount ; i++ ) {
 				sum += rhsToUse[i] * rhsToUse[i];
 			}
 
-			if( parallelCount <= 0 ) {
-				parallelCount = 1;
+			if( equationCount <= 0 ) {
+				equationCount = 1;
 			}
 
-			return sum/parallelCount;
+			return sum/equationCount;
 		}
 
 
@@ -326,15 +326,15 @@ namespace GARSALIA.Optimization {
 				x[i] = xOld[i] - (descentVec[i] * alpha1);
 			}
 
-			double[] localrhs1th = new double[equations];
-			Evaluate(localrhs1th);
+			double[] rhs1 = new double[equations];
+			Evaluate(rhs1);
 
-			double f1 = SumRhs(localrhs1th);
+			double f1 = SumRhs(rhs1);
 			if( f1 < bestLocal ) {
 				if( !CheckStoppingCondition(f1) ) {
 					BestStep = alpha1;
 					bestLocal = f1;
-					localRhs = localrhs1th;
+					localRhs = rhs1;
 				}
 			}
 
@@ -344,15 +344,15 @@ namespace GARSALIA.Optimization {
 				x[i] = xOld[i] - (descentVec[i] * alpha2);
 			}
 
-			double[] dbllocalrhs2th = new double[equations];
-			Evaluate(dbllocalrhs2th);
+			double[] rhs2 = new double[equations];
+			Evaluate(rhs2);
 
-			double f2 = SumRhs(dbllocalrhs2th);
+			double f2 = SumRhs(rhs2);
 			if( f2 < bestLocal ) {
 				if( !CheckStoppingCondition(f2) ) {
 					BestStep = alpha2;
 					bestLocal = f2;
-					localRhs = dbllocalrhs2th;
+					localRhs = rhs2;
 				}
 			}
 
@@ -360,21 +360,21 @@ namespace GARSALIA.Optimization {
 			double A = 2.0*bestSoFar - 4.0*f1 + 2.0*f2;
 			double B = -3.0*bestSoFar + 4.0*f1 - f2;
 			if( A != 0 ) {
-				double ctemp = -B/(2.0*A);
-				if( ctemp > 0.0 && ctemp < 1.0 ) {
+				double alpha3 = -B/(2.0*A);
+				if( alpha3 > 0.0 && alpha3 < 1.0 ) {
 					for( int i = 0; i < variables; i++ ) {
-						x[i] = xOld[i] - (descentVec[i] * ctemp);
+						x[i] = xOld[i] - (descentVec[i] * alpha3);
 					}
 
-					double[] dblLocalrhs3rd = new double[equations];
-					Evaluate(dblLocalrhs3rd);
+					double[] rhs3 = new double[equations];
+					Evaluate(rhs3);
 
-					double f3 = SumRhs(dblLocalrhs3rd);
+					double f3 = SumRhs(rhs3);
 					if( f3 < bestLocal ) {
 						if( !CheckStoppingCondition(f3) ) {
-							BestStep = ctemp;
+							BestStep = alpha3;
 							bestLocal = f3;
-							localRhs = dblLocalrhs3rd;
+							localRhs = rhs3;
 						}
 					}
 				}
@@ -441,15 +441,15 @@ namespace GARSALIA.Optimization {
 			robustness = 1e6;
 
 			int lowCount = 0;
-			foreach( double val in w ) {
+			foreach( double sv in w ) {
 				// See if locally smallest
-				double localRobustness = val / wmax;
+				double localRobustness = sv / wmax;
 				if( localRobustness < robustness ) {
 					robustness = localRobustness;
 				}
 
 				// see if too small for decomposition
-				if( val < singValTolerance )
+				if( sv < singValTolerance )
 					lowCount++;
 			}
 			

@@ -44,19 +44,19 @@ namespace GARSALIA.Optimization {
 		protected CancellationTokenSource cancelToken;
 		public bool Solve(CancellationTokenSource cancelTokenIn = null) {
 			this.cancelToken = cancelTokenIn;
-			bool stopissimo = true;
+			bool solved = true;
 			try {
-				stopissimo = this.SolveInternal();
+				solved = this.SolveInternal();
 			}
 			catch( OperationCanceledException ) {
-				stopissimo = false;
+				solved = false;
 
 			}
 			catch( Exception ) {
-				stopissimo = false;
+				solved = false;
 			}
 
-			return stopissimo;
+			return solved;
 		}
 		#endregion
 	}
