@@ -73,7 +73,7 @@ namespace GARSALIA.Optimization
 
             iterationCount = 0;
             evaluationCount = 0;
-            var explore = 0;
+            var exploreCount = 0;
 
             Evaluate(rhs);
             lastBaseObjective = GetObjectiveFunctionValue();
@@ -99,13 +99,13 @@ namespace GARSALIA.Optimization
                 }
 
                 var better = Explore();
-                explore++;
+                exploreCount++;
                 if (!better)
                 {
                     if (!havePattern)
                     {
                         iterationCount++;
-                        explore = 0;
+                        exploreCount = 0;
                         PerturbGain *= PerturbGainDecay;
                     }
                     else
@@ -123,7 +123,7 @@ namespace GARSALIA.Optimization
                 var currentObj = lastBaseObjective.SafeSqrt();
 
                 if (EnableDebugTraces)
-                    logger.Info($"Direct Search {iterationCount}, Cycle {explore}, Objective = {currentObj}");
+                    logger.Info($"Direct Search {iterationCount}, Cycle {exploreCount}, Objective = {currentObj}");
             }
 
             Evaluate(rhs, true);
@@ -166,11 +166,11 @@ namespace GARSALIA.Optimization
         {
             var prospectiveObjective = rhs.Sum(d => d * d);
 
-            var vars = rhs.Length;
-            if (vars < 1)
-                vars = 1;
+            var divisor = rhs.Length;
+            if (divisor < 1)
+                divisor = 1;
 
-            return prospectiveObjective / vars;
+            return prospectiveObjective / divisor;
         }
 
         private void ResetPattern()
@@ -217,17 +217,17 @@ namespace GARSALIA.Optimization
 
         private void DetermineExplorationOrder()
         {
-            var t = new List<int>();
-            for (var v = 0; v < variables; v++)
-                t.Add(v);
+            var indexList = new List<int>();
+            for (var i = 0; i < variables; i++)
+                indexList.Add(i);
 
             explorationOrder.Clear();
 
-            while (t.Count > 0)
+            while (indexList.Count > 0)
             {
-                var c = rand.Next(t.Count);
-                explorationOrder.Add(t[c]);
-                t.RemoveAt(c);
+                var randIndex = rand.Next(indexList.Count);
+                explorationOrder.Add(indexList[randIndex]);
+                indexList.RemoveAt(randIndex);
             }
         }
 
