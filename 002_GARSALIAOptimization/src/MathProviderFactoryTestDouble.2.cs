@@ -21,14 +21,14 @@ namespace GARSALIA.Optimization
             double median;
             if(n % 2 == 0)
             {
-                int i = n / 2;
-                median = (sorted.ElementAt(i - 1) + sorted.ElementAt(i)) / 2.0;
+                int midPoint = n / 2;
+                median = (sorted.ElementAt(midPoint - 1) + sorted.ElementAt(midPoint)) / 2.0;
             }
             else
             {
-                var i = n / (double) 2;
-                i = Math.Round(i, MidpointRounding.AwayFromZero);
-                median = sorted.ElementAt((int) (i - 1));
+                var midPoint = n / (double) 2;
+                midPoint = Math.Round(midPoint, MidpointRounding.AwayFromZero);
+                median = sorted.ElementAt((int) (midPoint - 1));
             }
 
             return median;

@@ -21,8 +21,8 @@ namespace GARSALIA.Optimization
         public double[] GetSingularValues()
         {
             logger.Warn("SVD TEST DOUBLE GetSingularValues!  -- you intend this??");
-            var r = this.aMatrix.Rank;
-            Debug.Assert(r == 2);
+            var rank = this.aMatrix.Rank;
+            Debug.Assert(rank == 2);
             var len = this.aMatrix.GetLength(1);
             return new double[len];
         }
