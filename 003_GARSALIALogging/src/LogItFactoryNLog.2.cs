@@ -53,8 +53,8 @@ namespace GARSALIA.Logging
         {
             var logTestConfig = new LoggingConfiguration();
 
-            var outDebggr = new OutputDebugStringTarget();
-            logTestConfig.AddTarget("outDebg", outDebggr);
+            var outputDebugTarget = new OutputDebugStringTarget();
+            logTestConfig.AddTarget("outDebg", outputDebugTarget);
 
             var debugTarget = new DebuggerTarget();
             logTestConfig.AddTarget("debug", debugTarget);
@@ -67,16 +67,16 @@ namespace GARSALIA.Logging
             // ${onexception} renders only when an exception is attached.
             consoleTarget.Layout = "L:${level:uppercase=true}|${logger}-> ${message} ${exception:format=tostring} ${onexception}";
             debugTarget.Layout = consoleTarget.Layout;
-            outDebggr.Layout = consoleTarget.Layout;
+            outputDebugTarget.Layout = consoleTarget.Layout;
 
-            var ruleDebgs = new LoggingRule("*", NLog.LogLevel.Trace, consoleTarget);
-            ruleDebgs.Targets.Add(debugTarget);
-            ruleDebgs.Targets.Add(outDebggr);
+            var rule = new LoggingRule("*", NLog.LogLevel.Trace, consoleTarget);
+            rule.Targets.Add(debugTarget);
+            rule.Targets.Add(outputDebugTarget);
 
             // Final stops later rules from also handling these events.
-            ruleDebgs.Final = true;
+            rule.Final = true;
 
-            logTestConfig.LoggingRules.Add(ruleDebgs);
+            logTestConfig.LoggingRules.Add(rule);
 
             LogManager.Configuration = logTestConfig;
         }

@@ -66,10 +66,10 @@ namespace GARSALIA.Logging
 			debugger.Layout			= consoleTarget.Layout;
 
 			// Rules for mapping loggers to targets            
-			var rule1 = new LoggingRule("*", LogLevel.Trace, consoleTarget);
-			rule1.Targets.Add(debugger);
-			rule1.Final = true;
-			nLogConfig.LoggingRules.Add(rule1);
+			var rule = new LoggingRule("*", LogLevel.Trace, consoleTarget);
+			rule.Targets.Add(debugger);
+			rule.Final = true;
+			nLogConfig.LoggingRules.Add(rule);
 
 
 			LogManager.Configuration = nLogConfig;
