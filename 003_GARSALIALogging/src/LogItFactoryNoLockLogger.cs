@@ -12,12 +12,12 @@ namespace GARSALIA.Logging
 
         public void InitLogger()
         {
-            var l = GetLogger("Log Init");
-            l.Info("");
+            var log = GetLogger("Log Init");
+            log.Info("");
 
-            l.Info("-------------------------------- LogIt Initialized! (NoLockLogger) -------------------------------------------");
+            log.Info("-------------------------------- LogIt Initialized! (NoLockLogger) -------------------------------------------");
 
-            l.Info("");
+            log.Info("");
         }
 
     }

@@ -43,9 +43,9 @@ namespace GARSALIA.Logging
 
         void Init()
         {
-            var t = new Thread(LogWorker);
-            t.IsBackground = true;
-            t.Start();
+            var thread = new Thread(LogWorker);
+            thread.IsBackground = true;
+            thread.Start();
         }
 
 
